@@ -1,0 +1,215 @@
+using Microsoft.Extensions.Logging;
+using TelviVia.Agent.Core.Executor;
+using TelviVia.Agent.Core.Logging;
+using TelviVia.Agent.Core.Services.DnsManager;
+using TelviVia.Agent.Core.Services.PlatformManager;
+using SystemWrapper.IO;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace TelviVia.Agent.Common.Linux
+{
+    public class LinuxDnsManager : DnsManagerBase
+    {
+        private readonly ILogger<DnsManagerBase> _logger;
+        private readonly IProcessExecutor _processExecutor;
+        private readonly TimeSpan _processExecutorTimeout = TimeSpan.FromSeconds(10);
+        private const string nmcliDnsRegexPattern = @"IP4.DNS\[\d+\]:\s+(.*)";
+        private const string nmcliVersionRegexPattern = @"(\d+)\.(\d+)";
+        private static readonly Regex nmcliSafeArgumentRegex = new Regex(@"^[\w.:/@%\-]+$");
+
+        public LinuxDnsManager(ILogger<DnsManagerBase> logger, IProcessExecutor processExecutor, IFileWrap fileWrap, IPlatformManager platformManager) : 
+            base(logger, fileWrap, platformManager)
+        {
+            _logger = logger;
+            _processExecutor = processExecutor;
+        }
+
+        private static bool IsSafeNmcliArgument(string value)
+        {
+            return value != null && nmcliSafeArgumentRegex.IsMatch(value);
+        }
+
+        private bool NmcliNeedsRestart()
+        {
+            //
+            // nmcli version newer than 1.36 needs to restart NetworkManager
+            //
+            var nmcliVersionResult = _processExecutor.Execute("nmcli", "-v", true, _processExecutorTimeout);
+
+            _logger.LogTrace($"command=(nmcli) parameters=(-v) scod=({nmcliVersionResult.Item1}) sout=({nmcliVersionResult.Item2}) serr=({nmcliVersionResult.Item3})");
+
+            if (nmcliVersionResult.Item1 == 0)
+            {
+                var versionMatches = Regex.Matches(nmcliVersionResult.Item2, nmcliVersionRegexPattern);
+
+                if (versionMatches.Count == 1 && versionMatches[0].Groups.Count == 3)
+                {
+                    var versionMajor = versionMatches[0].Groups[1].Value;
+                    var versionMinor = versionMatches[0].Groups[2].Value;
+
+                    if(int.TryParse(versionMajor, out int major))
+                    {
+                        if (int.TryParse(versionMinor, out int minor))
+                        {
+                            if (major >= 1 && minor > 36)
+                            {
+                                return true;
+                            }
+                        }
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        private void SetDns(List<string> serversList, string interfaceName)
+        {
+            foreach (var dnsServer in serversList)
+            {
+                if (!IsSafeNmcliArgument(dnsServer))
+                {
+                    _logger.LogWarning("Skipping invalid DNS server value");
+                    continue;
+                }
+
+                var param = $"device modify {interfaceName} +ipv4.dns \"{dnsServer}\"";
+
+                var nmcliDnsResult = _processExecutor.Execute("nmcli", param, true, _processExecutorTimeout);
+
+                _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliDnsResult.Item1}) sout=({nmcliDnsResult.Item2}) serr=({nmcliDnsResult.Item3})");
+            }
+        }
+
+        private void SetAllowepIps(List<string> allowedIps, string interfaceName, string address)
+        {
+            if (allowedIps != null && allowedIps.Count > 0 && !string.IsNullOrEmpty(address) && IsSafeNmcliArgument(address))
+            {
+                foreach (var allowedIp in allowedIps)
+                {
+                    if (!IsSafeNmcliArgument(allowedIp))
+                    {
+                        _logger.LogWarning("Skipping invalid allowed IP value");
+                        continue;
+                    }
+
+                    var param = $"device modify {interfaceName} +ipv4.routes \"{allowedIp} {address} 0\"";
+
+                    var nmcliAllowedIpResult = _processExecutor.Execute("nmcli", param, true, _processExecutorTimeout);
+
+                    _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliAllowedIpResult.Item1}) sout=({nmcliAllowedIpResult.Item2}) serr=({nmcliAllowedIpResult.Item3})");
+                }
+            }
+        }
+
+        private void RestartNetworkManager()
+        {
+            var nmcliRestartResult = _processExecutor.Execute("systemctl", "restart NetworkManager", true, _processExecutorTimeout);
+            _logger.LogTrace($"command=(systemctl) parameters=(restart NetworkManager) scod=({nmcliRestartResult.Item1}) sout=({nmcliRestartResult.Item2}) serr=({nmcliRestartResult.Item3})");
+            if (nmcliRestartResult.Item1 == 0)
+            {
+                _logger.LogInformation("Successfully restarted NetworkManager service");
+            }
+            else
+            {
+                _logger.LogWarning("A problem occurred while restarting NetworkManager service");
+            }
+        }
+
+        public override async Task<bool> SetDnsServers(List<string> serversList, string interfaceName = null, string address = null, List<string> allowedIps = null)
+        {
+            if (string.IsNullOrEmpty(interfaceName) || !IsSafeNmcliArgument(interfaceName))
+            {
+                return false;
+            }
+
+            try
+            {
+                //
+                // check nmcli version and restart NetworkManager if needed
+                //
+                if(NmcliNeedsRestart())
+                {
+                    RestartNetworkManager();
+
+                    (int, string, string, Exception) nmcliShowResult;
+                    do
+                    {
+                        var tspan = TimeSpan.FromMilliseconds(500);
+                        await Task.Delay(tspan);
+
+                        var param = $"device show {interfaceName}";
+
+                        nmcliShowResult = _processExecutor.Execute("nmcli", param, true, _processExecutorTimeout);
+                        _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliShowResult.Item1}) sout=({nmcliShowResult.Item2}) serr=({nmcliShowResult.Item3})");
+
+                    } while (nmcliShowResult.Item1 == 8);
+                }
+            }
+            catch (Exception e)
+            {
+                _logger.LogException(e);
+            }
+            //
+            // Set dns servers
+            //
+            try
+            {
+                SetDns(serversList, interfaceName);
+
+                SetAllowepIps(allowedIps, interfaceName, address);
+
+                return true;
+
+            }
+            catch(Exception e)
+            {
+                _logger.LogException(e);
+                return false;
+            }
+        }
+
+        private const string nmcliDevShowParameters = "dev show";
+        public override string[] GetUsingDnsServers()
+        {
+            var nmcliDnsResult = _processExecutor.Execute("nmcli", nmcliDevShowParameters, true, _processExecutorTimeout);
+
+            _logger.LogTrace($"command=(nmcli) parameters=({nmcliDevShowParameters}) scod=({nmcliDnsResult.Item1}) sout=({nmcliDnsResult.Item2}) serr=({nmcliDnsResult.Item3})");
+
+            if (nmcliDnsResult.Item3 != string.Empty)
+            {
+                return null;
+            }
+
+            var dnsMatches = Regex.Matches(nmcliDnsResult.Item2, nmcliDnsRegexPattern, RegexOptions.IgnoreCase);
+
+            if (dnsMatches.Count > 0)
+            {
+                string[] currentDnsServers = new string[dnsMatches.Count];
+                for (int i = 0; i < dnsMatches.Count; i++)
+                {
+                    currentDnsServers[i] = dnsMatches[i].Groups[1].Value;
+                }
+
+                return currentDnsServers.Distinct().ToArray();
+            }
+
+            return null;
+        }
+
+        protected override void SaveCurrentDnsSetup(List<string> wireGuardServersList = null)
+        {
+
+        }
+
+        protected override Task<bool> RestoreDns()
+        {
+            return Task.FromResult(true);
+        }
+
+    }
+}

@@ -1,0 +1,266 @@
+#pragma warning disable 1591, 0612, 3021
+#region Designer generated code
+
+using pb = global::Google.Protobuf;
+using pbc = global::Google.Protobuf.Collections;
+using pbr = global::Google.Protobuf.Reflection;
+using scg = global::System.Collections.Generic;
+namespace TelviVia.Agent.Grpc.Service {
+
+  /// <summary>Holder for reflection information generated from service.proto</summary>
+  public static class ServiceReflection {
+
+    #region Descriptor
+    /// <summary>
+    /// Generated message classes read their descriptor through this property. Touching any message
+    /// type therefore triggers the one-time decode and link performed in the static constructor.
+    /// </summary>
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
+    }
+    /// <summary>
+    /// This field is assigned only inside the static constructor and is never null after a
+    /// successful initialization.
+    /// </summary>
+    private static pbr::FileDescriptor descriptor;
+
+    /// <summary>
+    /// The static constructor runs once, on the first access to this class, and the runtime
+    /// guarantees it completes before Descriptor returns. A failure here is cached and rethrown as
+    /// TypeInitializationException on every later access, so the schema cannot be retried in the
+    /// same process.
+    /// </summary>
+    static ServiceReflection() {
+      // The embedded bytes are the serialized file descriptor for the schema, and they are the
+      // single source the runtime reads field numbers, wire types and service methods from.
+      // Editing the string by hand desynchronizes it from the generated message classes; change
+      // the schema and regenerate instead.
+      byte[] descriptorData = global::System.Convert.FromBase64String(
+          string.Concat(
+            "Cg1zZXJ2aWNlLnByb3RvGhNDb21tb24vY29tbW9uLnByb3RvIrIBChlWcG5N",
+            "YW5hZ2VtZW50U2VydmljZVN0YXRlEi0KBXN0YXRlGAEgASgOMh4uVnBuTWFu",
+            "YWdlbWVudFNlcnZpY2VTdGF0ZUVudW0SFQoNQnl0ZXNSZWNlaXZlZBgCIAEo",
+            "CRIRCglCeXRlc1NlbnQYAyABKAkSFgoOQ29uZmlnRmlsZU5hbWUYBCABKAkS",
+            "DgoGVXBkYXRlGAUgASgIEhQKDFZwbkludGVyZmFjZRgGIAEoCSLhAQoRQ29u",
+            "bmVjdFZwblJlcXVlc3QSCgoCSWQYASABKAkSFwoPUmVxdWVzdFVzZXJOYW1l",
+            "GAIgASgJEhkKB1ZwblR5cGUYAyABKA4yCC5WcG5UeXBlEh0KB1ZwbkZsb3cY",
+            "BCABKA4yDC5WcG5GbG93RW51bRIQCghVc2VybmFtZRgFIAEoCRIQCghQYXNz",
+            "d29yZBgGIAEoCRILCgNPdHAYByABKAkSDgoGQ29uZmlnGAggASgJEhMKC0F1",
+            "dG9Db25uZWN0GAkgASgIEhcKD1JlZnJlc2hUb2tlblR0bBgKIAEoBSK7AgoS",
+            "Q29ubmVjdFZwblJlc3BvbnNlEioKDlJlc3BvbnNlQ29tbW9uGAEgASgLMhIu",
+            "UnBjUmVzcG9uc2VDb21tb24SGAoQUmVzcG9uc2VVc2VyTmFtZRgCIAEoCRIR",
+            "CglJbnRlcmZhY2UYAyABKAkSFQoNQnl0ZXNSZWNlaXZlZBgEIAEoCRIRCglC",
+            "eXRlc1NlbnQYBSABKAkSDgoGU2VydmVyGAYgASgJEiAKCUVycm9yRW51bRgH",
+            "IAEoDjINLlZwbkVycm9yRW51bRIUCgxSZWZyZXNoVG9rZW4YCCABKAkSFwoP",
+            "UmVmcmVzaFRva2VuVHRsGAkgASgFEhYKDkJsb2NrZWRNaW51dGVzGAogASgF",
+            "EhQKDEVycm9yTWVzc2FnZRgLIAEoCRITCgtVc2VyTWVzc2FnZRgMIAEoCSJd",
+            "ChtHZXRWcG5Db25maWd1cmF0aW9uc1JlcXVlc3QSCgoCSWQYASABKAkSFwoP",
+            "UmVxdWVzdFVzZXJOYW1lGAIgASgJEhkKB1ZwblR5cGUYAyABKA4yCC5WcG5U",
+            "eXBlIngKHEdldFZwbkNvbmZpZ3VyYXRpb25zUmVzcG9uc2USKgoOUmVzcG9u",
+            "c2VDb21tb24YASABKAsyEi5ScGNSZXNwb25zZUNvbW1vbhIYChBSZXNwb25z",
+            "ZVVzZXJOYW1lGAIgASgJEhIKCkNvbmZpZ05hbWUYAyADKAkiOQoSR2V0VnBu",
+            "U3RhdGVSZXF1ZXN0EgoKAklkGAEgASgJEhcKD1JlcXVlc3RVc2VyTmFtZRgC",
+            "IAEoCSI9ChZHZXRPcGVubmFjU3RhdGVSZXF1ZXN0EgoKAklkGAEgASgJEhcK",
+            "D1JlcXVlc3RVc2VyTmFtZRgCIAEoCSJhCiBJc1NlcnZpY2VHcnBjU2VydmVy",
+            "QWN0aXZlUmVxdWVzdBIKCgJJZBgBIAEoCRIXCg9SZXF1ZXN0VXNlck5hbWUY",
+            "AiABKAkSGAoQVWlHcnBjU2VydmVyUG9ydBgDIAEoCSJ0ChNHZXRWcG5Qb3J0",
+            "YWxSZXF1ZXN0EgoKAklkGAEgASgJEhcKD1JlcXVlc3RVc2VyTmFtZRgCIAEo",
+            "CRIdCgdWcG5GbG93GAMgASgOMgwuVnBuRmxvd0VudW0SGQoRVnBuQ29uZmln",
+            "RmlsZU5hbWUYBCABKAkibQoST3Blbk5hY0ZpbGVSZXF1ZXN0EgoKAklkGAEg",
+            "ASgJEhcKD1JlcXVlc3RVc2VyTmFtZRgCIAEoCRITCgtGaWxlQ29udGVudBgD",
+            "IAEoCRIdCgdWcG5GbG93GAQgASgOMgwuVnBuRmxvd0VudW0iPwoYU3RvcFZw",
+            "bkNvbm5lY3Rpb25SZXF1ZXN0EgoKAklkGAEgASgJEhcKD1JlcXVlc3RVc2Vy",
+            "TmFtZRgCIAEoCSJPChhTYXZlT3Blbm5hY1NlcnZlclJlcXVlc3QSCgoCSWQY",
+            "ASABKAkSFwoPUmVxdWVzdFVzZXJOYW1lGAIgASgJEg4KBlNlcnZlchgDIAEo",
+            "CSKGAQoTR2V0VnBuU3RhdGVSZXNwb25zZRIqCg5SZXNwb25zZUNvbW1vbhgB",
+            "IAEoCzISLlJwY1Jlc3BvbnNlQ29tbW9uEhgKEFJlc3BvbnNlVXNlck5hbWUY",
+            "AiABKAkSKQoFU3RhdGUYAyABKAsyGi5WcG5NYW5hZ2VtZW50U2VydmljZVN0",
+            "YXRlIn8KF0dldE9wZW5uYWNTdGF0ZVJlc3BvbnNlEioKDlJlc3BvbnNlQ29t",
+            "bW9uGAEgASgLMhIuUnBjUmVzcG9uc2VDb21tb24SGAoQUmVzcG9uc2VVc2Vy",
+            "TmFtZRgCIAEoCRIOCgZTdGF0ZXMYAyADKAgSDgoGU2VydmVyGAQgASgJImkK",
+            "IUlzU2VydmljZUdycGNTZXJ2ZXJBY3RpdmVSZXNwb25zZRIqCg5SZXNwb25z",
+            "ZUNvbW1vbhgBIAEoCzISLlJwY1Jlc3BvbnNlQ29tbW9uEhgKEFJlc3BvbnNl",
+            "VXNlck5hbWUYAiABKAkihQEKE09wZW5OYWNGaWxlUmVzcG9uc2USKgoOUmVz",
+            "cG9uc2VDb21tb24YASABKAsyEi5ScGNSZXNwb25zZUNvbW1vbhIYChBSZXNw",
+            "b25zZVVzZXJOYW1lGAIgASgJEigKCUVycm9yVHlwZRgDIAEoDjIVLk9wZW5u",
+            "YWNGaWxlRXJyb3JFbnVtIn8KFFNlbmRPQXV0aERhdGFSZXF1ZXN0EgoKAklk",
+            "GAEgASgJEhcKD1JlcXVlc3RVc2VyTmFtZRgCIAEoCRITCgtBY2Nlc3NUb2tl",
+            "bhgDIAEoCRIUCgxSZWZyZXNoVG9rZW4YBCABKAkSFwoPUmVmcmVzaFRva2Vu",
+            "VHRsGAUgASgFIocBChVTZW5kT0F1dGhEYXRhUmVzcG9uc2USKgoOUmVzcG9u",
+            "c2VDb21tb24YASABKAsyEi5ScGNSZXNwb25zZUNvbW1vbhIYChBSZXNwb25z",
+            "ZVVzZXJOYW1lGAIgASgJEigKCUVycm9yVHlwZRgDIAEoDjIVLk9wZW5uYWNG",
+            "aWxlRXJyb3JFbnVtImEKGVN0b3BWcG5Db25uZWN0aW9uUmVzcG9uc2USKgoO",
+            "UmVzcG9uc2VDb21tb24YASABKAsyEi5ScGNSZXNwb25zZUNvbW1vbhIYChBS",
+            "ZXNwb25zZVVzZXJOYW1lGAIgASgJIqMBChRHZXRWcG5Qb3J0YWxSZXNwb25z",
+            "ZRIqCg5SZXNwb25zZUNvbW1vbhgBIAEoCzISLlJwY1Jlc3BvbnNlQ29tbW9u",
+            "EhgKEFJlc3BvbnNlVXNlck5hbWUYAiABKAkSDwoHQ29tbWFuZBgDIAEoCRIS",
+            "CgpQYXJhbWV0ZXJzGAQgASgJEiAKCUVycm9yRW51bRgFIAEoDjINLlZwbkVy",
+            "cm9yRW51bSI3ChBHYXRoZXJpbmdSZXF1ZXN0EgoKAklkGAEgASgJEhcKD1Jl",
+            "cXVlc3RVc2VyTmFtZRgCIAEoCSJxChlTYXZlT3Blbm5hY1NlcnZlclJlc3Bv",
+            "bnNlEioKDlJlc3BvbnNlQ29tbW9uGAEgASgLMhIuUnBjUmVzcG9uc2VDb21t",
+            "b24SGAoQUmVzcG9uc2VVc2VyTmFtZRgCIAEoCRIOCgZTdGF0ZXMYAyADKAgi",
+            "WQoRR2F0aGVyaW5nUmVzcG9uc2USKgoOUmVzcG9uc2VDb21tb24YASABKAsy",
+            "Ei5ScGNSZXNwb25zZUNvbW1vbhIYChBSZXNwb25zZVVzZXJOYW1lGAIgASgJ",
+            "IksKFERpc2Nvbm5lY3RWcG5SZXF1ZXN0EgoKAklkGAEgASgJEhcKD1JlcXVl",
+            "c3RVc2VyTmFtZRgCIAEoCRIOCgZDb25maWcYAyABKAkifwoVRGlzY29ubmVj",
+            "dFZwblJlc3BvbnNlEioKDlJlc3BvbnNlQ29tbW9uGAEgASgLMhIuUnBjUmVz",
+            "cG9uc2VDb21tb24SGAoQUmVzcG9uc2VVc2VyTmFtZRgCIAEoCRIgCglFcnJv",
+            "ckVudW0YAyABKA4yDS5WcG5FcnJvckVudW0iYgoXQXV0aGVudGljYXRlVXNl",
+            "clJlcXVlc3QSCgoCSWQYASABKAkSFwoPUmVxdWVzdFVzZXJOYW1lGAIgASgJ",
+            "EhAKCFVzZXJuYW1lGAMgASgJEhAKCFBhc3N3b3JkGAQgASgJIpIBChhBdXRo",
+            "ZW50aWNhdGVVc2VyUmVzcG9uc2USKgoOUmVzcG9uc2VDb21tb24YASABKAsy",
+            "Ei5ScGNSZXNwb25zZUNvbW1vbhIYChBSZXNwb25zZVVzZXJOYW1lGAIgASgJ",
+            "Eg0KBVRva2VuGAMgASgJEiEKCUVycm9yRW51bRgEIAEoDjIOLkF1dGhFcnJv",
+            "ckVudW0iQgoRVGVybXNPZlVzZVJlcXVlc3QSFAoMVXNlclJlc3BvbnNlGAEg",
+            "ASgIEhcKD1JlcXVlc3RVc2VyTmFtZRgCIAEoCSJaChJUZXJtc09mVXNlUmVz",
+            "cG9uc2USKgoOUmVzcG9uc2VDb21tb24YASABKAsyEi5ScGNSZXNwb25zZUNv",
+            "bW1vbhIYChBSZXNwb25zZVVzZXJOYW1lGAIgASgJIlUKHEdldFRlcm1zQW5k",
+            "Q29uZGl0aW9uc1JlcXVlc3QSCgoCSWQYASABKAkSFwoPUmVxdWVzdFVzZXJO",
+            "YW1lGAIgASgJEhAKCExhbmd1YWdlGAMgASgJIoIBCh1HZXRUZXJtc0FuZENv",
+            "bmRpdGlvbnNSZXNwb25zZRIqCg5SZXNwb25zZUNvbW1vbhgBIAEoCzISLlJw",
+            "Y1Jlc3BvbnNlQ29tbW9uEhgKEFJlc3BvbnNlVXNlck5hbWUYAiABKAkSDQoF",
+            "VGl0bGUYAyABKAkSDAoEVGV4dBgEIAEoCSJFCh5HZXRBdXRoZW50aWNhdGlv",
+            "blN0YXR1c1JlcXVlc3QSCgoCSWQYASABKAkSFwoPUmVxdWVzdFVzZXJOYW1l",
+            "GAIgASgJIncKH0dldEF1dGhlbnRpY2F0aW9uU3RhdHVzUmVzcG9uc2USKgoO",
+            "UmVzcG9uc2VDb21tb24YASABKAsyEi5ScGNSZXNwb25zZUNvbW1vbhIYChBS",
+            "ZXNwb25zZVVzZXJOYW1lGAIgASgJEg4KBlN0YXR1cxgDIAEoCCI8ChVHZXRQ",
+            "YXlsb2FkSW5mb1JlcXVlc3QSCgoCSWQYASABKAkSFwoPUmVxdWVzdFVzZXJO",
+            "YW1lGAIgASgJIocBChZHZXRQYXlsb2FkSW5mb1Jlc3BvbnNlEioKDlJlc3Bv",
+            "bnNlQ29tbW9uGAEgASgLMhIuUnBjUmVzcG9uc2VDb21tb24SGAoQUmVzcG9u",
+            "c2VVc2VyTmFtZRgCIAEoCRIOCgZQb2xpY3kYAyABKAkSFwoPTGFzdFBheWxv",
+            "YWRUaW1lGAQgASgJIlkKMkNoYW5nZVVJTG9nZ2VyRnJvbUxvY2FsQXBwRGF0",
+            "YVRvVXNlclByb2ZpbGVSZXF1ZXN0EgoKAklkGAEgASgJEhcKD1JlcXVlc3RV",
+            "c2VyTmFtZRgCIAEoCSKLAQozQ2hhbmdlVUlMb2dnZXJGcm9tTG9jYWxBcHBE",
+            "YXRhVG9Vc2VyUHJvZmlsZVJlc3BvbnNlEioKDlJlc3BvbnNlQ29tbW9uGAEg",
+            "ASgLMhIuUnBjUmVzcG9uc2VDb21tb24SGAoQUmVzcG9uc2VVc2VyTmFtZRgC",
+            "IAEoCRIOCgZSZXN1bHQYAyABKAgifAoWU2VuZEZ1bGxQYXlsb2FkUmVxdWVz",
+            "dBIKCgJJZBgBIAEoCRIXCg9SZXF1ZXN0VXNlck5hbWUYAiABKAkSEQoJUGF1",
+            "c2VNb2RlGAMgASgIEhIKCkNvbm5lY3RWcG4YBCABKAgSFgoOSXNWcG5Db25u",
+            "ZWN0ZWQYBSABKAgiXwoXU2VuZEZ1bGxQYXlsb2FkUmVzcG9uc2USKgoOUmVz",
+            "cG9uc2VDb21tb24YASABKAsyEi5ScGNSZXNwb25zZUNvbW1vbhIYChBSZXNw",
+            "b25zZVVzZXJOYW1lGAIgASgJIlMKGVNlbmRBZ2VudEluc3RhbGxlZFJlcXVl",
+            "c3QSCgoCSWQYASABKAkSFwoPUmVxdWVzdFVzZXJOYW1lGAIgASgJEhEKCUNh",
+            "cHRpdmVJZBgDIAEoCSJiChpTZW5kQWdlbnRJbnN0YWxsZWRSZXNwb25zZRIq",
+            "Cg5SZXNwb25zZUNvbW1vbhgBIAEoCzISLlJwY1Jlc3BvbnNlQ29tbW9uEhgK",
+            "EFJlc3BvbnNlVXNlck5hbWUYAiABKAkqhQEKHVZwbk1hbmFnZW1lbnRTZXJ2",
+            "aWNlU3RhdGVFbnVtEgsKB0ludmFsaWQQABIOCgpDb25maWd1cmVkEAESDQoJ",
+            "Q29ubmVjdGVkEAISEAoMRGlzY29ubmVjdGVkEAMSEgoOTG9zdENvbm5lY3Rp",
+            "b24QBBISCg5NaXNzQ29uZmlndXJlZBAFKi4KC1ZwbkZsb3dFbnVtEgoKBk5v",
+            "cm1hbBAAEggKBFNhbWwQARIJCgVPQXV0aBACKsQHCgxWcG5FcnJvckVudW0S",
+            "EwoPVnBuRGVmYXVsdEVycm9yEAASEQoNV2FybmluZ0ZpZWxkcxABEg4KCldh",
+            "cm5pbmcyRmEQAhIRCg1XYXJuaW5nQ29uZmlnEAMSFAoQRXJyb3JDb25uZWN0",
+            "U2FtbBAEEhAKDEVycm9yU2VydmljZRAFEhAKDEVycm9yVGltZW91dBAGEhAK",
+            "DEVycm9yQ29ubmVjdBAHEhMKD0Vycm9yRGlzY29ubmVjdBAIEhYKEkVycm9y",
+            "UG9saWN5Q2hhbmdlZBAJEhcKE0Vycm9yTG9zdENvbm5lY3Rpb24QChIXChNF",
+            "cnJvclVkc1VuYXZhaWxhYmxlEAsSGwoXRXJyb3JVbmF2YWlsYWJsZVNlcnZl",
+            "cnMQDBIeChpFcnJvckludmFsaWRTZXJ2ZXJSZXNwb25zZRANEhsKF0Vycm9y",
+            "SW52YWxpZENyZWRlbnRpYWxzEA4SFAoQRXJyb3IyRmFSZXF1aXJlZBAPEhMK",
+            "D0Vycm9yMkZhSW52YWxpZBAQEhcKE0Vycm9yMkZhTm90UmVxdWlyZWQQERIg",
+            "ChxFcnJvck1pc3NpbmdTZXJ2ZXJQYXJhbWV0ZXJzEBISEgoORXJyb3JIYW5k",
+            "c2hha2UQExIWChJFcnJvclZwbk5vdFN0YXJ0ZWQQFBIZChVFcnJvclNlcnZl",
+            "ckRpc2Nvbm5lY3QQFRIcChhFcnJvckNvbmZpZ0ZpbGVOb3RFeGlzdHMQFhId",
+            "ChlFcnJvclVucmVhY2hhYmxlVnBuU2VydmVyEBcSHQoZRXJyb3JWcG5Db25m",
+            "aWd1cmF0aW9uRmlsZRAYEiEKHUVycm9yV2lyZUd1YXJkVnBuTm90SW5zdGFs",
+            "bGVkEBkSGQoVRXJyb3JQcm9jZXNzQ2FuY2VsbGVkEBoSHgoaRXJyb3JJbnZh",
+            "bGlkTmFjRmlsZUNvbnRlbnQQGxIdChlFcnJvckluc2lkZVNlcnZlclJlc3Bv",
+            "bnNlEBwSGgoWRXJyb3JPQXV0aFRva2VuRXhwaXJlZBAdEh0KGUVycm9yT0F1",
+            "dGhVbmV4cGVjdGVkVG9rZW4QHhIcChhFcnJvck9BdXRoSWRPclRva2VuRW1w",
+            "dHkQHxIaChZFcnJvck9BdXRoSW52YWxpZFRva2VuECASGwoXRXJyb3JPYXV0",
+            "aE5vdENvbmZpZ3VyZWQQIRIcChhFcnJvckxvZ2luUmVxdWVzdEJsb2NrZWQQ",
+            "IhIUChBFcnJvclVzZXJCbG9ja2VkECMSGAoURXJyb3JQYXNzd29yZEV4cGly",
+            "ZWQQJCrDAQoNQXV0aEVycm9yRW51bRIUChBBdXRoRGVmYXVsdEVycm9yEAAS",
+            "FQoRVW5hdmFpbGFibGVTZXJ2ZXIQARIaChZBdXRoSW52YWxpZENyZWRlbnRp",
+            "YWxzEAISHgoaTGljZW5zZUV4cGlyZWRFcnJvck1lc3NhZ2UQAxIgChxMaWNl",
+            "bnNlVW5kZWZpbmVkRXJyb3JNZXNzYWdlEAQSFQoRQXV0aFdhcm5pbmdGaWVs",
+            "ZHMQBRIQCgxVbmtub3duRXJyb3IQBipdChRPcGVubmFjRmlsZUVycm9yRW51",
+            "bRILCgdEZWZhdWx0EAASFQoRVW5leHBlY3RlZENvbnRlbnQQARIQCgxOb3RQ",
+            "YXJzZWFibGUQAhIPCgtTZXJ2ZXJFcnJvchADMoEMChtPcGVuQ2xvdWRBZ2Vu",
+            "dFJlbW90ZVNlcnZpY2USNQoKQ29ubmVjdFZwbhISLkNvbm5lY3RWcG5SZXF1",
+            "ZXN0GhMuQ29ubmVjdFZwblJlc3BvbnNlElMKFEdldFZwbkNvbmZpZ3VyYXRp",
+            "b25zEhwuR2V0VnBuQ29uZmlndXJhdGlvbnNSZXF1ZXN0Gh0uR2V0VnBuQ29u",
+            "ZmlndXJhdGlvbnNSZXNwb25zZRI4CgtHZXRWcG5TdGF0ZRITLkdldFZwblN0",
+            "YXRlUmVxdWVzdBoULkdldFZwblN0YXRlUmVzcG9uc2USOgoRRG9NYW51YWxH",
+            "YXRoZXJpbmcSES5HYXRoZXJpbmdSZXF1ZXN0GhIuR2F0aGVyaW5nUmVzcG9u",
+            "c2USPgoNRGlzY29ubmVjdFZwbhIVLkRpc2Nvbm5lY3RWcG5SZXF1ZXN0GhYu",
+            "RGlzY29ubmVjdFZwblJlc3BvbnNlEkcKEEF1dGhlbnRpY2F0ZVVzZXISGC5B",
+            "dXRoZW50aWNhdGVVc2VyUmVxdWVzdBoZLkF1dGhlbnRpY2F0ZVVzZXJSZXNw",
+            "b25zZRJcChdHZXRBdXRoZW50aWNhdGlvblN0YXR1cxIfLkdldEF1dGhlbnRp",
+            "Y2F0aW9uU3RhdHVzUmVxdWVzdBogLkdldEF1dGhlbnRpY2F0aW9uU3RhdHVz",
+            "UmVzcG9uc2USOwoMR2V0VnBuUG9ydGFsEhQuR2V0VnBuUG9ydGFsUmVxdWVz",
+            "dBoVLkdldFZwblBvcnRhbFJlc3BvbnNlEkQKD0dldE9wZW5uYWNTdGF0ZRIX",
+            "LkdldE9wZW5uYWNTdGF0ZVJlcXVlc3QaGC5HZXRPcGVubmFjU3RhdGVSZXNw",
+            "b25zZRJiChlJc1NlcnZpY2VHcnBjU2VydmVyQWN0aXZlEiEuSXNTZXJ2aWNl",
+            "R3JwY1NlcnZlckFjdGl2ZVJlcXVlc3QaIi5Jc1NlcnZpY2VHcnBjU2VydmVy",
+            "QWN0aXZlUmVzcG9uc2USSgoRU2F2ZU9wZW5uYWNTZXJ2ZXISGS5TYXZlT3Bl",
+            "bm5hY1NlcnZlclJlcXVlc3QaGi5TYXZlT3Blbm5hY1NlcnZlclJlc3BvbnNl",
+            "EjgKC09wZW5OYWNGaWxlEhMuT3Blbk5hY0ZpbGVSZXF1ZXN0GhQuT3Blbk5h",
+            "Y0ZpbGVSZXNwb25zZRI+Cg1TZW5kT0F1dGhEYXRhEhUuU2VuZE9BdXRoRGF0",
+            "YVJlcXVlc3QaFi5TZW5kT0F1dGhEYXRhUmVzcG9uc2USSgoRU3RvcFZwbkNv",
+            "bm5lY3Rpb24SGS5TdG9wVnBuQ29ubmVjdGlvblJlcXVlc3QaGi5TdG9wVnBu",
+            "Q29ubmVjdGlvblJlc3BvbnNlEjUKClRlcm1zT2ZVc2USEi5UZXJtc09mVXNl",
+            "UmVxdWVzdBoTLlRlcm1zT2ZVc2VSZXNwb25zZRJBCg5HZXRQYXlsb2FkSW5m",
+            "bxIWLkdldFBheWxvYWRJbmZvUmVxdWVzdBoXLkdldFBheWxvYWRJbmZvUmVz",
+            "cG9uc2USmAEKK0NoYW5nZVVJTG9nZ2VyRnJvbUxvY2FsQXBwRGF0YVRvVXNl",
+            "clByb2ZpbGUSMy5DaGFuZ2VVSUxvZ2dlckZyb21Mb2NhbEFwcERhdGFUb1Vz",
+            "ZXJQcm9maWxlUmVxdWVzdBo0LkNoYW5nZVVJTG9nZ2VyRnJvbUxvY2FsQXBw",
+            "RGF0YVRvVXNlclByb2ZpbGVSZXNwb25zZRJWChVHZXRUZXJtc0FuZENvbmRp",
+            "dGlvbnMSHS5HZXRUZXJtc0FuZENvbmRpdGlvbnNSZXF1ZXN0Gh4uR2V0VGVy",
+            "bXNBbmRDb25kaXRpb25zUmVzcG9uc2USRAoPU2VuZEZ1bGxQYXlsb2FkEhcu",
+            "U2VuZEZ1bGxQYXlsb2FkUmVxdWVzdBoYLlNlbmRGdWxsUGF5bG9hZFJlc3Bv",
+            "bnNlEk0KElNlbmRBZ2VudEluc3RhbGxlZBIaLlNlbmRBZ2VudEluc3RhbGxl",
+            "ZFJlcXVlc3QaGy5TZW5kQWdlbnRJbnN0YWxsZWRSZXNwb25zZUImqgIjT3Bl",
+            "bkNsb3VkRmFjdG9yeS5BZ2VudC5HcnBjLlNlcnZpY2ViBnByb3RvMw=="));
+      // Building the descriptor resolves type references against the dependency list, so the
+      // common descriptor must be listed here and must load first; any message in this schema that
+      // uses its response type would fail to link without it.
+      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
+          new pbr::FileDescriptor[] { global::TelviVia.Agent.Grpc.Common.CommonReflection.Descriptor, },
+          new pbr::GeneratedClrTypeInfo(new[] {typeof(global::TelviVia.Agent.Grpc.Service.VpnManagementServiceStateEnum), typeof(global::TelviVia.Agent.Grpc.Service.VpnFlowEnum), typeof(global::TelviVia.Agent.Grpc.Service.VpnErrorEnum), typeof(global::TelviVia.Agent.Grpc.Service.AuthErrorEnum), typeof(global::TelviVia.Agent.Grpc.Service.TelrevoFileErrorEnum), }, null, new pbr::GeneratedClrTypeInfo[] {
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.VpnManagementServiceState), global::TelviVia.Agent.Grpc.Service.VpnManagementServiceState.Parser, new[]{ "State", "BytesReceived", "BytesSent", "ConfigFileName", "Update", "VpnInterface" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.ConnectVpnRequest), global::TelviVia.Agent.Grpc.Service.ConnectVpnRequest.Parser, new[]{ "Id", "RequestUserName", "VpnType", "VpnFlow", "Username", "Password", "Otp", "Config", "AutoConnect", "RefreshTokenTtl" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.ConnectVpnResponse), global::TelviVia.Agent.Grpc.Service.ConnectVpnResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "Interface", "BytesReceived", "BytesSent", "Server", "ErrorEnum", "RefreshToken", "RefreshTokenTtl", "BlockedMinutes", "ErrorMessage", "UserMessage" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetVpnConfigurationsRequest), global::TelviVia.Agent.Grpc.Service.GetVpnConfigurationsRequest.Parser, new[]{ "Id", "RequestUserName", "VpnType" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetVpnConfigurationsResponse), global::TelviVia.Agent.Grpc.Service.GetVpnConfigurationsResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "ConfigName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetVpnStateRequest), global::TelviVia.Agent.Grpc.Service.GetVpnStateRequest.Parser, new[]{ "Id", "RequestUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetTelrevoStateRequest), global::TelviVia.Agent.Grpc.Service.GetTelrevoStateRequest.Parser, new[]{ "Id", "RequestUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.IsServiceGrpcServerActiveRequest), global::TelviVia.Agent.Grpc.Service.IsServiceGrpcServerActiveRequest.Parser, new[]{ "Id", "RequestUserName", "UiGrpcServerPort" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetVpnPortalRequest), global::TelviVia.Agent.Grpc.Service.GetVpnPortalRequest.Parser, new[]{ "Id", "RequestUserName", "VpnFlow", "VpnConfigFileName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.TelreVoFileRequest), global::TelviVia.Agent.Grpc.Service.TelreVoFileRequest.Parser, new[]{ "Id", "RequestUserName", "FileContent", "VpnFlow" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.StopVpnConnectionRequest), global::TelviVia.Agent.Grpc.Service.StopVpnConnectionRequest.Parser, new[]{ "Id", "RequestUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.SaveTelrevoServerRequest), global::TelviVia.Agent.Grpc.Service.SaveTelrevoServerRequest.Parser, new[]{ "Id", "RequestUserName", "Server" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetVpnStateResponse), global::TelviVia.Agent.Grpc.Service.GetVpnStateResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "State" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetTelrevoStateResponse), global::TelviVia.Agent.Grpc.Service.GetTelrevoStateResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "States", "Server" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.IsServiceGrpcServerActiveResponse), global::TelviVia.Agent.Grpc.Service.IsServiceGrpcServerActiveResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.TelreVoFileResponse), global::TelviVia.Agent.Grpc.Service.TelreVoFileResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "ErrorType" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.SendOAuthDataRequest), global::TelviVia.Agent.Grpc.Service.SendOAuthDataRequest.Parser, new[]{ "Id", "RequestUserName", "AccessToken", "RefreshToken", "RefreshTokenTtl" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.SendOAuthDataResponse), global::TelviVia.Agent.Grpc.Service.SendOAuthDataResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "ErrorType" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.StopVpnConnectionResponse), global::TelviVia.Agent.Grpc.Service.StopVpnConnectionResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetVpnPortalResponse), global::TelviVia.Agent.Grpc.Service.GetVpnPortalResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "Command", "Parameters", "ErrorEnum" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GatheringRequest), global::TelviVia.Agent.Grpc.Service.GatheringRequest.Parser, new[]{ "Id", "RequestUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.SaveTelrevoServerResponse), global::TelviVia.Agent.Grpc.Service.SaveTelrevoServerResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "States" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GatheringResponse), global::TelviVia.Agent.Grpc.Service.GatheringResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.DisconnectVpnRequest), global::TelviVia.Agent.Grpc.Service.DisconnectVpnRequest.Parser, new[]{ "Id", "RequestUserName", "Config" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.DisconnectVpnResponse), global::TelviVia.Agent.Grpc.Service.DisconnectVpnResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "ErrorEnum" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.AuthenticateUserRequest), global::TelviVia.Agent.Grpc.Service.AuthenticateUserRequest.Parser, new[]{ "Id", "RequestUserName", "Username", "Password" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.AuthenticateUserResponse), global::TelviVia.Agent.Grpc.Service.AuthenticateUserResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "Token", "ErrorEnum" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.TermsOfUseRequest), global::TelviVia.Agent.Grpc.Service.TermsOfUseRequest.Parser, new[]{ "UserResponse", "RequestUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.TermsOfUseResponse), global::TelviVia.Agent.Grpc.Service.TermsOfUseResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetTermsAndConditionsRequest), global::TelviVia.Agent.Grpc.Service.GetTermsAndConditionsRequest.Parser, new[]{ "Id", "RequestUserName", "Language" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetTermsAndConditionsResponse), global::TelviVia.Agent.Grpc.Service.GetTermsAndConditionsResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "Title", "Text" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetAuthenticationStatusRequest), global::TelviVia.Agent.Grpc.Service.GetAuthenticationStatusRequest.Parser, new[]{ "Id", "RequestUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetAuthenticationStatusResponse), global::TelviVia.Agent.Grpc.Service.GetAuthenticationStatusResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "Status" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetPayloadInfoRequest), global::TelviVia.Agent.Grpc.Service.GetPayloadInfoRequest.Parser, new[]{ "Id", "RequestUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.GetPayloadInfoResponse), global::TelviVia.Agent.Grpc.Service.GetPayloadInfoResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "Policy", "LastPayloadTime" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.ChangeUILoggerFromLocalAppDataToUserProfileRequest), global::TelviVia.Agent.Grpc.Service.ChangeUILoggerFromLocalAppDataToUserProfileRequest.Parser, new[]{ "Id", "RequestUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.ChangeUILoggerFromLocalAppDataToUserProfileResponse), global::TelviVia.Agent.Grpc.Service.ChangeUILoggerFromLocalAppDataToUserProfileResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName", "Result" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.SendFullPayloadRequest), global::TelviVia.Agent.Grpc.Service.SendFullPayloadRequest.Parser, new[]{ "Id", "RequestUserName", "PauseMode", "ConnectVpn", "IsVpnConnected" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.SendFullPayloadResponse), global::TelviVia.Agent.Grpc.Service.SendFullPayloadResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.SendAgentInstalledRequest), global::TelviVia.Agent.Grpc.Service.SendAgentInstalledRequest.Parser, new[]{ "Id", "RequestUserName", "CaptiveId" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::TelviVia.Agent.Grpc.Service.SendAgentInstalledResponse), global::TelviVia.Agent.Grpc.Service.SendAgentInstalledResponse.Parser, new[]{ "ResponseCommon", "ResponseUserName" }, null, null, null, null)
+          }));
+    }
+    #endregion
+  }
+}
+
+#endregion Designer generated code

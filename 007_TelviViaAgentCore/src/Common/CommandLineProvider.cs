@@ -1,0 +1,10 @@
+namespace TelviVia.Agent.Core.Common
+{
+    /// <summary>
+    /// Stores the command-line arguments for other components to read.
+    /// </summary>
+    public class CommandLineProvider : ICommandLineProvider
+    {
+        public string[] Parameters { get; set; }
+    }
+}
