@@ -331,6 +331,7 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
                 // The main default route is deleted and recreated on the tunnel interface in table
                 // 2468. The suppress_prefixlength 0 rule lets the main table's more specific
                 // routes still apply while ignoring its default route.
+                _removedDefaultRoute = _processExecutor.Execute("ip", "route show default", timeout: TimeSpan.FromSeconds(3)).Output?.Split('\n')[0].Trim();
                 _processExecutor.Execute("ip", "route del 0/0", timeout: TimeSpan.FromSeconds(3));
                 _processExecutor.Execute("ip", $"route add default dev {Config} table 2468", timeout: TimeSpan.FromSeconds(3));
                 _processExecutor.Execute("ip", "rule add not fwmark 1234 table 2468", timeout: TimeSpan.FromSeconds(3));

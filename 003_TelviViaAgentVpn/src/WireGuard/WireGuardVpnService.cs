@@ -593,7 +593,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                         _logger.LogTrace("Checking wg status");
 
                         await Task.Delay(1000);
-                        VpnManagementServiceState vpnManagementServiceState = await _wireGuardManagementService.GetState(true);
+                        vpnManagementServiceState = await _wireGuardManagementService.GetState(true);
 
                         if (vpnManagementServiceState.State == VpnManagementServiceStateEnum.Connected)
                         {

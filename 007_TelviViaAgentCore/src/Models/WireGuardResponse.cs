@@ -17,6 +17,8 @@ namespace TelviVia.Agent.Core.Models
 
         public string? Reason { set; get; }
 
+        public string? UserMessage { set; get; }
+
         /// <summary>
         /// Minutes is zero when the reply leaves it out.
         /// </summary>
