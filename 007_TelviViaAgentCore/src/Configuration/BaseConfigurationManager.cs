@@ -91,9 +91,9 @@ namespace TelviVia.Agent.Core.Configuration
         }
 
         /// <inheritdoc />
-        public IBaseConfiguration GetAll<TEntity>()
+        public TEntity GetAll<TEntity>()
         {
-            return LastConfiguration;
+            return (TEntity)LastConfiguration;
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
-using TelviVia.Agent.Core.Services.Telrevo;
 
 namespace TelviVia.Agent.Core.Ingest
 {

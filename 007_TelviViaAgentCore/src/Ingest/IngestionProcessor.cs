@@ -14,7 +14,6 @@ using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Logging;
 using TelviVia.Agent.Core.Models;
 using TelviVia.Agent.Core.Models.Payload;
-using TelviVia.Agent.Core.Models.Payloads;
 using TelviVia.Agent.Core.Services;
 using TelviVia.Agent.Core.Services.DeviceDomainInfo;
 using TelviVia.Agent.Core.Services.NetworkRenewal;
@@ -61,7 +60,7 @@ public class IngestionProcessor : IIngestionProcessor
     private IngestionConfiguration _ingestionConfiguration;
     private ServiceConfiguration _serviceConfiguration;
     private Func<FullPayload, Task>? _beforeSendingPayloadCallback;
-    private Func<(bool wasProperlySent, List<Server> servers, PayloadUploadResult result), FullPayload, Task>? _afterSendingPayloadCallback;
+    private Func<(bool success, List<Server> successfulServers, PayloadUploadResult payloadUploadResult), FullPayload, Task>? _afterSendingPayloadCallback;
     private AvailableProcessorEnum _lastIngestionTriggerType;
     private CancellationTokenSource _networkRenewalTerminationTokenSource;
     private readonly IPlatformManager _platformManager;
@@ -111,7 +110,7 @@ public class IngestionProcessor : IIngestionProcessor
     public List<LostEvent> LostPayloadTypes { get; set; }
 
     public void ConfigureCallbacks(Func<FullPayload, Task> beforeSendingPayloadCallback,
-        Func<(bool wasProperlySent, List<Server> servers, PayloadUploadResult result), FullPayload, Task> afterSendingPayloadCallback)
+        Func<(bool success, List<Server> successfulServers, PayloadUploadResult payloadUploadResult), FullPayload, Task> afterSendingPayloadCallback)
     {
         if (beforeSendingPayloadCallback != null)
         {
@@ -129,7 +128,7 @@ public class IngestionProcessor : IIngestionProcessor
     /// <summary>
     /// Send a payload and start the log sending process
     /// </summary>
-    public async Task<(bool wasProperlySent, List<Server> servers, PayloadUploadResult result)> SendGatheredInfoAsync(
+    public async Task<(bool success, List<Server> successfulServers, PayloadUploadResult payloadUploadResult)> SendGatheredInfoAsync(
         FullPayload fullPayload,
         AvailableProcessorEnum ingestionTriggerType)
     {
@@ -194,7 +193,7 @@ public class IngestionProcessor : IIngestionProcessor
 
                     // Logs are resent with the timestamp of the last payload this server accepted.
                     var isLogSent = await SendLogsAsync(serverAddress,
-                        timestamp: server.LastPayloadSentTimestamp);
+                        payloadTimestamp: server.LastPayloadSentTimestamp);
 
                     if (isLogSent)
                     {

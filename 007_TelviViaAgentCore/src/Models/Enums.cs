@@ -34,6 +34,7 @@ namespace TelviVia.Agent.Core.Models
         UninstallAgentService = 10,
         Recover = 11,
         NetworkScan = 12,
+        INTERACTIVE_ADD_TO_DATABASE = 13,
         /// <summary>
         /// GetUserAndDomain sits at 100, apart from the processor triggers numbered 0 to 12.
         /// </summary>
@@ -50,5 +51,17 @@ namespace TelviVia.Agent.Core.Models
         NotPause = 1,
         ManualPause = 2,
         AutoPauseVpnDown = 3,
+    }
+}
+
+namespace TelviVia.Agent.Core.Models
+{
+    /// <summary>
+    /// IANA protocol numbers, as osquery's socket tables report them.
+    /// </summary>
+    public enum NetProtocol
+    {
+        Tcp = 6,
+        Udp = 17
     }
 }

@@ -9,16 +9,6 @@ using TelviVia.Agent.Core.Services.OsQuery;
 
 namespace TelviVia.Agent.Core.Services;
 
-#region INTERFACE
-public interface IRouteService
-{
-    /// <summary>
-    /// Get route information
-    /// </summary>
-    /// <returns></returns>
-    Task<List<Route>> GetRoutesAsync();
-}
-#endregion
 
 public class RouteService : IRouteService
 {

@@ -16,46 +16,6 @@ using TelviVia.Agent.Core.Services.Payload.Commands;
 
 namespace TelviVia.Agent.Core.Services;
 
-#region INTERFACE
-public interface IServerManager
-{
-    /// <summary>
-    /// Configures the callbacks.
-    /// </summary>
-    /// <param name="serverStatusChangedCallback">The server status receive callback.</param>
-    /// <param name="serverConfigurationChangedCallback">The server configuration changed callback.</param>
-    void ConfigureCallbacks(
-        Action<List<Server>> serverStatusChangedCallback,
-        Func<List<bool>, string, Task> serverConfigurationChangedCallback);
-
-    /// <summary>
-    /// Configures the servers.
-    /// </summary>
-    /// <param name="servers">The servers.</param>
-    /// <param name="checkServerStatus">if set to <c>true</c> [check server status].</param>
-    Task<List<bool>> ConfigureServers(string servers, bool checkServerStatus = false);
-
-    /// <summary>
-    /// Gets the servers.
-    /// </summary>
-    /// <param name="onlyActiveServer">if set to <c>true</c> [use active server].</param>
-    /// <param name="clientTimeoutInSeconds">If provided, sets the HTTP client timeout in seconds. As default, uses the value of HttpClientTimeoutInSeconds from the configuration.</param>
-    Task<Queue<Server>> GetServers(bool onlyActiveServer = false, int clientTimeoutInSeconds = 0);
-
-    /// <summary>
-    /// Determine if has available server
-    /// </summary>
-    Task<bool> HasAvailableServer();
-
-    /// <summary>
-    /// Determine if the server supplied are reachable and TelreVo Ingester HTTP instances.
-    /// If the server parameter does not have any server, return the server status for the
-    /// servers configured in the local service configuration.
-    /// </summary>
-    /// <param name="servers">If existing, the server to be checked as reachable. As default, uses the server configured in the local service configuration.</param>
-    Task<List<bool>> GetServerStates(string servers = null);
-}
-#endregion
 
 /// <summary>
 /// Keeps the configured ingestion servers and whether any of them answers; _servers is only read or

@@ -236,7 +236,7 @@ public class SolubleViewModel : ReactiveObject
             timer.Dispose();
             ProgressBarValue = MaximumProgressBarValue;
             CloseButtonIsVisible = true;
-            SuccessfullySentPayload = sendResult.isSuccess;
+            SuccessfullySentPayload = sendResult.success;
             if (SuccessfullySentPayload)
             {
                 StateText = Resources.ViewModels.SolubleViewModel.TextSuccess;

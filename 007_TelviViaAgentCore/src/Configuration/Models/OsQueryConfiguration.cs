@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using TelviVia.Agent.Core.Configuration.OsQueryConverter;
 using TelviVia.Agent.Core.Converters;
 
 namespace TelviVia.Agent.Core.Configuration.Models

@@ -1,4 +1,3 @@
-using TelviVia.Agent.Core.Configuration.OsQueryConverter;
 using TelviVia.Agent.Core.Converters;
 
 namespace TelviVia.Agent.Core.Configuration.Models

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using TelviVia.Agent.Core.Models.OsQuery;
-using TelviVia.Agent.Core.Models.Payload.Events;
 
 namespace TelviVia.Agent.Core.Models.Payload
 {

@@ -1,7 +1,9 @@
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Executor;
 using TelviVia.Agent.Core.Models;
+using TelviVia.Agent.Core.Models.OsQuery;
 using TelviVia.Agent.Core.Services.PlatformManager;
 using System;
 using System.IO;
@@ -14,6 +16,8 @@ namespace TelviVia.Agent.Core.Services.OsQuery
     /// </summary>
     public class InteractiveOsQueryService : IInteractiveOsQueryService
     {
+        private static readonly TimeSpan QueryTimeout = TimeSpan.FromSeconds(45);
+
         private readonly ILogger<InteractiveOsQueryService> _logger;
         private readonly IProcessExecutor _processExecutor;
         private readonly IPlatformManager _platformManager;
@@ -37,6 +41,30 @@ namespace TelviVia.Agent.Core.Services.OsQuery
             return File.Exists(GetOsQueryExecutable());
         }
 
+        /// <summary>
+        /// Runs the query through the osquery executable; Results stays null when it fails.
+        /// </summary>
+        public Task<OsQueryResult> GatherOsQueryAsync(Guid gatherEventId, string sqlQuery)
+        {
+            return Task.Run(() =>
+            {
+                var result = BuildGatherEvent<OsQueryResult>(gatherEventId);
+                var (code, output, error, exception) = _processExecutor.Execute(GetOsQueryExecutable(),
+                    $"-S --json \"{sqlQuery.Replace("\"", "\\\"")}\"", true, QueryTimeout, false);
+                if (code == 0 && exception == null)
+                {
+                    result.Results = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(output);
+                }
+                else
+                {
+                    _logger.LogWarning($"osquery failed (exit code {code}): {error} {exception?.Message}");
+                }
+
+                result.GatherEndDateTime = DateTime.UtcNow;
+                return result;
+            });
+        }
+
         public void SetUserToken(IntPtr userToken)
         {
             _userToken = userToken;
@@ -50,11 +78,11 @@ namespace TelviVia.Agent.Core.Services.OsQuery
         {
             string osqueryPath;
 
-            string executionMode = Environment.GetEnvironmentVariable("VALRIVIK_AGENT_EXECUTION_MODE");
+            string executionMode = Environment.GetEnvironmentVariable("OPENCLOUD_AGENT_EXECUTION_MODE");
             if (string.IsNullOrEmpty(executionMode))
             {
                 // The message string is passed as the parameter name of the exception.
-                throw new ArgumentNullException("Environment variable VALRIVIK_AGENT_EXECUTION_MODE is empty");
+                throw new ArgumentNullException("Environment variable OPENCLOUD_AGENT_EXECUTION_MODE is empty");
             }
 
             if (executionMode.Equals("test", StringComparison.OrdinalIgnoreCase))

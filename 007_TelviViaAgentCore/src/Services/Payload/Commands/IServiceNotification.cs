@@ -29,6 +29,9 @@ namespace TelviVia.Agent.Core.Services.Payload.Commands
         SendUserAlert,
         GlobalizationConfigurationReceived,
         AgentLateralVisibilityScanReceived,
-        PolicyUserMessageChanged
+        PolicyUserMessageChanged,
+        OpenVpnConfigurationReceived,
+        OpenVpnConfigurationChanged,
+        OpenVpnFeatureReceived
     }
 }

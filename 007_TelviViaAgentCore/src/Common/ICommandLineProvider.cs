@@ -1,0 +1,7 @@
+namespace TelviVia.Agent.Core.Common
+{
+    public interface ICommandLineProvider
+    {
+        string[] Parameters { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TelviVia.Agent.Core.Configuration.Models
+{
+    public interface IBaseConfiguration
+    {
+        TEntity Get<TEntity>();
+    }
+}
