@@ -73,7 +73,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
     {
         var resultLsbRelease = _processExecutor.Execute("lsb_release", "-i");
         _logger.LogTrace("lsb_release -i: " + resultLsbRelease.Output);
-        if (resultLsbRelease.ExitCode == 0)
+        if (resultLsbRelease.Code == 0)
         {
             var matches = Regex.Matches(resultLsbRelease.Output, LinuxDistributionRegex, RegexOptions.IgnoreCase);
             // Exactly one "ID:" match with its capture group is needed. Otherwise the distribution
@@ -93,7 +93,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
 
         var result = _processExecutor.Execute("lsb_release", "-r");
         _logger.LogTrace("lsb_release -r: " + result.Output);
-        if (result.ExitCode == 0)
+        if (result.Code == 0)
         {
             var matches = Regex.Matches(result.Output, LinuxVersionRegex, RegexOptions.IgnoreCase);
             if (matches.Count == 1 && matches[0].Groups.Count == 3)
@@ -271,7 +271,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
             _logger.LogDebug($"Removed linux event watcher: userName=({activeSession.UserName}) sessionId=({obj.sessionId})");
             var sessionChangeEvent = new SessionChangeEvent
             {
-                EventType = SessionChangeEventType.SessionLogoff,
+                EventType = SessionChangeEventType.Logoff,
                 UserName = activeSession.UserName,
                 Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
                 ActiveUserChanges = true
@@ -329,7 +329,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
         {
             var sessionChangeEvent = new SessionChangeEvent
             {
-                EventType = SessionChangeEventType.SessionLogon,
+                EventType = SessionChangeEventType.Logon,
                 UserName = userName,
                 Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
                 ActiveUserChanges = true
@@ -388,7 +388,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
 
                     var sessionChangeEvent = new SessionChangeEvent
                     {
-                        EventType = eventValue ? SessionChangeEventType.SessionLock : SessionChangeEventType.SessionUnlock,
+                        EventType = eventValue ? SessionChangeEventType.Lock : SessionChangeEventType.Unlock,
                         UserName = userName,
                         Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
                     };
@@ -416,7 +416,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
                     {
                         var sessionChangeEvent = new SessionChangeEvent
                         {
-                            EventType = SessionChangeEventType.SessionUnlock,
+                            EventType = SessionChangeEventType.Unlock,
                             UserName = userName,
                             Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
                             ActiveUserChanges = true
@@ -433,7 +433,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
                     {
                         var sessionChangeEvent = new SessionChangeEvent
                         {
-                            EventType = SessionChangeEventType.SessionLogoff,
+                            EventType = SessionChangeEventType.Logoff,
                             UserName = sessionData.UserName,
                             Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
                             ActiveUserChanges = true

@@ -39,7 +39,7 @@ public partial class WindowsSessionDataManager : SessionDataManagerBase
             case SessionChangeReason.SessionLock:
                 var sessionLockedEvent = new SessionChangeEvent
                 {
-                    EventType = SessionChangeEventType.SessionLocked,
+                    EventType = SessionChangeEventType.Lock,
                     UserDomain = LoggedDomain,
                     UserName = LoggedUserName,
                     Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
@@ -50,7 +50,7 @@ public partial class WindowsSessionDataManager : SessionDataManagerBase
             case SessionChangeReason.SessionUnlock:
                 var sessionUnLockedEvent = new SessionChangeEvent
                 {
-                    EventType = SessionChangeEventType.SessionUnLocked,
+                    EventType = SessionChangeEventType.Unlock,
                     UserDomain = windowsSessionData.Domain,
                     UserName = windowsSessionData.Username,
                     Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
@@ -70,7 +70,7 @@ public partial class WindowsSessionDataManager : SessionDataManagerBase
             case SessionChangeReason.SessionLogon:
                 var sessionLogonEvent = new SessionChangeEvent
                 {
-                    EventType = SessionChangeEventType.UserLogon,
+                    EventType = SessionChangeEventType.Logon,
                     UserDomain = windowsSessionData.Domain,
                     UserName = windowsSessionData.Username,
                     Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
@@ -83,7 +83,7 @@ public partial class WindowsSessionDataManager : SessionDataManagerBase
             case SessionChangeReason.SessionLogoff:
                 var sessionLogoffEvent = new SessionChangeEvent
                 {
-                    EventType = SessionChangeEventType.UserLogoff,
+                    EventType = SessionChangeEventType.Logoff,
                     UserDomain = LoggedDomain,
                     UserName = LoggedUserName,
                     Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(),
@@ -110,6 +110,31 @@ public partial class WindowsSessionDataManager : SessionDataManagerBase
             _logger.LogError("More than one active user. We work with the first one.");
 
         SetLoggedUserNameAndDomain(windowsSessionDataList.First().Domain, windowsSessionDataList.First().Username);
+    }
+
+    /// <summary>
+    /// Every session of this machine with its connect state and owner.
+    /// </summary>
+    private static List<WindowsSessionData> GetSessions()
+    {
+        var sessions = new List<WindowsSessionData>();
+        IntPtr sessionInfo = IntPtr.Zero;
+        int count = 0;
+        if (WTSEnumerateSessions(IntPtr.Zero, 0, 1, ref sessionInfo, ref count) == 0)
+            return sessions;
+
+        var size = Marshal.SizeOf<WTS_SESSION_INFO>();
+        for (var i = 0; i < count; i++)
+        {
+            var info = Marshal.PtrToStructure<WTS_SESSION_INFO>(sessionInfo + i * size);
+            var sessionData = GetWindowsSessionData(info.SessionID);
+            sessionData.StationName = info.pWinStationName;
+            sessionData.State = info.State;
+            sessions.Add(sessionData);
+        }
+
+        WTSFreeMemory(sessionInfo);
+        return sessions;
     }
 
     private static WindowsSessionData GetWindowsSessionData(int sessionId)

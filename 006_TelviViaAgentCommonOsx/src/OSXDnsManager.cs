@@ -102,14 +102,14 @@ public class OSXDnsManager : DnsManagerBase
         {
             var result = _processExecutor.Execute("scutil", "--dns", true, _processExecutorTimeout);
             // Any stderr output is treated as failure, even if stdout also holds data.
-            if (result.error != string.Empty)
+            if (result.Error != string.Empty)
             {
                 return null;
             }
             // Only dotted IPv4 addresses are captured. IPv6 nameservers in the scutil output are
             // not returned.
             var ipRegex = @"nameserver\[\d+\]\s:\s(?<dns>([0-9]{1,3}\.?){4})";
-            var matches = Regex.Matches(result.output, ipRegex, RegexOptions.IgnoreCase);
+            var matches = Regex.Matches(result.Output, ipRegex, RegexOptions.IgnoreCase);
             if (matches.Count > 0)
             {
                 var result2 = new string[matches.Count];
@@ -420,9 +420,9 @@ public class OSXDnsManager : DnsManagerBase
             var networksResult = _processExecutor.Execute("networksetup", "-listallnetworkservices", true, _processExecutorTimeout);
             // The first line of -listallnetworkservices is a header, not a service name. It is
             // dropped only when more than one line exists.
-            if (networksResult.error == string.Empty)
+            if (networksResult.Error == string.Empty)
             {
-                var networksList = networksResult.output.Split(Environment.NewLine).ToList();
+                var networksList = networksResult.Output.Split(Environment.NewLine).ToList();
                 if (networksList.Count > 1)
                 {
                     networksList.RemoveAt(0);
@@ -432,9 +432,9 @@ public class OSXDnsManager : DnsManagerBase
                     var networkDns = new OsxNetworkDns { Name = networkName };
 
                     var dnsResult = _processExecutor.Execute("networksetup", "-getdnsservers " + QuoteArgument(networkName), true, _processExecutorTimeout);
-                    if (dnsResult.error == string.Empty)
+                    if (dnsResult.Error == string.Empty)
                     {
-                        var dnsList = dnsResult.output.Split(Environment.NewLine).ToList();
+                        var dnsList = dnsResult.Output.Split(Environment.NewLine).ToList();
                         // Services with no DNS set, or unknown names, answer with a message
                         // instead of addresses. Output starting with "There" or containing
                         // "recognized" is therefore treated as an empty list.

@@ -12,10 +12,10 @@ namespace TelviVia.Agent.Core.Crosscutting
         /// <summary>
         /// Deep copy through a JSON round trip.
         /// </summary>
-        public static T Clone<T>(T source) =>
+        public static T Clone<T>(this T source) =>
             source == null ? default : (T)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(source), source.GetType());
 
-        public static bool IsValidJson(string content)
+        public static bool IsValidJson(this string content)
         {
             try
             {

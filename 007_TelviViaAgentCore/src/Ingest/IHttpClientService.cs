@@ -20,7 +20,7 @@ namespace TelviVia.Agent.Core.Ingest
         /// Returns both the terms text and where it came from, selected by a one-character type
         /// code and a language.
         /// </summary>
-        Task<(string tcValue, string tcOrigin)> GetTermsAndConditions(char type, string language, string server = null);
+        Task<(string title, string text)> GetTermsAndConditions(char type, string language, string server = null);
         /// <summary>
         /// A connection timeout of zero means the caller sets no timeout of its own.
         /// </summary>

@@ -35,6 +35,11 @@ namespace TelviVia.Agent.Core.Models
         Recover = 11,
         NetworkScan = 12,
         INTERACTIVE_ADD_TO_DATABASE = 13,
+        PowerShellBackgroundAsSystem = 14,
+        PowerShellBackgroundAsUser = 15,
+        Macos = 16,
+        Powershell = 17,
+        GpoGeneration = 18,
         /// <summary>
         /// GetUserAndDomain sits at 100, apart from the processor triggers numbered 0 to 12.
         /// </summary>
