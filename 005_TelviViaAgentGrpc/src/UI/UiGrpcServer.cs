@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace TelviVia.Agent.Grpc.UI;
 
-public class UiGrpcServer : OpenCloudAgentRemoteUi.OpenCloudAgentRemoteUiBase, IUiGrpcServer
+public class UiGrpcServer : ValriVikAgentRemoteUi.ValriVikAgentRemoteUiBase, IUiGrpcServer
 {
     private readonly ILogger<UiGrpcServer> _logger;
     private readonly ISessionDataManager _sessionDataManager;
