@@ -1,11 +1,8 @@
-using TelviVia.Agent.Core.Services.DisplayOutput;
 using TelviVia.Agent.Core.Services.SessionData;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using TelviVia.Agent.Core.Interfaces.Providers;
-using TelviVia.Agent.Grpc.Requests;
 
 namespace TelviVia.Agent.Grpc.Service
 {

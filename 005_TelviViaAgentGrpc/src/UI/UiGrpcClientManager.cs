@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using TelviVia.Agent.Core.Configuration;
 using TelviVia.Agent.Core.Configuration.Models;
 using TelviVia.Agent.Core.DependencyInjection;
-using TelviVia.Agent.Core.Enums;
 using TelviVia.Agent.Core.Extensions;
 using TelviVia.Agent.Core.Logging;
 
