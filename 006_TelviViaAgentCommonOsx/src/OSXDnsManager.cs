@@ -465,7 +465,7 @@ public class OSXDnsManager : DnsManagerBase
     /// and the quote is escaped; trailing backslashes are doubled. Example: a"b becomes "a\"b", and
     /// x\ becomes "x\\". Null becomes "".
     /// </summary>
-    private static string QuoteArgument(string value)
+    internal static string QuoteArgument(string value)
     {
         var escaped = Regex.Replace(value ?? string.Empty, @"(\\*)""", @"$1$1\""");
         escaped = Regex.Replace(escaped, @"(\\+)$", @"$1$1");
