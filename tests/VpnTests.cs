@@ -1,11 +1,14 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using TelviVia.Agent.Common.Linux;
+using TelviVia.Agent.Core.Configuration;
+using TelviVia.Agent.Core.Configuration.Models;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Executor;
 using TelviVia.Agent.Core.Extensions;
@@ -14,6 +17,8 @@ using TelviVia.Agent.Core.Services;
 using TelviVia.Agent.Core.Services.DnsManager;
 using TelviVia.Agent.Core.Services.PlatformManager;
 using TelviVia.Agent.Grpc.Service;
+using TelviVia.Agent.UI.Common.Models;
+using TelviVia.Agent.UI.Common.ViewModels;
 using TelviVia.Agent.Vpn;
 using TelviVia.Agent.Vpn.Linux;
 using TelviVia.Agent.Vpn.Linux.Tunnel;
@@ -32,30 +37,6 @@ namespace Security.Tests;
 [Collection(VpnCollection.Name)]
 public class VpnTests
 {
-    // The WireGuardVpnConfiguration section of the shipped settings.
-    internal const string WireGuardSettings = """
-        {
-          "WindowsExecutablePath": "%ProgramFiles%\\WireGuard\\wireguard.exe",
-          "WindowsExecutablePathStatus": "%ProgramFiles%\\WireGuard\\wg.exe",
-          "LinuxExecutablePath": "/usr/bin/wireguard-go",
-          "LinuxExecutablePathStatus": "/usr/bin/wg",
-          "SocketOperationsTimeoutInMilliseconds": 5000,
-          "VpnConnectionTimeoutInSeconds": 30,
-          "VpnConnectivityHealthCheckIntervalInSeconds": 30,
-          "VpnConnectivityHealthCheckPingEnabled": false,
-          "MaximumWireGuardConnectRetries": 10,
-          "VpnDisconnectionTimeoutInSeconds": 10,
-          "ParameterReplacement": [
-            { "ConfigName": "{\\$IP}", "ServerName": "wireGuardIP", "SamlName": "wireGuardIP" },
-            { "ConfigName": "{\\$endpoint}", "ServerName": "wireGuardEndpoint", "SamlName": "wireGuardEndpoint" },
-            { "ConfigName": "{\\$allowedIPs}", "ServerName": "wireGuardAllowedIPs", "SamlName": "wireGuardAllowedIPs" },
-            { "ConfigName": "{\\$vpngwIp}", "ServerName": "wireGuardVpngwIp", "SamlName": "wireGuardVpngwIp" },
-            { "ConfigName": "{\\$privateKey}", "ServerName": "wireGuardPrivateKey", "SamlName": "wireGuardPrivateKey" },
-            { "ConfigName": "{\\$serverPublicKey}", "ServerName": "wireGuardServerPublicKey", "SamlName": "wireGuardServerPublicKey" }
-          ]
-        }
-        """;
-
     // The shipped template, copied into the tests' wireguard folder (see the test project).
     private const string Template = "telrevo.conf";
     private const string Interface = "telrevo";
@@ -65,7 +46,7 @@ public class VpnTests
     {
         using var gateway = new TestGateway();
         var management = BuildManagementService();
-        management.Configure(JsonConvert.DeserializeObject<WireGuardVpnConfiguration>(WireGuardSettings));
+        management.Configure(Settings());
         try
         {
             var started = await management.Start(ConnectionData(gateway.HandOverData()));
@@ -93,7 +74,7 @@ public class VpnTests
     {
         using var gateway = new TestGateway();
         var management = BuildManagementService();
-        management.Configure(JsonConvert.DeserializeObject<WireGuardVpnConfiguration>(WireGuardSettings));
+        management.Configure(Settings());
         var data = gateway.HandOverData();
         data.Remove("wireGuardPrivateKey");
         try
@@ -111,33 +92,93 @@ public class VpnTests
         Assert.False(File.Exists("/etc/wireguard/" + Template));
     }
 
+    [Fact]
+    public async Task ViewModel_ConnectsWithTheBrowserData_AndDisconnects()
+    {
+        using var gateway = new TestGateway();
+        var viewModel = NewViewModel();
+        bool? disconnectedWasConnected = null;
+        viewModel.ConfigureCallbacks(wasConnected => disconnectedWasConnected = wasConnected);
+
+        var run = viewModel.CheckUriSchemeContent();
+        // What the copy of the program started by the browser link writes.
+        File.WriteAllText(UriSchemeFile, Uri.EscapeDataString(JsonConvert.SerializeObject(
+            new Dictionary<string, string>(gateway.HandOverData()) { ["user"] = "vpnuser", ["sessionid"] = "s1" })));
+        try
+        {
+            for (var i = 0; i < 60 && viewModel.VpnStatusEnum != VpnStatusEnum.Connected && !run.IsCompleted; i++)
+            {
+                await Task.Delay(500);
+            }
+
+            Assert.True(viewModel.VpnStatusEnum == VpnStatusEnum.Connected, $"{viewModel.VpnStatusEnum}: {viewModel.VpnError} {viewModel.ErrorInfo}");
+            Assert.Equal("10.66.0.2/24", viewModel.VpnInterface);
+            Assert.Equal(gateway.HandOverData()["wireGuardEndpoint"], viewModel.ServerUsed);
+            Assert.Matches(@"^[1-9][0-9.]* (B|KiB)$", viewModel.VpnDataSent);
+            Assert.True(Directory.Exists("/sys/class/net/" + Interface));
+            Assert.False(File.Exists(UriSchemeFile));
+        }
+        finally
+        {
+            await viewModel.DisconnectCommand();
+        }
+
+        await run;
+        Assert.True(disconnectedWasConnected);
+        Assert.Equal(VpnStatusEnum.Disconnected, viewModel.VpnStatusEnum);
+        Assert.False(Directory.Exists("/sys/class/net/" + Interface));
+    }
+
+    [Theory]
+    [InlineData("not%20json", null)]
+    [InlineData("%7B%22user%22%3A%22vpnuser%22%7D", null)]
+    [InlineData("%7B%22result%22%3A%22error%22%2C%22message%22%3A%22Access%20denied%22%7D", "Access denied")]
+    public async Task ViewModel_InvalidBrowserData_IsShownAsAnError(string data, string message)
+    {
+        var viewModel = NewViewModel();
+        bool? disconnectedWasConnected = null;
+        viewModel.ConfigureCallbacks(wasConnected => disconnectedWasConnected = wasConnected);
+
+        var run = viewModel.CheckUriSchemeContent();
+        File.WriteAllText(UriSchemeFile, data);
+        await run.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(VpnStatusEnum.Error, viewModel.VpnStatusEnum);
+        Assert.Equal(message ?? TelviVia.Agent.UI.Common.Resources.ViewModels.WireGuardVpnViewModel.ErrorInvalidData, viewModel.VpnError);
+        Assert.False(Directory.Exists("/sys/class/net/" + Interface));
+
+        await viewModel.DisconnectCommand();
+        Assert.False(disconnectedWasConnected);
+    }
+
+    private const string UriSchemeFile = "/tmp/onnacsoluble";
+
+    /// <summary>
+    /// As App makes it, on the program's services with the servers Main configures.
+    /// </summary>
+    private static WireGuardVpnViewModel NewViewModel()
+    {
+        VpnProgramServices.Use();
+        var ingestion = Di.Get<IServiceConfigurationManager>().Get<IngestionConfiguration>();
+        Di.Get<IServerManager>().ConfigureServers(ingestion.Ip).GetAwaiter().GetResult();
+        File.Delete(UriSchemeFile);
+        return new WireGuardVpnViewModel();
+    }
+
     private static IVpnManagementService<WireGuardVpnConfiguration, WireGuardVpnConnectionData> BuildManagementService()
     {
-        DependencyInjector.Init();
-        var services = DependencyInjector.ServiceCollection;
-        services.AddLogging();
-        services.AddTransient<IProcessExecutor, ProcessExecutor>();
-        services.AddTransient<IProcess, ProcessWrapper>();
-        services.AddTransient<IManualResetEvent, ManualResetEventWrapper>();
-        services.AddTransient<IFileWrap, FileWrap>();
-        services.AddTransient<IDirectoryWrap, DirectoryWrap>();
-        services.AddSingleton<IPlatformManager, PlatformManager>();
-        services.AddSingleton<IDnsManager, LinuxDnsManager>();
-        services.AddSingleton<IWireGuardEmbeddedService, LinuxWireGuardEmbeddedService>();
-        services.AddSingleton<ILinuxWireGuardLibWrapper, LinuxWireGuardLibWrapper>();
-        DependencyInjector.Build();
-        // The network helper is used on Windows only (DNS of the interface that reaches the server).
-        return new WireGuardManagementService(Di.Get<ILogger<WireGuardManagementService>>(), Di.Get<IProcessExecutor>(),
-            Di.Get<IDirectoryWrap>(), Di.Get<IFileWrap>(), Di.Get<IDnsManager>(), Di.Get<IPlatformManager>(), null);
+        VpnProgramServices.Use();
+        return Di.Get<IVpnManagementService<WireGuardVpnConfiguration, WireGuardVpnConnectionData>>();
     }
+
+    private static WireGuardVpnConfiguration Settings() => Di.Get<IServiceConfigurationManager>().Get<WireGuardVpnConfiguration>();
 
     /// <summary>
     /// The browser-link values under the settings' placeholder names, as the VPN service maps them.
     /// </summary>
     private static WireGuardVpnConnectionData ConnectionData(Dictionary<string, string> handOver)
     {
-        var settings = JsonConvert.DeserializeObject<WireGuardVpnConfiguration>(WireGuardSettings);
-        var parameters = settings.ParameterReplacement
+        var parameters = Settings().ParameterReplacement
             .Where(p => handOver.ContainsKey(p.SamlName))
             .Select(p =>
             {
@@ -160,6 +201,30 @@ public class VpnTests
         }
 
         return state;
+    }
+}
+
+/// <summary>
+/// The registrations Program makes, built once for these tests.
+/// </summary>
+internal static class VpnProgramServices
+{
+    private static bool _built;
+
+    public static void Use()
+    {
+        if (_built)
+        {
+            return;
+        }
+
+        Environment.SetEnvironmentVariable("OPENCLOUD_AGENT_ENVIRONMENT", "development");
+        Environment.SetEnvironmentVariable("OPENCLOUD_AGENT_EXECUTION_MODE", "soluble");
+        DependencyInjector.Init();
+        typeof(TelviVia.Agent.Soluble.UI.App).Assembly.GetType("TelviVia.Agent.Soluble.UI.Program")!
+            .GetMethod("ConfigureDependencyInjection", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+        DependencyInjector.Build();
+        _built = true;
     }
 }
 
