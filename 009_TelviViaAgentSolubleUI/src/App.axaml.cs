@@ -406,7 +406,7 @@ MimeType=x-scheme-handler/onnacsoluble;
     }
 
     // Refreshes the desktop database with a 5 second limit; failure is only logged.
-    var (exitCode, _, _) = _processExecutor.Execute("update-desktop-database", SolubleDesktopFileDirectory, true, TimeSpan.FromSeconds(5));
+    var (exitCode, _, _, _) = _processExecutor.Execute("update-desktop-database", SolubleDesktopFileDirectory, true, TimeSpan.FromSeconds(5));
     if (exitCode != 0)
     {
       _logger.LogError("Unable to update desktop database");

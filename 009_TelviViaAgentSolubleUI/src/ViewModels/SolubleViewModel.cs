@@ -18,7 +18,6 @@ using TelviVia.Agent.Core.Services.NetworkCharacterization;
 using TelviVia.Agent.Core.Services.OsQuery;
 using TelviVia.Agent.Core.Services.PlatformManager;
 using TelviVia.Agent.Core.Services.SystemUpdates;
-using TelviVia.Agent.Core.Utils;
 using ReactiveUI;
 using TelviVia.Agent.Soluble.UI.Resources.ViewModels;
 using TelviVia.Agent.Soluble.UI.Views;
