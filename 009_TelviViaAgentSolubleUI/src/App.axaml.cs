@@ -313,10 +313,7 @@ public class App : Application
   {
     _logger.LogInformation("UserAction: Opening Terms and Conditions window");
     var mainWindow = (Current.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
-    mainWindow ??= new PolicyWindow
-    {
-      DataContext = _policyViewModelBase
-    };
+    mainWindow ??= _policyWindow;
 
     // The previous window is closed before the new one replaces it as current.
     _currentMainWindow?.Close();
