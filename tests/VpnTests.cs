@@ -3,27 +3,18 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using TelviVia.Agent.Common.Linux;
 using TelviVia.Agent.Core.Configuration;
 using TelviVia.Agent.Core.Configuration.Models;
 using TelviVia.Agent.Core.DependencyInjection;
-using TelviVia.Agent.Core.Executor;
 using TelviVia.Agent.Core.Extensions;
 using TelviVia.Agent.Core.Models;
 using TelviVia.Agent.Core.Services;
-using TelviVia.Agent.Core.Services.DnsManager;
-using TelviVia.Agent.Core.Services.PlatformManager;
 using TelviVia.Agent.Grpc.Service;
 using TelviVia.Agent.UI.Common.Models;
 using TelviVia.Agent.UI.Common.ViewModels;
 using TelviVia.Agent.Vpn;
-using TelviVia.Agent.Vpn.Linux;
-using TelviVia.Agent.Vpn.Linux.Tunnel;
 using TelviVia.Agent.Vpn.WireGuard;
-using SystemWrapper.IO;
 using Xunit;
 
 namespace Security.Tests;
@@ -37,7 +28,7 @@ namespace Security.Tests;
 [Collection(VpnCollection.Name)]
 public class VpnTests
 {
-    // The shipped template, copied into the tests' wireguard folder (see the test project).
+    // The template the program ships; it comes into the tests' output with the program.
     private const string Template = "telrevo.conf";
     private const string Interface = "telrevo";
 

@@ -384,6 +384,7 @@ public class WireGuardVpnViewModel : ReactiveObject
         if (VpnStatusEnum != VpnStatusEnum.Error)
         {
             SetStatus(VpnStatusEnum.Disconnected);
+            VpnInterface = null;
         }
 
         ConnectPhase = null;
