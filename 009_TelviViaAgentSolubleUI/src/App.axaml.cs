@@ -230,21 +230,21 @@ public class App : Application
     {
       try
       {
-        // Disconnects only when connected, so closing the window never leaves the tunnel up after
-        // exit.
-        if (_wireGuardVpnViewModel.VpnStatusEnum == VpnStatusEnum.Connected)
+        // Disconnects unless already disconnected, and the exit waits for it, so closing the
+        // window never leaves the tunnel up after exit.
+        if (_wireGuardVpnViewModel.VpnStatusEnum != VpnStatusEnum.Disconnected)
         {
           _logger.LogInformation("Disconnecting VPN due to close event");
           await _wireGuardVpnViewModel.DisconnectCommand();
         }
-
-        AppExit();
       }
       catch (Exception e)
       {
         _logger.LogException(e);
       }
-    });
+    }).Wait();
+
+    AppExit();
   }
 
   private void WireGuardVpnViewModel_Disconnected(bool wasConnected)
