@@ -133,7 +133,7 @@ public class GrpcTests : IDisposable
     [Fact]
     public async Task CallsToAServerThatIsDownComeBackAsNotSucceeded()
     {
-        var port = FreePort();
+        var port = AgentHost.FreePort();
         var serviceClient = Client<IServiceGrpcClient>(port, out var serviceConnected);
         var uiClient = Client<IUiGrpcClient>(port, out var uiConnected);
 
@@ -152,7 +152,7 @@ public class GrpcTests : IDisposable
         var server = Di.Get<TServer>();
         _servers.Add(server);
         configure(server);
-        var port = FreePort();
+        var port = AgentHost.FreePort();
         server.Start(port);
         // Start does not wait for Kestrel to listen.
         for (var i = 0; i < 100; i++)
@@ -180,15 +180,6 @@ public class GrpcTests : IDisposable
         client.Initialize(IPAddress.Loopback.ToString(), port);
         connected = () => state;
         return client;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
 

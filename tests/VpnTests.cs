@@ -149,7 +149,7 @@ public class VpnTests
     /// </summary>
     private static WireGuardVpnViewModel NewViewModel()
     {
-        VpnProgramServices.Use();
+        AgentHost.UseProgramServices();
         var ingestion = Di.Get<IServiceConfigurationManager>().Get<IngestionConfiguration>();
         Di.Get<IServerManager>().ConfigureServers(ingestion.Ip).GetAwaiter().GetResult();
         File.Delete(UriSchemeFile);
@@ -158,7 +158,7 @@ public class VpnTests
 
     private static IVpnManagementService<WireGuardVpnConfiguration, WireGuardVpnConnectionData> BuildManagementService()
     {
-        VpnProgramServices.Use();
+        AgentHost.UseProgramServices();
         return Di.Get<IVpnManagementService<WireGuardVpnConfiguration, WireGuardVpnConnectionData>>();
     }
 
@@ -192,30 +192,6 @@ public class VpnTests
         }
 
         return state;
-    }
-}
-
-/// <summary>
-/// The registrations Program makes, built once for these tests.
-/// </summary>
-internal static class VpnProgramServices
-{
-    private static bool _built;
-
-    public static void Use()
-    {
-        if (_built)
-        {
-            return;
-        }
-
-        Environment.SetEnvironmentVariable("OPENCLOUD_AGENT_ENVIRONMENT", "development");
-        Environment.SetEnvironmentVariable("OPENCLOUD_AGENT_EXECUTION_MODE", "soluble");
-        DependencyInjector.Init();
-        typeof(TelviVia.Agent.Soluble.UI.App).Assembly.GetType("TelviVia.Agent.Soluble.UI.Program")!
-            .GetMethod("ConfigureDependencyInjection", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
-        DependencyInjector.Build();
-        _built = true;
     }
 }
 

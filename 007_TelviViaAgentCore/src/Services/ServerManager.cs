@@ -251,7 +251,7 @@ public class ServerManager : IServerManager, INotificationAwareService
         {
             // split and add each server into actualServers, after parsing them elements like port
             Regex
-                .Replace(servers, ",\\s+|\\s+,", ",") // remove unwanted spaces around a comma
+                .Replace(servers, "\\s*,\\s*", ",") // remove unwanted spaces around a comma
                 .Split(',')
                 .ToList()
                 .ForEach(server =>
@@ -395,7 +395,7 @@ public class ServerManager : IServerManager, INotificationAwareService
     {
         // split and trim the white space around the comma
         var serverList = Regex
-            .Replace(servers, ",\\s+|\\s+,", ",") // remove unwanted spaces around a comma
+            .Replace(servers, "\\s*,\\s*", ",") // remove unwanted spaces around a comma
             .Split(',')
             .ToList();
 

@@ -1,0 +1,116 @@
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using TelviVia.Agent.Core.Crosscutting;
+using TelviVia.Agent.Core.DependencyInjection;
+using TelviVia.Agent.Core.Executor;
+using TelviVia.Agent.Core.Ingest;
+using TelviVia.Agent.Core.Models.Payload;
+using TelviVia.Agent.Core.Services;
+using TelviVia.Agent.Core.Services.OsQuery;
+using TelviVia.Agent.Soluble.Common;
+using Xunit;
+
+namespace Security.Tests;
+
+/// <summary>
+/// The rules the jobs rest on, through the program's own services.
+/// </summary>
+[Collection(AgentCollection.Name)]
+public class CoreTests
+{
+    [Fact]
+    public void KvStore_KeepsValuesAcrossStarts_AndAnswersNullWhenNotStarted()
+    {
+        AgentHost.UseProgramServices();
+        var path = Path.Combine(Directory.CreateTempSubdirectory("kv").FullName, "store.json");
+        var store = Di.Get<IKvStore>();
+        Assert.Null(store.Get("Token"));
+        Assert.False(store.AddOrUpdate("Token", "t", (_, _) => "t"));
+
+        Assert.True(store.Start(path, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), false));
+        Assert.True(store.AddOrUpdate("Token", "first", (_, old) => old + "-updated"));
+        Assert.True(store.AddOrUpdate("Token", "unused", (_, old) => old + "-updated"));
+        Assert.True(store.AddOrUpdate("UpdateHasFailed", true, (_, _) => true));
+
+        AgentHost.UseProgramServices();
+        var reopened = Di.Get<IKvStore>();
+        Assert.True(reopened.Start(path, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), false));
+        Assert.Equal("first-updated", reopened.Get("Token"));
+        Assert.Equal(true, (bool?)reopened.Get("UpdateHasFailed", true));
+        Assert.Null(reopened.Get("Missing"));
+        Assert.True(reopened.Start(path, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), true));
+        Assert.Null(reopened.Get("Token"));
+    }
+
+    [Fact]
+    public async Task ServerManager_ParsesHostPortLists()
+    {
+        AgentHost.UseProgramServices();
+        var serverManager = Di.Get<IServerManager>();
+
+        await serverManager.ConfigureServers("first.example:8443 , second.example");
+
+        var servers = (await serverManager.GetServers()).OrderBy(s => s.Address).ToList();
+        Assert.Equal(new[] { "first.example:8443", "second.example" }, servers.Select(s => s.Address));
+        Assert.Equal(new[] { 8443, 0 }, servers.Select(s => s.Port));
+    }
+
+    [Fact]
+    public void ProcessExecutor_ReportsExitCodeOutputAndTimeout()
+    {
+        AgentHost.UseProgramServices();
+        var executor = Di.Get<IProcessExecutor>();
+
+        var (code, output, error, exception) = executor.Execute("/bin/sh", "-c \"echo out; echo err >&2; exit 3\"");
+        Assert.Equal((3, "out", "err"), (code, output, error));
+        Assert.Null(exception);
+
+        var started = DateTime.UtcNow;
+        var timedOut = executor.Execute("sleep", "30", timeout: TimeSpan.FromSeconds(1));
+        Assert.IsType<TimeoutException>(timedOut.ExecException);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
+
+        Assert.NotNull(executor.Execute("/no/such/program", "").ExecException);
+    }
+
+    [Fact]
+    public async Task OsQuery_RowsKeepTheQueryAliases_AndAFailedQueryHasNoResults()
+    {
+        AgentHost.UseProgramServices();
+        var osQuery = Di.Get<IInteractiveOsQueryService>();
+
+        var result = await osQuery.GatherOsQueryAsync(Guid.NewGuid(), "SELECT hostname AS HOSTNAME, 'x' AS \"QUOTED\" FROM system_info");
+        Assert.Equal(Environment.MachineName, Assert.Single(result.Results)["HOSTNAME"]);
+        Assert.Equal("x", result.Results[0]["QUOTED"]);
+
+        Assert.Null((await osQuery.GatherOsQueryAsync(Guid.NewGuid(), "SELECT nothing FROM no_such_table")).Results);
+    }
+
+    [Fact]
+    public async Task UploadReply_IsReadAsSuccessOrError_OnlyWhenItIsJson()
+    {
+        static HttpContent Reply(string body, string type) => new StringContent(body, Encoding.UTF8, type);
+
+        Assert.IsType<PayloadSuccessResult>(await Reply("{\"AGENT_POLICY_NAME\":\"p\",\"AGENT_UPDATE\":\"0\"}", "application/json").ReadAsJsonAsync<PayloadUploadResult>());
+        var error = Assert.IsType<PayloadErrorResult>(await Reply("{\"RESULT\":\"error\",\"MESSAGE\":\"bad\"}", "application/json").ReadAsJsonAsync<PayloadUploadResult>());
+        Assert.Equal("bad", error.Message);
+        Assert.Null(await Reply("<html/>", "text/plain").ReadAsJsonAsync<PayloadUploadResult>());
+    }
+
+    [Theory]
+    [InlineData("/opt/telrevo-agent-soluble_10.1.2.3-8443_TAG1", "10.1.2.3:8443", "TAG1", false)]
+    [InlineData("/home/u/Downloads/telrevo-agent-soluble_srv.example.com_Tag-2_wg.exe", "srv.example.com", "Tag-2", true)]
+    [InlineData("\t/Volumes/x/telrevo-agent-soluble_host_T_wg.dmg\n", "host", "T", true)]
+    [InlineData("/opt/TelviVia.Agent.Soluble.UI", null, null, false)]
+    [InlineData("/opt/telrevo-agent-soluble_host", null, null, false)]
+    [InlineData("/opt/telrevo-agent-soluble_host_TAG_vpn", null, null, false)]
+    public void FileName_CarriesServerTagAndWireGuard(string path, string server, string tag, bool wireGuard)
+    {
+        var filename = new Filename();
+
+        new FilenameParser().Parse(filename, path);
+
+        Assert.Equal((server, tag, wireGuard, server != null), (filename.ServerIp, filename.TelrevoTag, filename.UseWireGuard, filename.IsValid()));
+    }
+}

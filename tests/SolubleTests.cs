@@ -1,0 +1,188 @@
+using System.Net.NetworkInformation;
+using Newtonsoft.Json.Linq;
+using TelviVia.Agent.Core.DependencyInjection;
+using TelviVia.Agent.Soluble.UI.ViewModels;
+using Xunit;
+
+namespace Security.Tests;
+
+/// <summary>
+/// The agent's jobs, run as its users run it: its executable under a file name that carries
+/// server, tag and WireGuard flag, against the stand-in server, with windows on an Xvfb display.
+/// </summary>
+[Collection(AgentCollection.Name)]
+public class SolubleTests
+{
+    // Points inside the fixed-size windows (from their top-left corner) where the buttons are.
+    private static readonly (int x, int y) PolicyAccept = (501, 399), PolicyDecline = (423, 399), SolubleClose = (224, 211);
+    private const string SolubleWindowTitle = "TelreVo Agent Soluble";
+    private const string TermsTitleFromServer = "Terms of use";
+
+    private static string SilentLog(string temp) => Path.Combine(temp, "Vallara_agent_soluble_silent.log");
+
+    private static Dictionary<string, string> TempEnvironment(out string temp)
+    {
+        temp = Directory.CreateTempSubdirectory("agent-tmp").FullName;
+        return new Dictionary<string, string> { ["TMPDIR"] = temp };
+    }
+
+    [Fact]
+    public void WindowRun_ShowsServerTerms_AcceptSendsInventory_CloseExits()
+    {
+        using var server = new StubServer();
+        using var desktop = new Desktop();
+        using var agent = AgentHost.Start(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_WINDOW"), "", desktop.Environment);
+
+        var policy = desktop.WaitWindow(TermsTitleFromServer);
+        Assert.NotNull(policy);
+        Assert.Single(server.Received("terms"));
+        desktop.Click(policy, PolicyAccept.x, PolicyAccept.y);
+
+        Assert.True(AgentHost.WaitFor(() => server.Received("payload").Count == 1, 60));
+        var soluble = desktop.WaitWindow(SolubleWindowTitle);
+        Assert.True(AgentHost.WaitFor(() =>
+        {
+            desktop.Click(soluble, SolubleClose.x, SolubleClose.y);
+            return agent.WaitForExit(1000);
+        }, 30));
+    }
+
+    [Fact]
+    public void WindowRun_Decline_ExitsWithoutSending()
+    {
+        using var server = new StubServer();
+        using var desktop = new Desktop();
+        using var agent = AgentHost.Start(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_DECLINE"), "", desktop.Environment);
+
+        desktop.Click(desktop.WaitWindow(TermsTitleFromServer), PolicyDecline.x, PolicyDecline.y);
+
+        Assert.True(agent.WaitForExit(30000));
+        Assert.Empty(server.Received("payload"));
+    }
+
+    [Fact]
+    public void AcceptEula_SkipsTerms_AndSends()
+    {
+        using var server = new StubServer();
+        using var desktop = new Desktop();
+        using var agent = AgentHost.Start(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_EULA"), "accepteula", desktop.Environment);
+
+        Assert.True(AgentHost.WaitFor(() => server.Received("payload").Count == 1, 60));
+        Assert.Empty(server.Received("terms"));
+        agent.Kill(true);
+    }
+
+    [Fact]
+    public void CdnScript_IsDeletedAfterSuccessfulSend()
+    {
+        using var server = new StubServer();
+        using var desktop = new Desktop();
+        var script = Path.GetTempFileName();
+        using var agent = AgentHost.Start(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_CDN"), $"cdn {script}", desktop.Environment);
+
+        desktop.Click(desktop.WaitWindow(TermsTitleFromServer), PolicyAccept.x, PolicyAccept.y);
+
+        Assert.True(AgentHost.WaitFor(() => !File.Exists(script), 60));
+        Assert.Single(server.Received("payload"));
+        agent.Kill(true);
+    }
+
+    [Fact]
+    public void NoGui_SendsThisMachinesInventory_WithTheFileNameTag()
+    {
+        using var server = new StubServer();
+        var environment = TempEnvironment(out var temp);
+
+        Assert.Equal(0, AgentHost.Run(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_FILETAG"), "--nogui", environment));
+
+        var lines = File.ReadAllLines(SilentLog(temp));
+        Assert.StartsWith("START", lines[0]);
+        Assert.StartsWith("END_OK", lines[1]);
+        var payload = (JObject)Assert.Single(server.Received("payload"))["body"];
+        Assert.Equal("FILETAG", (string)payload["ACCOUNTINFO"]!["KEYVALUE"]);
+        Assert.Equal("soluble", (string)payload["TELREVO"]!["TYPE"]);
+        Assert.Equal("INTERACTIVE_ADD_TO_DATABASE", (string)payload["TELREVO"]!["MONITOR_TYPE"]);
+        Assert.Equal(Environment.MachineName, (string)payload["QueryResults"]!["OS"]!["Results"]![0]!["HOSTNAME"]);
+        var addresses = payload["QueryResults"]!["NETWORKS"]!["Results"]!.Select(r => (string)r["IPADDRESS"]).ToList();
+        Assert.All(NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
+            .Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork),
+            a => Assert.Contains(a.Address.ToString(), addresses));
+    }
+
+    [Fact]
+    public void NoGui_TagArgumentWinsOverFileName()
+    {
+        using var server = new StubServer();
+
+        AgentHost.Run(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_FILETAG"), "--nogui --telrevotag ARGTAG", TempEnvironment(out _));
+
+        var payload = Assert.Single(server.Received("payload"))["body"]!;
+        Assert.Equal("ARGTAG", (string)payload["ACCOUNTINFO"]!["KEYVALUE"]);
+    }
+
+    [Fact]
+    public void NoGui_ServerDown_EndsKo_AndTrimsALongSilentLog()
+    {
+        var environment = TempEnvironment(out var temp);
+        File.WriteAllLines(SilentLog(temp), Enumerable.Range(1, 250).Select(i => $"OLD {i}"));
+
+        AgentHost.Run(AgentHost.AgentExecutable($"telrevo-agent-soluble_127.0.0.1-{AgentHost.FreePort()}_DOWN"), "--nogui", environment);
+
+        var lines = File.ReadAllLines(SilentLog(temp));
+        Assert.Equal(202, lines.Length);
+        Assert.Equal("OLD 51", lines[0]);
+        Assert.StartsWith("START", lines[^2]);
+        Assert.StartsWith("END_KO", lines[^1]);
+    }
+
+    [Fact]
+    public void BrowserLink_HandsItsDataToTheRunningCopy()
+    {
+        File.Delete("/tmp/onnacsoluble");
+
+        Assert.Equal(0, AgentHost.Run(AgentHost.AgentExecutable("TelviVia.Agent.Soluble.UI"), "onnacsoluble:%7B%22user%22%3A%22u%22%7D"));
+
+        Assert.Equal("%7B%22user%22%3A%22u%22%7D", File.ReadAllText("/tmp/onnacsoluble"));
+    }
+
+    [Fact]
+    public void PlainLaunch_StopsOtherRunningCopies()
+    {
+        using var server = new StubServer();
+        using var desktop = new Desktop();
+        using var first = AgentHost.Start(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_FIRST"), "", desktop.Environment);
+        Assert.NotNull(desktop.WaitWindow(TermsTitleFromServer));
+
+        using var second = AgentHost.Start(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_SECOND"), "", desktop.Environment);
+
+        Assert.True(first.WaitForExit(30000));
+        Assert.False(second.HasExited);
+        second.Kill(true);
+    }
+
+    [Fact]
+    public async Task Production_InvalidFileName_ShowsTheInvalidNameText_AndSendsNothing()
+    {
+        AgentHost.UseProgramServices();
+        Environment.SetEnvironmentVariable("OPENCLOUD_AGENT_ENVIRONMENT", "production");
+        try
+        {
+            var viewModel = Di.Get<SolubleViewModel>();
+
+            Assert.False(await viewModel.GatherAndSend());
+            Assert.Equal(TelviVia.Agent.Soluble.UI.Resources.ViewModels.SolubleViewModel.TextFileNameInvalid, viewModel.StateText);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OPENCLOUD_AGENT_ENVIRONMENT", "development");
+        }
+    }
+}
+
+[CollectionDefinition(Name, DisableParallelization = true)]
+public class AgentCollection
+{
+    // Plain launches stop every other copy of the agent, and some tests set the process-wide
+    // DependencyInjector, so these run alone.
+    public const string Name = "Agent runs";
+}
