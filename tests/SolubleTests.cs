@@ -14,7 +14,8 @@ namespace Security.Tests;
 public class SolubleTests
 {
     // Points inside the fixed-size windows (from their top-left corner) where the buttons are.
-    private static readonly (int x, int y) PolicyAccept = (501, 399), PolicyDecline = (423, 399), SolubleClose = (224, 211);
+    private static readonly (int x, int y) PolicyAccept = (501, 399), PolicyDecline = (423, 399), SolubleClose = (224, 211),
+        PrivilegesCancel = (154, 159);
     private const string SolubleWindowTitle = "TelreVo Agent Soluble";
     private const string TermsTitleFromServer = "Terms of use";
 
@@ -85,6 +86,22 @@ public class SolubleTests
         Assert.True(AgentHost.WaitFor(() => !File.Exists(script), 60));
         Assert.Single(server.Received("payload"));
         agent.Kill(true);
+    }
+
+    [Fact]
+    public void WireGuardMode_WithoutRoot_AsksForPrivileges_CancelExits()
+    {
+        using var server = new StubServer();
+        using var desktop = new Desktop();
+        var environment = desktop.Environment;
+        environment["HOME"] = Path.GetTempPath();
+        using var agent = AgentHost.Start("setpriv",
+            $"--reuid=nobody --regid=nogroup --clear-groups {AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_VPN_wg")}", environment);
+
+        desktop.Click(desktop.WaitWindow("Administrator privileges"), PrivilegesCancel.x, PrivilegesCancel.y);
+
+        Assert.True(agent.WaitForExit(30000));
+        Assert.Empty(server.Received("terms"));
     }
 
     [Fact]
