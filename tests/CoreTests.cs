@@ -105,7 +105,7 @@ public class CoreTests
     [InlineData("/opt/TelviVia.Agent.Soluble.UI", null, null, false)]
     [InlineData("/opt/telrevo-agent-soluble_host", null, null, false)]
     [InlineData("/opt/telrevo-agent-soluble_host_TAG_vpn", null, null, false)]
-    public void FileName_CarriesServerTagAndWireGuard(string path, string server, string tag, bool wireGuard)
+    public void FileName_CarriesServerTagAndWireGuard(string path, string? server, string? tag, bool wireGuard)
     {
         var filename = new Filename();
 
