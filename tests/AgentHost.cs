@@ -186,11 +186,36 @@ public sealed class StubServer : IDisposable
         Directory.GetFiles(DataDirectory, $"*-{kind}.json").Order()
             .Select(f => JObject.Parse(File.ReadAllText(f))).ToList();
 
+    /// <summary>
+    /// With --vpn: the browser-link data its gateway hands out, decoded.
+    /// </summary>
+    public Dictionary<string, string> VpnLinkData() =>
+        JObject.Parse(Uri.UnescapeDataString(File.ReadAllText(Path.Combine(DataDirectory, "vpn-link.txt")).Trim()["onnacsoluble:".Length..]))
+            .Properties().ToDictionary(p => p.Name, p => (string)p.Value);
+
+    /// <summary>
+    /// With --vpn: whether its gateway has seen a handshake from the client.
+    /// </summary>
+    public bool GatewaySawHandshake()
+    {
+        using var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        var peers = JObject.Parse(client.GetStringAsync($"https://127.0.0.1:{Port}/vpn-peer").Result)["peers"]!;
+        return peers.Any(peer => (long)peer["latestHandshake"]! != 0);
+    }
+
+    /// <summary>
+    /// SIGTERM first, so that with --vpn the gateway takes its interface and namespace down.
+    /// </summary>
     public void Dispose()
     {
         if (!_process.HasExited)
         {
-            _process.Kill(true);
+            Process.Start("kill", $"-TERM {_process.Id}")!.WaitForExit();
+            if (!_process.WaitForExit(15000))
+            {
+                _process.Kill(true);
+            }
+
             _process.WaitForExit();
         }
     }

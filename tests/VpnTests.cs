@@ -1,15 +1,13 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Security;
-using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using TelviVia.Agent.Core.Configuration;
 using TelviVia.Agent.Core.Configuration.Models;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Extensions;
 using TelviVia.Agent.Core.Models;
 using TelviVia.Agent.Core.Services;
+using TelviVia.Agent.Core.Services.Payload.Commands;
 using TelviVia.Agent.Grpc.Service;
 using TelviVia.Agent.UI.Common.Models;
 using TelviVia.Agent.UI.Common.ViewModels;
@@ -20,9 +18,9 @@ using Xunit;
 namespace Security.Tests;
 
 /// <summary>
-/// The WireGuard tunnel on Linux, for real: a userspace WireGuard peer (wireguard-go) on this
-/// machine plays the gateway on a loopback port, the management service brings the shipped
-/// template's tunnel up against it and takes it down. Needs root, wireguard-go, wireguard-tools
+/// The WireGuard tunnel on Linux, for real: the stand-in server's gateway (a userspace WireGuard
+/// peer in its own network namespace) hands out the browser-link data, the management service
+/// brings the shipped template's tunnel up against it and takes it down. Needs root, wireguard-go, wireguard-tools
 /// and iproute2.
 /// </summary>
 [Collection(VpnCollection.Name)]
@@ -35,19 +33,19 @@ public class VpnTests
     [Fact]
     public async Task Tunnel_ComesUpAgainstPeer_AndStopTakesItDown()
     {
-        using var gateway = new TestGateway();
+        using var server = new StubServer("--vpn");
         var management = BuildManagementService();
         management.Configure(Settings());
         try
         {
-            var started = await management.Start(ConnectionData(gateway.HandOverData()));
+            var started = await management.Start(ConnectionData(server.VpnLinkData()));
             Assert.True(started.ResponseCommon.Succeeded, started.ErrorMessage);
 
             var state = await WaitForState(management, VpnManagementServiceStateEnum.Connected);
             Assert.Equal(VpnManagementServiceStateEnum.Connected, state.State);
             Assert.Matches(@"^[1-9][0-9.]* (B|KiB)$", state.BytesReceived);
             Assert.Matches(@"^[1-9][0-9.]* (B|KiB)$", state.BytesSent);
-            Assert.True(gateway.PeerHasHandshake());
+            Assert.True(server.GatewaySawHandshake());
 
             Assert.True(management.Stop());
             Assert.Equal(VpnManagementServiceStateEnum.Disconnected, (await management.GetState(true)).State);
@@ -63,10 +61,10 @@ public class VpnTests
     [Fact]
     public async Task Template_WithAValueMissing_IsRefused()
     {
-        using var gateway = new TestGateway();
+        using var server = new StubServer("--vpn");
         var management = BuildManagementService();
         management.Configure(Settings());
-        var data = gateway.HandOverData();
+        var data = server.VpnLinkData();
         data.Remove("wireGuardPrivateKey");
         try
         {
@@ -86,15 +84,14 @@ public class VpnTests
     [Fact]
     public async Task ViewModel_ConnectsWithTheBrowserData_AndDisconnects()
     {
-        using var gateway = new TestGateway();
-        var viewModel = NewViewModel();
+        using var server = new StubServer("--vpn");
+        var viewModel = NewViewModel($"127.0.0.1:{server.Port}");
         bool? disconnectedWasConnected = null;
         viewModel.ConfigureCallbacks(wasConnected => disconnectedWasConnected = wasConnected);
 
         var run = viewModel.CheckUriSchemeContent();
         // What the copy of the program started by the browser link writes.
-        File.WriteAllText(UriSchemeFile, Uri.EscapeDataString(JsonConvert.SerializeObject(
-            new Dictionary<string, string>(gateway.HandOverData()) { ["user"] = "vpnuser", ["sessionid"] = "s1" })));
+        File.WriteAllText(UriSchemeFile, File.ReadAllText(Path.Combine(server.DataDirectory, "vpn-link.txt")).Trim()["onnacsoluble:".Length..]);
         try
         {
             for (var i = 0; i < 60 && viewModel.VpnStatusEnum != VpnStatusEnum.Connected && !run.IsCompleted; i++)
@@ -104,7 +101,7 @@ public class VpnTests
 
             Assert.True(viewModel.VpnStatusEnum == VpnStatusEnum.Connected, $"{viewModel.VpnStatusEnum}: {viewModel.VpnError} {viewModel.ErrorInfo}");
             Assert.Equal("10.66.0.2/24", viewModel.VpnInterface);
-            Assert.Equal(gateway.HandOverData()["wireGuardEndpoint"], viewModel.ServerUsed);
+            Assert.Equal(server.VpnLinkData()["wireGuardEndpoint"], viewModel.ServerUsed);
             Assert.Matches(@"^[1-9][0-9.]* (B|KiB)$", viewModel.VpnDataSent);
             Assert.True(Directory.Exists("/sys/class/net/" + Interface));
             Assert.False(File.Exists(UriSchemeFile));
@@ -118,6 +115,7 @@ public class VpnTests
         Assert.True(disconnectedWasConnected);
         Assert.Equal(VpnStatusEnum.Disconnected, viewModel.VpnStatusEnum);
         Assert.False(Directory.Exists("/sys/class/net/" + Interface));
+        Assert.Single(server.Received("disconnect"));
     }
 
     [Theory]
@@ -147,11 +145,11 @@ public class VpnTests
     /// <summary>
     /// As App makes it, on the program's services with the servers Main configures.
     /// </summary>
-    private static WireGuardVpnViewModel NewViewModel()
+    private static WireGuardVpnViewModel NewViewModel(string servers = null)
     {
         AgentHost.UseProgramServices();
-        var ingestion = Di.Get<IServiceConfigurationManager>().Get<IngestionConfiguration>();
-        Di.Get<IServerManager>().ConfigureServers(ingestion.Ip).GetAwaiter().GetResult();
+        servers ??= Di.Get<IServiceConfigurationManager>().Get<IngestionConfiguration>().Ip;
+        Di.Get<IServerManager>().ConfigureServers(servers).GetAwaiter().GetResult();
         File.Delete(UriSchemeFile);
         return new WireGuardVpnViewModel();
     }
@@ -165,19 +163,13 @@ public class VpnTests
     private static WireGuardVpnConfiguration Settings() => Di.Get<IServiceConfigurationManager>().Get<WireGuardVpnConfiguration>();
 
     /// <summary>
-    /// The browser-link values under the settings' placeholder names, as the VPN service maps them.
+    /// The browser-link values under the settings' placeholder names, mapped by the VPN service.
     /// </summary>
     private static WireGuardVpnConnectionData ConnectionData(Dictionary<string, string> handOver)
     {
-        var parameters = Settings().ParameterReplacement
-            .Where(p => handOver.ContainsKey(p.SamlName))
-            .Select(p =>
-            {
-                var value = new SecureString();
-                value.From(handOver[p.SamlName]);
-                return new WireGuardVpnConnectionParameter { Name = p.ConfigName, Value = value };
-            })
-            .ToList();
+        var vpnService = Di.Get<IVpnService<WireGuardVpnConfiguration, VpnConnectionProfileBase, VpnConfigurationChanged>>();
+        vpnService.Configure(Settings());
+        var parameters = vpnService.GetConnectionParameters(handOver.ToDictionary(p => p.Key, p => (JToken)p.Value));
         return new WireGuardVpnConnectionData { ConfigFileName = Template, Parameters = parameters, ServerAddress = IPAddress.Loopback.ToString() };
     }
 
@@ -200,84 +192,4 @@ public class VpnCollection
 {
     // The tests set the process-wide DependencyInjector and use the interface "telrevo".
     public const string Name = "VPN (global DI, WireGuard interface)";
-}
-
-/// <summary>
-/// The gateway's side of the tunnel: a wireguard-go interface on this machine listening on a free
-/// loopback port, with the client's key as its peer. Removed on Dispose.
-/// </summary>
-internal sealed class TestGateway : IDisposable
-{
-    private const string Interface = "vpntestgw";
-    private readonly string _clientKey = Tool("wg", "genkey");
-    private readonly string _serverKey = Tool("wg", "genkey");
-    private readonly int _port;
-
-    public TestGateway()
-    {
-        using (var udp = new UdpClient(0))
-        {
-            _port = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
-        }
-
-        var config = Path.GetTempFileName();
-        File.WriteAllText(config, $"[Interface]\nPrivateKey = {_serverKey}\nListenPort = {_port}\n\n" +
-                                  $"[Peer]\nPublicKey = {Tool("wg", "pubkey", _clientKey)}\nAllowedIPs = 10.66.0.2/32\n");
-        try
-        {
-            Tool("wireguard-go", Interface);
-            Tool("wg", $"setconf {Interface} {config}");
-            Tool("ip", $"link set up dev {Interface}");
-        }
-        finally
-        {
-            File.Delete(config);
-        }
-    }
-
-    /// <summary>
-    /// What the browser link would hand over for this gateway.
-    /// </summary>
-    public Dictionary<string, string> HandOverData() => new()
-    {
-        ["wireGuardIP"] = "10.66.0.2/24",
-        ["wireGuardEndpoint"] = $"{IPAddress.Loopback}:{_port}",
-        ["wireGuardAllowedIPs"] = "10.66.0.1/32",
-        ["wireGuardVpngwIp"] = "10.66.0.1",
-        ["wireGuardPrivateKey"] = _clientKey,
-        ["wireGuardServerPublicKey"] = Tool("wg", "pubkey", _serverKey)
-    };
-
-    public bool PeerHasHandshake() => Tool("wg", $"show {Interface} latest-handshakes").Split('\t').Last() != "0";
-
-    public void Dispose()
-    {
-        Tool("ip", $"link delete dev {Interface}", check: false);
-    }
-
-    internal static string Tool(string command, string arguments, string input = null, bool check = true)
-    {
-        var startInfo = new ProcessStartInfo(command, arguments)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            RedirectStandardInput = input != null
-        };
-        using var process = Process.Start(startInfo)!;
-        if (input != null)
-        {
-            process.StandardInput.WriteLine(input);
-            process.StandardInput.Close();
-        }
-
-        var output = process.StandardOutput.ReadToEnd();
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        if (check && process.ExitCode != 0)
-        {
-            throw new InvalidOperationException($"{command} {arguments}: {error}");
-        }
-
-        return output.Trim();
-    }
 }
