@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using TelviVia.Agent.Core.DependencyInjection;
 
@@ -16,15 +17,16 @@ public static class AgentHost
     public static readonly string BinDirectory = AppContext.BaseDirectory;
     /// <summary>
     /// A new container with the registrations Program.Main makes (other test collections replace
-    /// the process-wide one).
+    /// the process-wide one), then those of another platform's block when given.
     /// </summary>
-    public static void UseProgramServices()
+    public static void UseProgramServices(Action<IServiceCollection> platformRegistrations = null)
     {
         Environment.SetEnvironmentVariable("OPENCLOUD_AGENT_ENVIRONMENT", "development");
         Environment.SetEnvironmentVariable("OPENCLOUD_AGENT_EXECUTION_MODE", "soluble");
         DependencyInjector.Init();
         typeof(TelviVia.Agent.Soluble.UI.App).Assembly.GetType("TelviVia.Agent.Soluble.UI.Program")!
             .GetMethod("ConfigureDependencyInjection", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+        platformRegistrations?.Invoke(DependencyInjector.ServiceCollection);
         DependencyInjector.Build();
     }
 
@@ -156,11 +158,12 @@ public sealed class Desktop : IDisposable
 public sealed class StubServer : IDisposable
 {
     private readonly Process _process;
-    public readonly int Port = AgentHost.FreePort();
+    public readonly int Port;
     public readonly string DataDirectory = Directory.CreateTempSubdirectory("stub-server").FullName;
 
-    public StubServer(string extraArguments = "")
+    public StubServer(string extraArguments = "", int port = 0)
     {
+        Port = port == 0 ? AgentHost.FreePort() : port;
         _process = Process.Start(new ProcessStartInfo("dotnet",
             $"{Path.Combine(AgentHost.BinDirectory, "Security.StubServer.dll")} --urls https://127.0.0.1:{Port} --data {DataDirectory} {extraArguments}")
         {

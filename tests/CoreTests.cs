@@ -1,14 +1,22 @@
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Runtime.InteropServices;
+using Microsoft.Extensions.DependencyInjection;
+using TelviVia.Agent.Common.Windows;
 using TelviVia.Agent.Core.Crosscutting;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Executor;
 using TelviVia.Agent.Core.Ingest;
 using TelviVia.Agent.Core.Models.Payload;
 using TelviVia.Agent.Core.Services;
+using TelviVia.Agent.Core.Services.DeviceDomainInfo;
+using TelviVia.Agent.Core.Services.NetworkRenewal;
+using TelviVia.Agent.Core.Services.PlatformManager;
+using TelviVia.Agent.Core.Services.SystemUpdates;
 using TelviVia.Agent.Core.Services.OsQuery;
 using TelviVia.Agent.Soluble.Common;
+using TelviVia.Agent.Soluble.UI.ViewModels;
 using Xunit;
 
 namespace Security.Tests;
@@ -112,5 +120,48 @@ public class CoreTests
         new FilenameParser().Parse(filename, path);
 
         Assert.Equal((server, tag, wireGuard, server != null), (filename.ServerIp, filename.TelrevoTag, filename.UseWireGuard, filename.IsValid()));
+    }
+
+    /// <summary>
+    /// Program's Windows block on the send path, with a platform that answers Windows: the payload
+    /// waits for an active network renewal and goes once its end releases it. The server is down
+    /// until the renewal has been waiting a while, so a send that did not wait would fail.
+    /// </summary>
+    [Fact]
+    public async Task OnWindows_SendWaitsForTheNetworkRenewal_ThenReachesTheServer()
+    {
+        AgentHost.UseProgramServices(services =>
+        {
+            services.AddSingleton<IPlatformManager, WindowsPlatformManager>();
+            services.AddSingleton<ISystemUpdatesManager, WindowsSystemUpdatesManager>();
+            services.AddSingleton<IDeviceDomainInfoManager, WindowsDeviceDomainInfoManager>();
+            services.AddSingleton<INetworkRenewalService<NetworkRenewalType>, NetworkRenewalService>();
+        });
+        var port = AgentHost.FreePort();
+        await Di.Get<IServerManager>().ConfigureServers($"127.0.0.1:{port}");
+        var viewModel = Di.Get<SolubleViewModel>();
+
+        var renewal = Di.Get<INetworkRenewalService<NetworkRenewalType>>().Start(CancellationToken.None);
+        var send = viewModel.GatherAndSend();
+        await Task.Delay(TimeSpan.FromSeconds(12));
+        Assert.False(send.IsCompleted);
+        using var server = new StubServer(port: port);
+
+        Assert.True(await send);
+        Assert.True(renewal.IsCompleted);
+        Assert.True(await renewal);
+        Assert.Equal("WINDOWS", (string)Assert.Single(server.Received("payload"))["body"]!["TELREVO"]!["PLATFORM"]);
+    }
+
+    private sealed class WindowsPlatformManager : IPlatformManager
+    {
+        public string GetPlatformName() => OSPlatform.Windows.ToString();
+        public bool IsWindows() => true;
+        public bool IsMacOs() => false;
+        public bool IsLinux() => false;
+        // The osquery on this machine.
+        public string GetOsQueryInteractiveRelativeExecutablePath() => "osqueryd";
+        public string GetExecutableFilePath() => Environment.ProcessPath;
+        public bool IsOsPlatform(OSPlatform oSPlatform) => oSPlatform == OSPlatform.Windows;
     }
 }

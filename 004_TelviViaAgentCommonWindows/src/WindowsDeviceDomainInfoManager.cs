@@ -38,7 +38,7 @@ public class WindowsDeviceDomainInfoManager : IDeviceDomainInfoManager
 
         // Impersonation is on unless the execution mode variable equals "soluble", compared
         // case-insensitively; an unset variable therefore means impersonate.
-        var impersonate = !"soluble".Equals(Environment.GetEnvironmentVariable("VALRIVIK_AGENT_EXECUTION_MODE"), StringComparison.OrdinalIgnoreCase);
+        var impersonate = !"soluble".Equals(Environment.GetEnvironmentVariable("OPENCLOUD_AGENT_EXECUTION_MODE"), StringComparison.OrdinalIgnoreCase);
 
         var executorInput = new ScriptExecutorInput()
         {

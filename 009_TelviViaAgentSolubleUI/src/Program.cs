@@ -19,6 +19,7 @@ using TelviVia.Agent.Core.Services.Globalization;
 using TelviVia.Agent.Core.Services.Ingest;
 using TelviVia.Agent.Core.Services.LocalProxy;
 using TelviVia.Agent.Core.Services.NetworkCharacterization;
+using TelviVia.Agent.Core.Services.NetworkRenewal;
 using TelviVia.Agent.Core.Services.NetworkScanner;
 using TelviVia.Agent.Core.Services.OsQuery;
 using TelviVia.Agent.Core.Services.Payload.Commands;
@@ -472,6 +473,7 @@ internal class Program
             DependencyInjector.ServiceCollection.AddSingleton<ISessionDataManager, WindowsSessionDataManager>();
             DependencyInjector.ServiceCollection.AddScoped<IWireGuardEmbeddedService, WindowsWireGuardEmbeddedService>();
             DependencyInjector.ServiceCollection.AddScoped<ITunnelServiceWrapper, TunnelServiceWrapper>();
+            DependencyInjector.ServiceCollection.AddSingleton<INetworkRenewalService<NetworkRenewalType>, NetworkRenewalService>();
             return;
         }
 
