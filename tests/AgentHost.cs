@@ -53,6 +53,23 @@ public static class AgentHost
         return path;
     }
 
+    /// <summary>
+    /// The agent's folder again (hard links) at a path with spaces, its osqueryd not executable, as
+    /// an unpacked download is; returns the executable under the given file name there.
+    /// </summary>
+    public static string AgentExecutableInFolderWithSpaces(string fileName)
+    {
+        var folder = Directory.CreateTempSubdirectory("agent folder ").FullName;
+        Process.Start("cp", new[] { "-al", Path.Combine(BinDirectory, "."), folder })!.WaitForExit();
+        var osqueryd = Path.Combine(folder, "osqueryd");
+        File.Delete(osqueryd);
+        File.Copy(Path.Combine(BinDirectory, "osqueryd"), osqueryd);
+        File.SetUnixFileMode(osqueryd, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
+        var path = Path.Combine(folder, fileName);
+        File.Copy(Path.Combine(BinDirectory, "TelviVia.Agent.Soluble.UI"), path);
+        return path;
+    }
+
     public static Process Start(string executable, string arguments, IDictionary<string, string> environment = null)
     {
         var info = new ProcessStartInfo(executable, arguments);

@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.Net.NetworkInformation;
 using Newtonsoft.Json.Linq;
+using TelviVia.Agent.Core.Configuration;
+using TelviVia.Agent.Core.Configuration.Models;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Soluble.UI.ViewModels;
 using Xunit;
@@ -15,7 +18,7 @@ public class SolubleTests
 {
     // Points inside the fixed-size windows (from their top-left corner) where the buttons are.
     private static readonly (int x, int y) PolicyAccept = (501, 399), PolicyDecline = (423, 399), SolubleClose = (224, 211),
-        PrivilegesCancel = (154, 159);
+        PrivilegesCancel = (154, 159), PrivilegesAccept = (254, 159);
     private const string SolubleWindowTitle = "TelreVo Agent Soluble";
     private const string TermsTitleFromServer = "Terms of use";
 
@@ -104,13 +107,52 @@ public class SolubleTests
         Assert.Empty(server.Received("terms"));
     }
 
+    /// <summary>
+    /// As root, Accept relaunches the agent through sudo; the relaunched copy goes on, and this
+    /// copy ends once the password is taken, not when the relaunched copy ends. Launched with
+    /// cdn, so the relaunched copy stops no other copy.
+    /// </summary>
+    [Fact]
+    public void WireGuardMode_WithoutRoot_AcceptRelaunchesElevated_AndThisCopyEnds()
+    {
+        using var server = new StubServer();
+        using var desktop = new Desktop();
+        var environment = desktop.Environment;
+        environment["HOME"] = Path.GetTempPath();
+        var fileName = $"telrevo-agent-soluble_{server.FileNameServer}_SUDO_wg";
+        File.WriteAllText("/etc/sudoers.d/security-tests", "nobody ALL=(ALL) NOPASSWD: ALL\n");
+        try
+        {
+            using var agent = AgentHost.Start("setpriv",
+                $"--reuid=nobody --regid=nogroup --clear-groups {AgentHost.AgentExecutable(fileName)} cdn {Path.GetTempFileName()}", environment);
+
+            desktop.Click(desktop.WaitWindow("Administrator privileges"), PrivilegesAccept.x, PrivilegesAccept.y);
+
+            Assert.NotNull(desktop.WaitWindow(TermsTitleFromServer));
+            Assert.True(agent.WaitForExit(30000));
+        }
+        finally
+        {
+            File.Delete("/etc/sudoers.d/security-tests");
+            // Not Kill(true): that stops the process first, and sudo, seeing it stopped, stops too.
+            foreach (var elevated in Process.GetProcessesByName(fileName))
+            {
+                elevated.Kill();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Run from a folder whose path has spaces, with osqueryd not yet executable: the agent makes
+    /// it executable and gathers with it.
+    /// </summary>
     [Fact]
     public void NoGui_SendsThisMachinesInventory_WithTheFileNameTag()
     {
         using var server = new StubServer();
         var environment = TempEnvironment(out var temp);
 
-        Assert.Equal(0, AgentHost.Run(AgentHost.AgentExecutable($"telrevo-agent-soluble_{server.FileNameServer}_FILETAG"), "--nogui", environment));
+        Assert.Equal(0, AgentHost.Run(AgentHost.AgentExecutableInFolderWithSpaces($"telrevo-agent-soluble_{server.FileNameServer}_FILETAG"), "--nogui", environment));
 
         var lines = File.ReadAllLines(SilentLog(temp));
         Assert.StartsWith("START", lines[0]);
@@ -160,6 +202,18 @@ public class SolubleTests
         Assert.Equal(0, AgentHost.Run(AgentHost.AgentExecutable("TelviVia.Agent.Soluble.UI"), "onnacsoluble:%7B%22user%22%3A%22u%22%7D"));
 
         Assert.Equal("%7B%22user%22%3A%22u%22%7D", File.ReadAllText("/tmp/onnacsoluble"));
+
+        // A handoff that cannot be written still ends this copy, with no window of its own.
+        File.Delete("/tmp/onnacsoluble");
+        Directory.CreateDirectory("/tmp/onnacsoluble");
+        try
+        {
+            Assert.Equal(0, AgentHost.Run(AgentHost.AgentExecutable("TelviVia.Agent.Soluble.UI"), "onnacsoluble:x", timeoutSeconds: 30));
+        }
+        finally
+        {
+            Directory.Delete("/tmp/onnacsoluble");
+        }
     }
 
     [Fact]
@@ -175,6 +229,18 @@ public class SolubleTests
         Assert.True(first.WaitForExit(30000));
         Assert.False(second.HasExited);
         second.Kill(true);
+    }
+
+    [Fact]
+    public async Task GatherAndSend_NoQueryForThisPlatform_EndsAsNotSent()
+    {
+        AgentHost.UseProgramServices();
+        Di.Get<IServiceConfigurationManager>().Get<OsQueryConfiguration>().Queries.ForEach(q => q.AvailablePlatforms = "OTHER");
+        var viewModel = Di.Get<SolubleViewModel>();
+
+        Assert.False(await viewModel.GatherAndSend());
+        Assert.Equal(TelviVia.Agent.Soluble.UI.Resources.ViewModels.SolubleViewModel.TextFail, viewModel.StateText);
+        Assert.True(viewModel.CloseButtonIsVisible);
     }
 
     [Fact]

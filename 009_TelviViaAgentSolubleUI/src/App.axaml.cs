@@ -31,7 +31,6 @@ namespace TelviVia.Agent.Soluble.UI;
 
 public class App : Application
 {
-  private const string UnmountDiskScriptPathOsx = "/tmp/unmountSolubleAgentDisk.sh";
   private const string AcceptEulaParameterName = "accepteula";
   private const string CdnParameterName = "cdn";
   private const string SolubleDesktopFileName = "telrevoagentsoluble.desktop";
@@ -481,9 +480,11 @@ MimeType=x-scheme-handler/onnacsoluble;
     if (_platformManager.IsMacOs())
     {
       // The eject script sleeps 5 seconds so this process can exit before the disk image is
-      // unmounted; nohup keeps it running afterwards.
-      File.WriteAllText(UnmountDiskScriptPathOsx, "sleep 5\nhdiutil eject /Volumes/TelreVoAgentSoluble\nhdiutil eject /Volumes/FastTelreVoAgentSoluble");
-      _processExecutor.Execute("nohup", "sh " + UnmountDiskScriptPathOsx, waitForExit: false);
+      // unmounted; nohup keeps it running afterwards. It is a new temp file of this user's alone,
+      // so no other user can plant or swap it.
+      var unmountDiskScriptPathOsx = Path.GetTempFileName();
+      File.WriteAllText(unmountDiskScriptPathOsx, "sleep 5\nhdiutil eject /Volumes/TelreVoAgentSoluble\nhdiutil eject /Volumes/FastTelreVoAgentSoluble");
+      _processExecutor.Execute("nohup", $"sh \"{unmountDiskScriptPathOsx}\"", waitForExit: false);
     }
     else if (_platformManager.IsLinux() && IsAdministrator() && File.Exists(DesktopFilePath))
     {

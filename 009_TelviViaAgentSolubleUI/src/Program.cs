@@ -57,7 +57,6 @@ namespace TelviVia.Agent.Soluble.UI;
 internal class Program
 {
     public const string SolubleAgentVolumeName = "TelreVoAgentSoluble";
-    private const string GetFileNameScriptPathOsx = "/tmp/getTelreVoAgentSolubleFileNameFromVolumes.sh";
     private const string NOGUI_LOG_FILE = "Vallara_agent_soluble_silent.log";
     
     public static void Main(string[] args)
@@ -157,6 +156,11 @@ internal class Program
         catch (Exception ex) 
         {
             logger.LogException(ex);
+            // A link or tunnel launch that failed is still only a helper copy: it ends here too.
+            if (args.Length > 0)
+            {
+                return;
+            }
         }
 
 
@@ -190,11 +194,15 @@ internal class Program
             // Asks the disk image tool for its mounted images and prints the image path of the
             // last mounted image whose name matches the agent's disk image, so the server details
             // can come from the image name rather than from the app bundle path.
-            File.WriteAllText(GetFileNameScriptPathOsx, "hdiutil info -plist | awk '/<key>image-path<\\/key>/ {getline; if ($0 ~ /telrevo-agent-soluble.*\\.dmg/) dmg=$0} /<key>mount-point<\\/key>/ {getline; if (dmg) print dmg; dmg=\"\"}' | tail -n1 | sed -E 's|<[^>]+>||g'");
-            processExecutor.Execute("chmod", $"+x {GetFileNameScriptPathOsx}");
+            // The script goes to a new temp file of this user's alone, so no other user can plant
+            // or swap it between the write and the run.
+            var getFileNameScriptPathOsx = Path.GetTempFileName();
+            File.WriteAllText(getFileNameScriptPathOsx, "hdiutil info -plist | awk '/<key>image-path<\\/key>/ {getline; if ($0 ~ /telrevo-agent-soluble.*\\.dmg/) dmg=$0} /<key>mount-point<\\/key>/ {getline; if (dmg) print dmg; dmg=\"\"}' | tail -n1 | sed -E 's|<[^>]+>||g'");
+            processExecutor.Execute("chmod", $"+x \"{getFileNameScriptPathOsx}\"");
             // Item2 is taken as the script's output; the plist string tags are stripped in case
             // the sed step leaves any, so the parser sees a bare path.
-            soluciondName = processExecutor.Execute("sh", $"{GetFileNameScriptPathOsx}").Item2.Replace("<string>", "").Replace("</string>","");
+            soluciondName = processExecutor.Execute("sh", $"\"{getFileNameScriptPathOsx}\"").Item2.Replace("<string>", "").Replace("</string>","");
+            File.Delete(getFileNameScriptPathOsx);
         }
         else
         {
@@ -259,7 +267,7 @@ internal class Program
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
             var osqueryExecutablePath = Path.Combine(currentLocation, "osqueryd");
-            processExecutor.Execute("chmod", $"+x {osqueryExecutablePath}");
+            processExecutor.Execute("chmod", $"+x \"{osqueryExecutablePath}\"");
         }
 
         // Without --nogui the desktop window runs and Main returns only when it closes.

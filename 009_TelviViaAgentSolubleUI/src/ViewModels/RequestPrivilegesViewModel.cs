@@ -74,8 +74,9 @@ namespace TelviVia.Agent.Soluble.UI.ViewModels
             }
             else if (_platformManager.IsLinux())
             {
-                // -E keeps the caller's environment under sudo.
-                var sudoCommand = $"sudo -E {filePath}";
+                // -E keeps the caller's environment under sudo; -b runs the app in the background
+                // once the password is taken, so this copy does not wait for it to end.
+                var sudoCommand = $"sudo -E -b {filePath}";
                 if (!string.IsNullOrEmpty(CdnScript))
                 {
                     sudoCommand = $"{sudoCommand} cdn '{EscapeShellSingleQuoted(CdnScript)}'";
@@ -83,8 +84,8 @@ namespace TelviVia.Agent.Soluble.UI.ViewModels
 
                 // The whole sudo line is one double-quoted -c argument, so its quotes are escaped
                 // once more. It waits up to five minutes, which leaves room for the password
-                // prompt.
-                _processExecutor.Execute("/bin/bash", $"-c \"{EscapeArgumentContent(sudoCommand)}\"", true, TimeSpan.FromMinutes(5), true, false, true, null);
+                // prompt; the app's output goes elsewhere, so its pipes do not hold the wait.
+                _processExecutor.Execute("/bin/bash", $"-c \"{EscapeArgumentContent(sudoCommand)} >/dev/null 2>&1\"", true, TimeSpan.FromMinutes(5), true, false, true, null);
             }
             else if (_platformManager.IsMacOs())
             {

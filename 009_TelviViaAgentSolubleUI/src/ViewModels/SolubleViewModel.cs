@@ -131,9 +131,9 @@ public class SolubleViewModel : ReactiveObject
                 x.AvailablePlatforms.Contains(_platformManager.GetPlatformName()));
             
             // Integer division: with 3 queries each adds 33, so the bar ends at 99; with 7 it ends
-            // at 98. If no query matches the platform, Count() is zero and this throws
-            // DivideByZeroException before any query runs.
-            var percentageOfProgress = MaximumProgressBarValue / queries.Count();
+            // at 98. If no query matches the platform, nothing is gathered and the empty payload
+            // ends as not sent.
+            var percentageOfProgress = MaximumProgressBarValue / Math.Max(queries.Count(), 1);
 
             var queryResultDictionary = new Dictionary<string, OsQueryResult>();
 
@@ -232,7 +232,8 @@ public class SolubleViewModel : ReactiveObject
             };
 
             var sendResult = await _ingestionProcessor.SendGatheredInfoAsync(fullPayload, AvailableProcessorEnum.INTERACTIVE_ADD_TO_DATABASE);
-            timer.Dispose();
+            // Waits for a tick still running, so none moves the bar after it is pinned below.
+            await timer.DisposeAsync();
             ProgressBarValue = MaximumProgressBarValue;
             CloseButtonIsVisible = true;
             SuccessfullySentPayload = sendResult.success;
