@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Executor;
 using TelviVia.Agent.Core.Services;
@@ -23,6 +24,7 @@ public class GrpcTests : IDisposable
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
     private readonly List<IDisposable> _servers = new();
+    private readonly CriticalLog _log = new();
 
     public GrpcTests()
     {
@@ -30,7 +32,7 @@ public class GrpcTests : IDisposable
         // instance through Di, as the programs that host them set it up.
         DependencyInjector.Init();
         var services = DependencyInjector.ServiceCollection;
-        services.AddLogging();
+        services.AddLogging(builder => builder.AddProvider(_log));
         services.AddSingleton<IPlatformManager, PlatformManager>();
         services.AddTransient<IProcessExecutor, ProcessExecutor>();
         services.AddTransient<IProcess, ProcessWrapper>();
@@ -69,6 +71,11 @@ public class GrpcTests : IDisposable
         // The client stamps the process owner on the request; the callback saw it.
         Assert.Equal(Environment.UserName, received.RequestUserName);
         Assert.True(connected());
+
+        // A second server on the port in use does not start, and logs why.
+        using var second = new ServiceGrpcServer();
+        second.Start(port);
+        Assert.Contains(_log.Messages, m => m.Contains($":{port}"));
     }
 
     [Fact]
@@ -93,6 +100,11 @@ public class GrpcTests : IDisposable
         // The UI server answers with the owner of its process.
         Assert.Equal(Environment.UserName, response.ResponseUserName);
         Assert.True(connected());
+
+        // A second server on the port in use does not start, and logs why.
+        using var second = new UiGrpcServer();
+        second.Start(port);
+        Assert.Contains(_log.Messages, m => m.Contains($":{port}"));
     }
 
     [Fact]
@@ -154,7 +166,7 @@ public class GrpcTests : IDisposable
         configure(server);
         var port = AgentHost.FreePort();
         server.Start(port);
-        // Start does not wait for Kestrel to listen.
+        // Start returns once Kestrel listens; the probe checks that it does.
         for (var i = 0; i < 100; i++)
         {
             try
@@ -180,6 +192,22 @@ public class GrpcTests : IDisposable
         client.Initialize(IPAddress.Loopback.ToString(), port);
         connected = () => state;
         return client;
+    }
+
+    /// <summary>Keeps what is logged at Critical, the level of LogException.</summary>
+    private sealed class CriticalLog : ILoggerProvider, ILogger
+    {
+        public readonly List<string> Messages = new();
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => logLevel == LogLevel.Critical;
+        public void Dispose() { }
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+        {
+            if (IsEnabled(logLevel))
+                lock (Messages) Messages.Add(formatter(state, exception));
+        }
     }
 }
 

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Runtime.InteropServices;
@@ -56,7 +57,9 @@ public class ServiceGrpcServer : ValriVikAgentRemoteService.ValriVikAgentRemoteS
             _webApplication = webApplicationBuilder.Build();
             _webApplication.MapGrpcService<ServiceGrpcServer>();
 
-            _webApplication.RunAsync(baseAddress);
+            _webApplication.Urls.Add(baseAddress);
+            _webApplication.StartAsync().GetAwaiter().GetResult();
+            _webApplication.WaitForShutdownAsync();
         }
         catch (Exception e)
         {

@@ -125,8 +125,7 @@ public class UiGrpcClientManager : IUiGrpcClientManager
         if (_client == null)
             return IsUiGrpcServerActiveResponse.CreateInstance("Grpc client not available");
         
-        // catchExceptions is not forwarded, so the wrapped client always catches here.
-        return await _client.IsUiGrpcServerActive(request, timeout);
+        return await _client.IsUiGrpcServerActive(request, timeout, catchExceptions);
     }
 
     public async Task<UiLoggerChangedResponse> UiLoggerChanged(UiLoggerChangedRequest request, TimeSpan timeout)

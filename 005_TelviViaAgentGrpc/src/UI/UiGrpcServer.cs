@@ -2,6 +2,7 @@ using Grpc.Core;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Logging;
@@ -64,7 +65,9 @@ public class UiGrpcServer : ValriVikAgentRemoteUi.ValriVikAgentRemoteUiBase, IUi
 
             _webApplication = builder.Build();
             _webApplication.MapGrpcService<UiGrpcServer>();
-            _webApplication.RunAsync(url);
+            _webApplication.Urls.Add(url);
+            _webApplication.StartAsync().GetAwaiter().GetResult();
+            _webApplication.WaitForShutdownAsync();
         }
         catch (Exception e)
         {

@@ -43,6 +43,12 @@ public class UiGrpcWatchDog : BaseGrpcWatchDog, IUiGrpcWatchDog
     /// </summary>
     private bool _serviceGrpcMessageReceived;
 
+    /// <summary>
+    /// Id of the base loop's own ping of this interface server; that ping is not the service's
+    /// call-back.
+    /// </summary>
+    private string _ownPingId;
+
     private bool _serviceAvailable;
 
     public bool ServiceAvailable
@@ -82,8 +88,9 @@ public class UiGrpcWatchDog : BaseGrpcWatchDog, IUiGrpcWatchDog
 
     protected override async Task<IGrpcResponseCommon> IsGrpcServerActiveRequestAsync()
     {
+        _ownPingId = Guid.NewGuid().ToString();
         return await _uiGrpcClient.IsUiGrpcServerActive(
-            new IsUiGrpcServerActiveRequest { Id = Guid.NewGuid().ToString() }, TimeSpan.FromSeconds(GrpcWatchDogConfiguration.ServerResponseTimeoutInSeconds), true);
+            new IsUiGrpcServerActiveRequest { Id = _ownPingId }, TimeSpan.FromSeconds(GrpcWatchDogConfiguration.ServerResponseTimeoutInSeconds), true);
     }
 
     public async Task CheckServiceGrpcServerStatus(CancellationToken cancellationToken)
@@ -165,7 +172,8 @@ public class UiGrpcWatchDog : BaseGrpcWatchDog, IUiGrpcWatchDog
         IsUiGrpcServerActiveResponse
             response = IsUiGrpcServerActiveResponse.CreateInstance();
         response.ResponseCommon.Succeeded = true;
-        _serviceGrpcMessageReceived = true;
+        if (request.Id != _ownPingId)
+            _serviceGrpcMessageReceived = true;
 
         return Task.FromResult(response);
     }
