@@ -8,6 +8,8 @@ using TelviVia.Agent.Core.Crosscutting;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Executor;
 using TelviVia.Agent.Core.Ingest;
+using TelviVia.Agent.Core.Models;
+using TelviVia.Agent.Core.Models.OsQuery;
 using TelviVia.Agent.Core.Models.Payload;
 using TelviVia.Agent.Core.Services;
 using TelviVia.Agent.Core.Services.DeviceDomainInfo;
@@ -104,6 +106,31 @@ public class CoreTests
         var error = Assert.IsType<PayloadErrorResult>(await Reply("{\"RESULT\":\"error\",\"MESSAGE\":\"bad\"}", "application/json").ReadAsJsonAsync<PayloadUploadResult>());
         Assert.Equal("bad", error.Message);
         Assert.Null(await Reply("<html/>", "text/plain").ReadAsJsonAsync<PayloadUploadResult>());
+        Assert.Null(await new ByteArrayContent([]).ReadAsJsonAsync<PayloadUploadResult>());
+    }
+
+    /// <summary>
+    /// A payload queued for resend goes out before the new one, and the after-send callback is
+    /// told of each with its own outcome.
+    /// </summary>
+    [Fact]
+    public async Task Send_ResendsAQueuedPayloadFirst_AndTellsTheCallbackOfEach()
+    {
+        AgentHost.UseProgramServices();
+        using var server = new StubServer();
+        await Di.Get<IServerManager>().ConfigureServers($"127.0.0.1:{server.Port}");
+        var processor = Di.Get<IIngestionProcessor>();
+        static FullPayload Payload() => new() { QueryResults = new() { ["SYSTEM"] = new OsQueryResult { Results = [new() { ["HOSTNAME"] = "h" }] } } };
+        var queued = Payload();
+        Assert.True((await processor.SendGatheredInfoAsync(queued, AvailableProcessorEnum.Full)).success);
+        processor.AddPendingPayloadDueToScripts(queued);
+        var told = new List<(bool, FullPayload)>();
+        processor.ConfigureCallbacks(null, (result, payload) => { told.Add((result.success, payload)); return Task.CompletedTask; });
+
+        var next = Payload();
+        Assert.True((await processor.SendGatheredInfoAsync(next, AvailableProcessorEnum.Full)).success);
+
+        Assert.Equal(new[] { (true, queued), (true, next) }, told);
     }
 
     [Theory]

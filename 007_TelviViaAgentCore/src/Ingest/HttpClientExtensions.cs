@@ -44,8 +44,8 @@ namespace TelviVia.Agent.Core.Ingest
                 string text = await content.ReadAsStringAsync();
                 // Lower-cased substring checks, so parameters such as a charset still match
                 // application/json; text/html only matches with exactly "; charset=utf-8". A
-                // response with no content type makes ContentType null and throws here.
-                if (content.Headers.ContentType.ToString().ToLower().Contains("application/json") || content.Headers.ContentType.ToString().ToLower().Contains("application/x-compressed") || content.Headers.ContentType.ToString().ToLower().Contains("text/html; charset=utf-8"))
+                // response with no content type is not accepted.
+                if (content.Headers.ContentType != null && (content.Headers.ContentType.ToString().ToLower().Contains("application/json") || content.Headers.ContentType.ToString().ToLower().Contains("application/x-compressed") || content.Headers.ContentType.ToString().ToLower().Contains("text/html; charset=utf-8")))
                 {
                     // PayloadSuccessConverter takes part in every deserialization through this
                     // method.

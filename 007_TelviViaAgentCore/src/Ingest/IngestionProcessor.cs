@@ -221,8 +221,8 @@ public class IngestionProcessor : IIngestionProcessor
                     _logger.LogInformation("Sending a pending payload due to script execution");
                     // A pending payload goes straight to the internal send. It gets no new header
                     // and does not trigger the before-send callbacks.
-                    var (wasProperlySent, _, _) = await SendGatheredInfoInternalAsync(pendingPayload);
-                    if (wasProperlySent)
+                    var pendingResult = await SendGatheredInfoInternalAsync(pendingPayload);
+                    if (pendingResult.wasProperlySent)
                     {
                         _logger.LogInformation("Resend of payload due to scripts change has been successfully sent");
                         _pendingPayloadsDueToScripts.RemoveAt(i);
@@ -233,7 +233,7 @@ public class IngestionProcessor : IIngestionProcessor
                             "Resend of payload due to scripts change has failed. The agent will try to send this payload in the next information sent to the server");
                     }
 
-                    _afterSendingPayloadCallback?.Invoke(result, fullPayload);
+                    _afterSendingPayloadCallback?.Invoke(pendingResult, pendingPayload);
                 }
             }
 
