@@ -270,7 +270,12 @@ public class IngestionProcessor : IIngestionProcessor
                 LostPayloadTypes.Add(new LostEvent { Name = fullPayload.IngestTriggerType.ToString(), Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds() });
             }
 
-            _afterSendingPayloadCallback?.Invoke(result, fullPayload);
+            if (_afterSendingPayloadCallback != null)
+            {
+                // Each subscriber's task is awaited, as with the before-send callbacks above.
+                await Task.WhenAll(_afterSendingPayloadCallback.GetInvocationList()
+                    .Cast<Func<(bool, List<Server>, PayloadUploadResult), FullPayload, Task>>().Select(callback => callback(result, fullPayload)));
+            }
 
             _logger.LogInformation($"Finalizing the sending of the payload of type {ingestionTriggerType}");
         }
@@ -634,12 +639,12 @@ public class IngestionProcessor : IIngestionProcessor
                             }
                             else if (innerException.Message.Contains(ServerTimeoutExceptionMessage))
                             {
-                                if (!string.IsNullOrEmpty(ingestionConfiguration.ProxyUrl)
-                                    && !string.IsNullOrEmpty(ingestionConfiguration.ProxyUsername)
-                                    && !string.IsNullOrEmpty(ingestionConfiguration.ProxyPassword))
+                                if (!string.IsNullOrEmpty(_ingestionConfiguration.ProxyUrl)
+                                    && !string.IsNullOrEmpty(_ingestionConfiguration.ProxyUsername)
+                                    && !string.IsNullOrEmpty(_ingestionConfiguration.ProxyPassword))
                                 {
                                     _logger.LogWarning(
-                                        $"Unable to reach the server, the data specified for proxy use is probably invalid. Server domain/ip: {currentServer.Address}. Proxy URL: {ingestionConfiguration.ProxyUrl}");
+                                        $"Unable to reach the server, the data specified for proxy use is probably invalid. Server domain/ip: {currentServer.Address}. Proxy URL: {_ingestionConfiguration.ProxyUrl}");
                                 }
                                 else
                                 {
@@ -727,12 +732,12 @@ public class IngestionProcessor : IIngestionProcessor
 
         if (_platformManager.IsMacOs())
         {
-            return Path.Combine("Library", "Logs", directoryName);
+            return Path.Combine("/", "Library", "Logs", directoryName);
         }
         
         if (_platformManager.IsLinux())
         {
-            return Path.Combine("var", "log", directoryName);
+            return Path.Combine("/", "var", "log", directoryName);
         }
         
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), directoryName);
