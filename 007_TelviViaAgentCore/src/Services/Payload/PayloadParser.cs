@@ -372,7 +372,7 @@ public class PayloadParser : IPayloadParser
     private static LogLevel? StringToLogLevel(string? logLevel)
     {
         if (logLevel == null) return null;
-        LogLevel result = logLevel.ToUpper() switch
+        LogLevel result = logLevel.ToUpperInvariant() switch
         {
             "TRACE" => LogLevel.Trace,
             "DEBUG" => LogLevel.Debug,

@@ -58,8 +58,8 @@ namespace TelviVia.Agent.Core.Services.Payload
         }
 
         /// <summary>
-        /// Returns true only when both gathering and sending succeed; the lost list is cleared only
-        /// then, so a failed attempt keeps it for the next reconnection.
+        /// Returns true only when both gathering and sending succeed; the sent lost events are removed
+        /// only then, so a failed attempt keeps them for the next reconnection.
         /// </summary>
         private async Task<bool> Recover()
         {
@@ -67,10 +67,11 @@ namespace TelviVia.Agent.Core.Services.Payload
 
             if (succeeded)
             {
+                var lostEvents = GetLostEvents();
                 // Add throws if the gathered results already hold a "RECOVER" key.
                 fullPayload.QueryResults.Add("RECOVER", new Models.OsQuery.OsQueryResult
                 {
-                    Results = GetLostEvents()
+                    Results = lostEvents
                 });
 
                 bool recoverSent = (await _ingestionProcessor.SendGatheredInfoAsync(fullPayload, AvailableProcessorEnum.Recover)).success;
@@ -78,9 +79,9 @@ namespace TelviVia.Agent.Core.Services.Payload
                 if (recoverSent)
                 {
                     _logger.LogInformation("Successfully sent a recover payload");
-                    // Cleared after the send, so events lost while the send was in flight are
-                    // dropped with the rest.
-                    _ingestionProcessor.LostPayloadTypes.Clear();
+                    // Only the events sent are removed, so events lost while the send was in flight
+                    // are kept for the next recovery.
+                    _ingestionProcessor.LostPayloadTypes.RemoveRange(0, lostEvents.Count);
                     return true;
                 }
                 else
