@@ -93,31 +93,35 @@ namespace TelviVia.Agent.Core.Gather
             try
             {
                 // ParallelMode here is read from the configuration held before the refresh below,
-                // so a mode change takes effect from the next gather.
-                if (!_osQueryConfiguration.ParallelMode)
+                // so a mode change takes effect from the next gather. With none held yet, the
+                // gather runs serially.
+                if (_osQueryConfiguration?.ParallelMode != true)
                 {
                     // In serial mode only one pending gather per trigger type is kept. A second
                     // request of the same type is dropped while the first is still waiting or
                     // running up to the point of acquiring the semaphore.
-                    if (_gathersWaitingList.Contains(gatherTrigger))
+                    lock (_gathersWaitingList)
                     {
-                        _logger.LogWarning($"The gather {gatherTrigger} has been discarded for having the same type in queue.");
-                        return gatherResult;
+                        if (_gathersWaitingList.Contains(gatherTrigger))
+                        {
+                            _logger.LogWarning($"The gather {gatherTrigger} has been discarded for having the same type in queue.");
+                            return gatherResult;
+                        }
+                        _gathersWaitingList.Add(gatherTrigger);
                     }
-                    _gathersWaitingList.Add(gatherTrigger);
                     var gatherWaitingResult = await _gatherSemaphore.WaitAsync(TimeSpan.FromMinutes(GatherSemaphoreTimeoutInMinutes));
                     if (!gatherWaitingResult)
                     {
                         _logger.LogWarning($"The gather cannot be executed in the timeout. Another gather is under execution and this one is discarded. gatherTrigger: {gatherTrigger}");
                         // The trigger is removed on both the timeout path and the acquired path,
                         // so the waiting list never holds a trigger that is no longer waiting.
-                        _gathersWaitingList.Remove(gatherTrigger);
+                        lock (_gathersWaitingList) _gathersWaitingList.Remove(gatherTrigger);
                         return gatherResult;
                     }
                     // The flag ensures the finally block releases only a semaphore this call
                     // actually took. Parallel mode never takes it.
                     semaphoreAcquired = true;
-                    _gathersWaitingList.Remove(gatherTrigger);
+                    lock (_gathersWaitingList) _gathersWaitingList.Remove(gatherTrigger);
                 }
 
                 var gatherEventId = Guid.NewGuid();
@@ -179,7 +183,7 @@ namespace TelviVia.Agent.Core.Gather
             var hasCustomOsQueries = osQueries != null;
             // retrieve config if not set
             osQueries ??= _osQueryConfiguration.Queries.Where(q =>
-                q.AvailableProcessors.Contains(gatherTrigger.ToString(), StringComparison.InvariantCultureIgnoreCase)).ToList();
+                q.AvailableProcessors.Split(',', StringSplitOptions.TrimEntries).Contains(gatherTrigger.ToString(), StringComparer.InvariantCultureIgnoreCase)).ToList();
 
             if (osQueries.Count == 0)
             {
@@ -206,8 +210,9 @@ namespace TelviVia.Agent.Core.Gather
                 // Special case for windows update: while the service is running the query is skipped and placeholder data is sent
                 if (osQuery.Entity == "SYSTEM_UPDATES" && _platformManager.IsWindows())
                 {
+                    using var wuauserv = new ServiceController("wuauserv");
                     var winUpdateService = new [] {
-                        new ServiceController("wuauserv")
+                        wuauserv
                     };
                     var winUpdateRunning = winUpdateService.Where(s => s.Status == ServiceControllerStatus.Running);
                     if (winUpdateRunning.Any()) 
@@ -394,7 +399,7 @@ namespace TelviVia.Agent.Core.Gather
                 using var serviceScope = _serviceProvider.CreateScope();
                 var osQueryService = serviceScope.ServiceProvider.GetRequiredService<IInteractiveOsQueryService>();
                 // the timeout policy to make the Polly policy to throw a TimeoutRejectedException
-                var timeoutPolicy = Policy.TimeoutAsync(TimeSpan.FromSeconds(OsqueryExecutionTimeoutInSeconds));
+                var timeoutPolicy = Policy.TimeoutAsync(TimeSpan.FromSeconds(OsqueryExecutionTimeoutInSeconds), TimeoutStrategy.Pessimistic);
                 // the retry policy because some times we are bloqued if we execute a query and it is still running
                 var retryPolicy = Policy
                     .HandleResult<OsQueryResult>(osQueryResult =>
