@@ -151,6 +151,9 @@ public abstract class EventManagerBase
     /// </summary>
     public async Task CheckChanges(bool runOneTime = false)
     {
+        // The loop keeps the source it started with, so a StartCheck after StopEvent cannot keep
+        // it running.
+        var internalCancellationTokenSource = InternalCancellationTokenSource;
         do
         {
             try
@@ -182,7 +185,7 @@ public abstract class EventManagerBase
                     // Cancelling the internal source during this wait raises
                     // TaskCanceledException, which ends the loop instead of waiting out the
                     // interval.
-                    await Task.Delay(TimeSpan.FromSeconds(IntervalBetweenChecksInSeconds), InternalCancellationTokenSource.Token);
+                    await Task.Delay(TimeSpan.FromSeconds(IntervalBetweenChecksInSeconds), internalCancellationTokenSource.Token);
                 }
             }
             catch (TaskCanceledException)
@@ -221,7 +224,7 @@ public abstract class EventManagerBase
             {
                 break;
             }
-        } while (!CancellationToken.IsCancellationRequested && !InternalCancellationTokenSource.IsCancellationRequested);
+        } while (!CancellationToken.IsCancellationRequested && !internalCancellationTokenSource.IsCancellationRequested);
     }
 
     /// <summary>
@@ -236,7 +239,16 @@ public abstract class EventManagerBase
         // the same moment.
         while (_sendingPayload)
         {
-            await Task.Delay(TimeSpan.FromSeconds(1), CancellationToken);
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(1), CancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // This caller leaves the queue without reaching the finally below.
+                _payloadsToSend--;
+                throw;
+            }
         }
 
         _sendingPayload = true;
@@ -269,15 +281,16 @@ public abstract class EventManagerBase
                     return;
                 }
 
-                // Recorded before sending, so a failed send still counts as the last payload for
-                // the duplicate check; its time stays at the last successful send.
-                _lastSentPayload = gatherResult.payload.Clone();
+                // Copied before sending, as the send adds its header and tags; it becomes the last
+                // payload for the duplicate check only once the send succeeds.
+                var payloadToSend = gatherResult.payload.Clone();
 
                 (var ingestResult, var _) = await IngestionProcessor.SendGatheredInfoAsync(gatherResult.payload, ProcessorEnum);
 
                 if (ingestResult)
                 {
                     _lastSentPayloadDateTime = DateTime.UtcNow;
+                    _lastSentPayload = payloadToSend;
 
                     if (SendPayloadOnFirstAvailableInfo)
                     {
