@@ -221,8 +221,8 @@ public class IngestionProcessor : IIngestionProcessor
                     _logger.LogInformation("Sending a pending payload due to script execution");
                     // A pending payload goes straight to the internal send. It gets no new header
                     // and does not trigger the before-send callbacks.
-                    var (wasProperlySent, _, _) = await SendGatheredInfoInternalAsync(pendingPayload);
-                    if (wasProperlySent)
+                    var pendingResult = await SendGatheredInfoInternalAsync(pendingPayload);
+                    if (pendingResult.wasProperlySent)
                     {
                         _logger.LogInformation("Resend of payload due to scripts change has been successfully sent");
                         _pendingPayloadsDueToScripts.RemoveAt(i);
@@ -233,7 +233,7 @@ public class IngestionProcessor : IIngestionProcessor
                             "Resend of payload due to scripts change has failed. The agent will try to send this payload in the next information sent to the server");
                     }
 
-                    _afterSendingPayloadCallback?.Invoke(result, fullPayload);
+                    _afterSendingPayloadCallback?.Invoke(pendingResult, pendingPayload);
                 }
             }
 
@@ -270,7 +270,12 @@ public class IngestionProcessor : IIngestionProcessor
                 LostPayloadTypes.Add(new LostEvent { Name = fullPayload.IngestTriggerType.ToString(), Timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds() });
             }
 
-            _afterSendingPayloadCallback?.Invoke(result, fullPayload);
+            if (_afterSendingPayloadCallback != null)
+            {
+                // Each subscriber's task is awaited, as with the before-send callbacks above.
+                await Task.WhenAll(_afterSendingPayloadCallback.GetInvocationList()
+                    .Cast<Func<(bool, List<Server>, PayloadUploadResult), FullPayload, Task>>().Select(callback => callback(result, fullPayload)));
+            }
 
             _logger.LogInformation($"Finalizing the sending of the payload of type {ingestionTriggerType}");
         }
@@ -634,12 +639,12 @@ public class IngestionProcessor : IIngestionProcessor
                             }
                             else if (innerException.Message.Contains(ServerTimeoutExceptionMessage))
                             {
-                                if (!string.IsNullOrEmpty(ingestionConfiguration.ProxyUrl)
-                                    && !string.IsNullOrEmpty(ingestionConfiguration.ProxyUsername)
-                                    && !string.IsNullOrEmpty(ingestionConfiguration.ProxyPassword))
+                                if (!string.IsNullOrEmpty(_ingestionConfiguration.ProxyUrl)
+                                    && !string.IsNullOrEmpty(_ingestionConfiguration.ProxyUsername)
+                                    && !string.IsNullOrEmpty(_ingestionConfiguration.ProxyPassword))
                                 {
                                     _logger.LogWarning(
-                                        $"Unable to reach the server, the data specified for proxy use is probably invalid. Server domain/ip: {currentServer.Address}. Proxy URL: {ingestionConfiguration.ProxyUrl}");
+                                        $"Unable to reach the server, the data specified for proxy use is probably invalid. Server domain/ip: {currentServer.Address}. Proxy URL: {_ingestionConfiguration.ProxyUrl}");
                                 }
                                 else
                                 {
@@ -727,12 +732,12 @@ public class IngestionProcessor : IIngestionProcessor
 
         if (_platformManager.IsMacOs())
         {
-            return Path.Combine("Library", "Logs", directoryName);
+            return Path.Combine("/", "Library", "Logs", directoryName);
         }
         
         if (_platformManager.IsLinux())
         {
-            return Path.Combine("var", "log", directoryName);
+            return Path.Combine("/", "var", "log", directoryName);
         }
         
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), directoryName);
