@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Security;
 using Newtonsoft.Json.Linq;
@@ -30,15 +31,24 @@ public class VpnTests
     private const string Template = "telrevo.conf";
     private const string Interface = "telrevo";
 
-    [Fact]
-    public async Task Tunnel_ComesUpAgainstPeer_AndStopTakesItDown()
+    /// <summary>
+    /// With a full tunnel (0.0.0.0/0) this machine's other traffic goes into the tunnel while the
+    /// case runs; the main table keeps its default route, which the tunnel's own packets take.
+    /// </summary>
+    [Theory]
+    [InlineData(null)]
+    [InlineData("0.0.0.0/0")]
+    public async Task Tunnel_ComesUpAgainstPeer_AndStopTakesItDown(string? allowedIps)
     {
         using var server = new StubServer("--vpn");
         var management = BuildManagementService();
         management.Configure(Settings());
+        var data = server.VpnLinkData();
+        data["wireGuardAllowedIPs"] = allowedIps ?? data["wireGuardAllowedIPs"];
+        var defaultRoute = MainDefaultRoute();
         try
         {
-            var started = await management.Start(ConnectionData(server.VpnLinkData()));
+            var started = await management.Start(ConnectionData(data));
             Assert.True(started.ResponseCommon.Succeeded, started.ErrorMessage);
 
             var state = await WaitForState(management, VpnManagementServiceStateEnum.Connected);
@@ -46,6 +56,7 @@ public class VpnTests
             Assert.Matches(@"^[1-9][0-9.]* (B|KiB)$", state.BytesReceived);
             Assert.Matches(@"^[1-9][0-9.]* (B|KiB)$", state.BytesSent);
             Assert.True(server.GatewaySawHandshake());
+            Assert.Equal(defaultRoute, MainDefaultRoute());
 
             Assert.True(management.Stop());
             Assert.Equal(VpnManagementServiceStateEnum.Disconnected, (await management.GetState(true)).State);
@@ -171,6 +182,14 @@ public class VpnTests
         vpnService.Configure(Settings());
         var parameters = vpnService.GetConnectionParameters(handOver.ToDictionary(p => p.Key, p => (JToken)p.Value));
         return new WireGuardVpnConnectionData { ConfigFileName = Template, Parameters = parameters, ServerAddress = IPAddress.Loopback.ToString() };
+    }
+
+    private static string MainDefaultRoute()
+    {
+        using var ip = Process.Start(new ProcessStartInfo("ip", "route show table main default") { RedirectStandardOutput = true })!;
+        var output = ip.StandardOutput.ReadToEnd();
+        ip.WaitForExit();
+        return output;
     }
 
     private static async Task<VpnManagementServiceState> WaitForState(

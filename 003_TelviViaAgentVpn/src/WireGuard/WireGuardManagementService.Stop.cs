@@ -6,9 +6,6 @@ using System.Text.RegularExpressions;
 
 public partial class WireGuardManagementService
 {
-    // The main table's default route that Start removes for a full tunnel, put back by Stop.
-    private string _removedDefaultRoute;
-
     /// <summary>
     /// Closes the interface Start opened (Config) and undoes what Start set up around it. With no
     /// interface opened yet there is nothing to close, and the state is Disconnected.
@@ -37,11 +34,6 @@ public partial class WireGuardManagementService
                     _processExecutor.Execute("ip", "rule del not fwmark 1234 table 2468", timeout: TimeSpan.FromSeconds(3));
                     _processExecutor.Execute("ip", "rule del not fwmark 1234 table 2468", timeout: TimeSpan.FromSeconds(3));
                     _processExecutor.Execute("ip", "rule del table main suppress_prefixlength 0", timeout: TimeSpan.FromSeconds(3));
-                    if (!string.IsNullOrEmpty(_removedDefaultRoute))
-                    {
-                        _processExecutor.Execute("ip", $"route add {_removedDefaultRoute}", timeout: TimeSpan.FromSeconds(3));
-                        _removedDefaultRoute = null;
-                    }
                 }
 
                 _fileWrap.Delete(outputConfigFile);

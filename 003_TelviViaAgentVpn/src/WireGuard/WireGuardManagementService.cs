@@ -110,6 +110,12 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
 
         (int Code, string Output, string? Error, Exception ExecException) result = (1, null, null, null);
 
+        if (!_fileWrap.Exists(configFile))
+        {
+            _logger.LogError("The WireGuard configuration file does not exist. Path: " + configFile);
+            return connectVpnResponse;
+        }
+
         var configContent = _fileWrap.ReadAllText(configFile);
 
         // Without Multiline, "$" matches only at the very end of the content, so this flags a "Key
@@ -146,16 +152,9 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
         if (_platformManager.IsWindows())
         {
             var tmpConfig = Path.GetTempPath() + localConfigFile;
-            // The temp file is created before the template is known to exist. On the early returns
-            // below, the using declaration still disposes the writer.
+            // On the early returns below, the using declaration still disposes the writer.
             await using var writer = File.CreateText(tmpConfig);
             
-            if (!_fileWrap.Exists(configFile))
-            {
-                _logger.LogError("The WireGuard configuration file does not exist. Path: " + configFile);
-                return connectVpnResponse;
-            }
-
             if (!connectionData.OverwriteDnsServer)
             {
                 var wireGuardParameter = connectionData.Parameters.FirstOrDefault(x => x.Name.Equals("{\\$DNS}"));
@@ -184,9 +183,9 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
 
             foreach (var configurationParameter in connectionData.Parameters)
             {
-                // Each name is applied as a regex and each value as a replacement string, so the
-                // order of parameters matters when one value contains another placeholder.
-                configContent = Regex.Replace(configContent, configurationParameter.Name, configurationParameter.Value.AsSimpleString());
+                // Each name is applied as a regex, so the order of parameters matters when one value
+                // contains another placeholder. "$" is doubled to keep values containing "$" literal.
+                configContent = Regex.Replace(configContent, configurationParameter.Name, configurationParameter.Value.AsSimpleString().Replace("$", "$$"));
             }
             
             // Any "{$...}" still present means a placeholder had no matching parameter, and the
@@ -228,9 +227,9 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
                 {
                     var newDnsSetup = string.Empty;
                     // Linux appends the local DNS servers after the supplied value. For example,
-                    // supplied "A" with local B and C becomes "A,B,C".
+                    // supplied "A" with local B and C becomes "A,B,C", and with none just "A".
                     newDnsSetup = _dnsManager.GetUsingDnsServers().Aggregate(newDnsSetup, (current, dnsAddress) => current + $"{dnsAddress}{','}").Trim(',');
-                    wireGuardParameter.Value.From($"{wireGuardParameter.Value.AsSimpleString()}{','}{newDnsSetup}");
+                    wireGuardParameter.Value.From($"{wireGuardParameter.Value.AsSimpleString()}{','}{newDnsSetup}".Trim(','));
                 }
             }
 
@@ -248,11 +247,12 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
                     try
                     {
                         // The value must be "host:port". Only the first resolved address is used,
-                        // so "host:51820" becomes "<first address>:51820".
+                        // so "host:51820" becomes "<first address>:51820", an IPv6 one in brackets.
                         var split = localValue.Split(':');
                         var host = split[0];
                         var port = split[1];
-                        localValue = Dns.GetHostAddresses(host).First() + ":" + port;
+                        var address = Dns.GetHostAddresses(host).First();
+                        localValue = (address.AddressFamily == AddressFamily.InterNetworkV6 ? $"[{address}]" : address.ToString()) + ":" + port;
                     }
                     catch (Exception ex)
                     {
@@ -328,11 +328,10 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
             if (allowedIpsList.Any(x => x.Contains("0.0.0.0/0")))
             {
                 _logger.LogInformation("Configuring default gateway route");
-                // The main default route is deleted and recreated on the tunnel interface in table
-                // 2468. The suppress_prefixlength 0 rule lets the main table's more specific
-                // routes still apply while ignoring its default route.
-                _removedDefaultRoute = _processExecutor.Execute("ip", "route show default", timeout: TimeSpan.FromSeconds(3)).Output?.Split('\n')[0].Trim();
-                _processExecutor.Execute("ip", "route del 0/0", timeout: TimeSpan.FromSeconds(3));
+                // The default route is made on the tunnel interface in table 2468; the main table
+                // keeps its own, which the tunnel's marked packets take to the server. The
+                // suppress_prefixlength 0 rule lets the main table's more specific routes still
+                // apply while ignoring its default route.
                 _processExecutor.Execute("ip", $"route add default dev {Config} table 2468", timeout: TimeSpan.FromSeconds(3));
                 _processExecutor.Execute("ip", "rule add not fwmark 1234 table 2468", timeout: TimeSpan.FromSeconds(3));
                 _processExecutor.Execute("ip", "rule add table main suppress_prefixlength 0", timeout: TimeSpan.FromSeconds(3));
@@ -752,6 +751,8 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
         {
             _logger.LogException(exception);
             await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
+            // A failed check ends only this run of the loop; the monitoring goes on in a new one.
+            StartVpnConnectivityHealthCheck(cancellationToken);
         }
     }
 }

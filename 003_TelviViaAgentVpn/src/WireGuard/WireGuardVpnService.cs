@@ -280,18 +280,12 @@ namespace TelviVia.Agent.Vpn.WireGuard
                         var keycloakConfig = _uiOnServiceConfigurationManager.Get<KeycloakConfiguration>();
                         formUrlEncodedContents.Add(new KeyValuePair("oauthObjectId", keycloakConfig.OAuthObjectId));
                     }
-                    // This repeats the previous branch. For non-OAuth flows, From is called a
-                    // second time on Username. For OAuth, a second "oauthObjectId" pair is added,
-                    // so the form carries that key twice.
+                    // This repeats the previous branch for non-OAuth flows: From is called a second
+                    // time on Username.
                     if (connectionProfile.VpnFlowEnum != VpnFlowEnum.OAuth)
                     {
                         Username.From(profile.Username.AsSimpleString());
                         otp = profile.Otp.AsSimpleString();
-                    }
-                    else
-                    {
-                        var keycloakConfig = _uiOnServiceConfigurationManager.Get<KeycloakConfiguration>();
-                        formUrlEncodedContents.Add(new KeyValuePair("oauthObjectId", keycloakConfig.OAuthObjectId));
                     }
 
                     // A null client is reported as ServersQueueEmpty, the same error as an empty
@@ -577,8 +571,8 @@ namespace TelviVia.Agent.Vpn.WireGuard
                 if (response.ResponseCommon.Succeeded)
                 {
                     // This requires an "{\$IP}" parameter. Without one, FirstOrDefault returns
-                    // null and the dereference throws, which is caught as a failed connect. The
-                    // vpngw IP below is optional and may be null.
+                    // null and the dereference throws, which is caught as a failed connect and
+                    // stops the tunnel. The vpngw IP below is optional and may be null.
                     Ip = Core.Extensions.SecureStringExtensions.AsSimpleString(parameters.Where(param => param.Name.Equals("{\\$IP}")).FirstOrDefault().Value);
                     SwitchIp = parameters
                         .Where((param, index) => param.Name.Equals("{\\$vpngwIp}"))
@@ -664,10 +658,22 @@ namespace TelviVia.Agent.Vpn.WireGuard
             catch (TaskCanceledException)
             {
                 _logger.LogError("The time limit for connecting to WireGuard VPN has been exceeded. The connection was terminated.");
+                // A tunnel already started is stopped, so the failure leaves no half-open tunnel.
+                if (response.ResponseCommon.Succeeded)
+                {
+                    _wireGuardManagementService.Stop();
+                }
+
+                response.ResponseCommon.Succeeded = false;
             }
             catch (Exception e)
             {
                 _logger.LogException(e);
+                if (response.ResponseCommon.Succeeded)
+                {
+                    _wireGuardManagementService.Stop();
+                }
+
                 response.ResponseCommon.Succeeded = false;
             }
             finally
@@ -789,13 +795,14 @@ namespace TelviVia.Agent.Vpn.WireGuard
 
         /// <summary>
         /// The store holds one JSON object keyed by config file name without extension. Example:
-        /// "office.conf" looks up the token whose Path is "office". Only a match updates FarmId;
-        /// otherwise FarmId keeps its earlier value and an empty string is returned.
+        /// "office.conf" looks up the token whose Path is "office". FarmId takes the match, or an
+        /// empty string, which is also returned, when there is none.
         /// </summary>
         public override string GetFarmId(string configFileName)
         {
             var value = _kvStore.Get("WireGuardFarmId", true);
             string farmId = string.Empty;
+            FarmId = farmId;
 
             if (value != null)
             {
