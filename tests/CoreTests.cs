@@ -1,20 +1,33 @@
 using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using TelviVia.Agent.Common.Windows;
+using TelviVia.Agent.Core.Common;
+using TelviVia.Agent.Core.Configuration;
+using TelviVia.Agent.Core.Configuration.Models;
 using TelviVia.Agent.Core.Crosscutting;
 using TelviVia.Agent.Core.DependencyInjection;
 using TelviVia.Agent.Core.Executor;
 using TelviVia.Agent.Core.Ingest;
+using TelviVia.Agent.Core.Models;
+using TelviVia.Agent.Core.Models.OsQuery;
 using TelviVia.Agent.Core.Models.Payload;
+using TelviVia.Agent.Core.Monitors.Base;
 using TelviVia.Agent.Core.Services;
 using TelviVia.Agent.Core.Services.DeviceDomainInfo;
 using TelviVia.Agent.Core.Services.NetworkRenewal;
+using TelviVia.Agent.Core.Services.NetworkScanner;
 using TelviVia.Agent.Core.Services.PlatformManager;
 using TelviVia.Agent.Core.Services.SystemUpdates;
 using TelviVia.Agent.Core.Services.OsQuery;
+using TelviVia.Agent.Core.Services.Tag;
+using TelviVia.Agent.Core.Services.WatchDog;
 using TelviVia.Agent.Soluble.Common;
 using TelviVia.Agent.Soluble.UI.ViewModels;
 using Xunit;
@@ -62,6 +75,117 @@ public class CoreTests
         var servers = (await serverManager.GetServers()).OrderBy(s => s.Address).ToList();
         Assert.Equal(new[] { "first.example:8443", "second.example" }, servers.Select(s => s.Address));
         Assert.Equal(new[] { 8443, 0 }, servers.Select(s => s.Port));
+
+        // A list with an entry whose port is not a number leaves the working list in place.
+        await serverManager.ConfigureServers("third.example:https, fourth.example");
+        Assert.Equal(servers.Select(s => s.Address), (await serverManager.GetServers()).Select(s => s.Address).Order());
+    }
+
+    [Fact]
+    public async Task PollingMonitor_KeepsPolling_AfterAPollOfItsOwnIsCancelled()
+    {
+        AgentHost.UseProgramServices();
+        var polls = 0;
+        var monitor = new PollingMonitor(async () => ++polls == 1 ? throw new TaskCanceledException("request timed out") : polls);
+
+        await monitor.Start();
+        Assert.True(AgentHost.WaitFor(() => polls > 2, 10));
+        Assert.True(await monitor.Stop());
+    }
+
+    /// <summary>
+    /// A hardware query that fails once is no change of the hardware id: the stored id and the
+    /// tag stay.
+    /// </summary>
+    [Fact]
+    public async Task HardwareId_AFailedQuery_KeepsTheStoredIdAndTheTag()
+    {
+        AgentHost.UseProgramServices();
+        var store = Di.Get<IKvStore>();
+        Assert.True(store.Start(Path.Combine(Directory.CreateTempSubdirectory("kv").FullName, "store.json"), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), false));
+        store.AddOrUpdate("HardwareId", "stored-id", (_, _) => "stored-id");
+        var configuration = Di.Get<IServiceConfigurationManager>();
+        var tag = configuration.Get<IngestionConfiguration>().TelrevoTag;
+
+        await new HardwareService(store, new FailingOsQuery(), Di.Get<ILogger<HardwareService>>(), configuration).SetHardwareIdAsync();
+
+        Assert.Equal("stored-id", store.Get("HardwareId"));
+        Assert.Equal(tag, configuration.Get<IngestionConfiguration>().TelrevoTag);
+    }
+
+    [Fact]
+    public void SoftwareTags_TakeTheVersionAsText()
+    {
+        AgentHost.UseProgramServices();
+        var rows = new List<Dictionary<string, string>>
+        {
+            new() { ["NAME"] = "Tool", ["VERSION"] = "1.0 (beta" },
+            new() { ["NAME"] = "Firefox", ["VERSION"] = "68.0" },
+        };
+
+        var tags = Di.Get<ITagManager>().CreateFullPayloadTags(new FullPayload { QueryResults = new() { ["SOFTWARES"] = new OsQueryResult { Results = rows } } });
+
+        Assert.Equal(new[] { "IAI_FIREFOX_68.0", "IAI_TOOL_1.0.BETA" }, tags);
+    }
+
+    [Fact]
+    public void ScannerNetworks_WithAndWithoutPorts_Differ()
+    {
+        var plain = new ScannerNetwork { AddressOnNetwork = IPAddress.Parse("10.0.0.0"), Netmask = IPAddress.Parse("255.0.0.0") };
+        var withPorts = new ScannerNetwork { AddressOnNetwork = plain.AddressOnNetwork, Netmask = plain.Netmask, Ports = new[] { 22 } };
+
+        Assert.False(plain.Equals(withPorts));
+        Assert.False(withPorts.Equals(plain));
+    }
+
+    [Fact]
+    public async Task ResetEvent_IsUnset_AfterSetThenReset()
+    {
+        AgentHost.UseProgramServices();
+        var resetEvent = new AsyncManualResetEvent();
+
+        for (var i = 0; i < 20; i++)
+        {
+            resetEvent.Set();
+            resetEvent.Reset();
+        }
+
+        await Task.Delay(200);
+        Assert.False(resetEvent.WaitAsync().IsCompleted);
+    }
+
+    /// <summary>
+    /// The memory watchdog on macOS, where ps lists processes largest first with the resident size
+    /// in KB right-aligned: the watched program at 768 MB is over its 700 MB limit, and the loop
+    /// waits for the slow restart, which ends the watch.
+    /// </summary>
+    [Fact]
+    public async Task MemoryWatchDog_OnMacOs_RestartsTheProgramOverItsLimit_Once()
+    {
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var watchDog = new MacOsWatchDog(stop);
+
+        await watchDog.Start(stop.Token);
+
+        Assert.Equal(1, watchDog.Restarts);
+    }
+
+    /// <summary>
+    /// A server given as an IPv6 literal is reached through the interface that holds this
+    /// machine's own IPv6 address.
+    /// </summary>
+    [Fact]
+    public async Task NetworkHelper_FindsTheInterface_ForAnIpv6Server()
+    {
+        AgentHost.UseProgramServices();
+        var (nic, address) = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(a => (n, a.Address)))
+            .First(x => x.Address.AddressFamily == AddressFamily.InterNetworkV6 && !x.Address.IsIPv6LinkLocal);
+
+        var found = await Di.Get<INetworkHelper>().GetInterfaceUsedToConnectTo(address.ToString(), TimeSpan.FromSeconds(30));
+
+        Assert.Equal(nic.Name, found?.Name);
     }
 
     [Fact]
@@ -151,6 +275,55 @@ public class CoreTests
         Assert.True(renewal.IsCompleted);
         Assert.True(await renewal);
         Assert.Equal("WINDOWS", (string)Assert.Single(server.Received("payload"))["body"]!["TELREVO"]!["PLATFORM"]);
+    }
+
+    private sealed class PollingMonitor(Func<Task<int>> poll)
+        : PollingSystemMonitorBase<int>(TimeSpan.FromMilliseconds(50), poll, null, NotificationMode.Always, true);
+
+    private sealed class FailingOsQuery : IInteractiveOsQueryService
+    {
+        public Task<OsQueryResult> GatherOsQueryAsync(Guid gatherEventId, string sqlQuery) => Task.FromResult(new OsQueryResult());
+        public bool IsOsQueryValid() => true;
+        public void SetUserToken(IntPtr userToken) { }
+        public string GetOsQueryExecutable() => "osqueryd";
+    }
+
+    private sealed class MacOsWatchDog : BaseMemoryWatchDog
+    {
+        private readonly CancellationTokenSource _stop;
+        public int Restarts;
+
+        public MacOsWatchDog(CancellationTokenSource stop)
+            : base(NullLogger<BaseMemoryWatchDog>.Instance, new MacOs(), new TaskDelayer(), new ProcessWrapper(), new MacOs())
+        {
+            _stop = stop;
+            MemoryWatchDogConfiguration = new MemoryWatchDogConfiguration { MemoryToTriggerRestartInMb = 700 };
+            ProcessName = "TelviVia.Agent.UI";
+        }
+
+        protected override async Task RestartProcess()
+        {
+            Restarts++;
+            await Task.Delay(300);
+            _stop.Cancel();
+        }
+    }
+
+    private sealed class MacOs : IPlatformManager, IProcessExecutor
+    {
+        public string GetPlatformName() => OSPlatform.OSX.ToString();
+        public bool IsWindows() => false;
+        public bool IsMacOs() => true;
+        public bool IsLinux() => false;
+        public string GetOsQueryInteractiveRelativeExecutablePath() => "osqueryd";
+        public string GetExecutableFilePath() => Environment.ProcessPath;
+        public bool IsOsPlatform(OSPlatform oSPlatform) => oSPlatform == OSPlatform.OSX;
+
+        public (int Code, string Output, string? Error, Exception ExecException) Execute(string command, string arguments,
+            bool waitForExit = true, TimeSpan? timeout = null, bool logStartStopMessage = true,
+            bool useShellExecute = false, bool createNoWindow = true, string verb = null) =>
+            (0, string.Join(Environment.NewLine, "    RSS COMM", "1048576 /Applications/Safari.app/Contents/MacOS/Safari",
+                " 786432 /Applications/TelviVia.Agent.UI.app/Contents/MacOS/TelviVia.Agent.UI"), string.Empty, null);
     }
 
     private sealed class WindowsPlatformManager : IPlatformManager

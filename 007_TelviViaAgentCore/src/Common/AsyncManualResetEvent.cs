@@ -49,7 +49,7 @@ namespace TelviVia.Agent.Core.Common
 					_taskCompletionSource.Task.Wait(cancellationToken);
 					return true;
 				}
-				catch (TaskCanceledException)
+				catch (OperationCanceledException)
 				{
 					_logger.LogWarning("Task cancelled.");
 					return false;
@@ -67,8 +67,11 @@ namespace TelviVia.Agent.Core.Common
 			#pragma warning disable 4014
 		
 			// TrySetResult runs on the pool so that continuations of waiters do not run inline on
-			// the caller's thread. Calling it repeatedly has no effect.
-			Task.Run(() => _taskCompletionSource.TrySetResult(true));
+			// the caller's thread; Set returns once the source it read is set, so a Reset that
+			// follows replaces it. Calling it repeatedly has no effect.
+			var taskCompletionSource = _taskCompletionSource;
+			Task.Run(() => taskCompletionSource.TrySetResult(true));
+			taskCompletionSource.Task.Wait();
 		
 			#pragma warning restore 4014
 		}

@@ -31,6 +31,11 @@ namespace TelviVia.Agent.Core.Services
             // First, get the actual hardware id
             var hardwareId = await GetHardwareIdAsync();
 
+            // A failed query gives no id; the stored id and the tag stay as they are.
+            if (hardwareId == null)
+            {
+                return false;
+            }
             
             // Must run before the store update, because it compares the new id with the value that
             // is still stored.
@@ -69,8 +74,7 @@ namespace TelviVia.Agent.Core.Services
         {
             var storedHardware = _kvStore.Get(_serviceConfiguration.DataStorage.Keys.HardwareId);
             // Only a previously stored string that differs counts as a change; on first run
-            // nothing is stored and no tag is set. A null new id that differs from the stored one
-            // also counts.
+            // nothing is stored and no tag is set.
             if (storedHardware != null && storedHardware is string && storedHardware as string != hardwareId)
             {
                 //New TAG change

@@ -121,7 +121,7 @@ namespace TelviVia.Agent.Core.Services
         public async Task<string> GetNameForInterfaceUsedToConnectTo(string hostnameOrAddress, TimeSpan timeout)
         {
             var interfaceName = string.Empty;
-            var cancellationTokenSource = new CancellationTokenSource(timeout);
+            using var cancellationTokenSource = new CancellationTokenSource(timeout);
             try
             {
                 var ipAddress = await GetIpAddressForInterfaceUsedToConnectTo(hostnameOrAddress, timeout);
@@ -194,17 +194,17 @@ namespace TelviVia.Agent.Core.Services
 
         private async Task<IPAddress> GetIpAddressForInterfaceUsedToConnectTo(string hostnameOrAddress, TimeSpan timeout)
         {
-            var cancellationTokenSource = new CancellationTokenSource(timeout);
-            // The timeout token only stops the task from starting; once DNS has begun it is not
-            // cancelled, and the await waits for it to finish.
+            using var cancellationTokenSource = new CancellationTokenSource(timeout);
+            // The timeout token stops the task from starting and ends the wait below; a DNS lookup
+            // already begun is not cancelled, its result is no longer awaited.
             var task = Task.Run(async () =>
             {
                 var result = IPAddress.None;
                 try
                 {
                     // Only the part before the first colon is kept, so "host:8080" becomes "host";
-                    // an IPv6 literal would be cut at its first colon.
-                    if (hostnameOrAddress.Contains(":"))
+                    // an IPv6 literal is kept whole.
+                    if (hostnameOrAddress.Contains(":") && !IPAddress.TryParse(hostnameOrAddress, out _))
                     {
                         hostnameOrAddress = hostnameOrAddress.Split(":")[0];
                     }
@@ -239,7 +239,7 @@ namespace TelviVia.Agent.Core.Services
 
             try
             {
-                return await task;
+                return await task.WaitAsync(cancellationTokenSource.Token);
             }
             catch (TaskCanceledException)
             {

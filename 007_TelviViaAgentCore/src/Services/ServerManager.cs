@@ -401,7 +401,7 @@ public class ServerManager : IServerManager, INotificationAwareService
 
         lock (_serversLock)
         {
-            _servers.Clear();
+            var newServers = new List<Server>();
 
             // handle multiple servers separated by comma, also parses the server port
             serverList.ForEach(server =>
@@ -412,8 +412,11 @@ public class ServerManager : IServerManager, INotificationAwareService
                     port = int.Parse(server.Split(":")[1]);
                 }
 
-                _servers.Add(new Server(server, port));
+                newServers.Add(new Server(server, port));
             });
+
+            _servers.Clear();
+            _servers.AddRange(newServers);
         }
     }
 }

@@ -101,15 +101,16 @@ namespace TelviVia.Agent.Core.Monitors.Base
                             // detection stays correct.
                             lastPollingResult = currentPollingResult;
                         }
-                        catch (TaskCanceledException)
+                        catch (TaskCanceledException) when (_cancellationTokenSource.IsCancellationRequested)
                         {
                             Logger.LogTrace("Task signaled to terminate");
                             break;
                         }
                         catch (Exception exception)
                         {
-                            // Any other failure is logged and the loop goes on after one second,
-                            // so a faulty poll can't spin the CPU.
+                            // Any other failure, including a cancellation of the poll's own, is
+                            // logged and the loop goes on after one second, so a faulty poll can't
+                            // spin the CPU.
                             Logger.LogException(exception);
                             await Task.Delay(1000);
                         }

@@ -119,22 +119,21 @@ namespace TelviVia.Agent.Core.Services.NetworkScanner
                 return false;
             }
 
-            // Lengths are compared only when both arrays exist.
-            if (Ports != null && other.Ports != null && Ports.Length != other.Ports.Length)
+            // A missing array differs from any array, so the loops below only run over arrays of
+            // the same length on both sides.
+            if (Ports?.Length != other.Ports?.Length)
             {
                 return false;
             }
-            if (HttpPorts != null && other.HttpPorts != null && HttpPorts.Length != other.HttpPorts.Length)
+            if (HttpPorts?.Length != other.HttpPorts?.Length)
             {
                 return false;
             }
-            if (HttpsPorts != null && other.HttpsPorts != null && HttpsPorts.Length != other.HttpsPorts.Length)
+            if (HttpsPorts?.Length != other.HttpsPorts?.Length)
             {
                 return false;
             }
 
-            // Loops run over this side's arrays, so a null array on the other side with a non-null
-            // one here throws.
             for (int i = 0; i < Ports?.Length; i++)
             {
                 if (!Ports[i].Equals(other.Ports[i]))

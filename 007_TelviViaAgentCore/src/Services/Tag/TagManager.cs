@@ -173,7 +173,7 @@ namespace TelviVia.Agent.Core.Services.Tag {
 						// for the sanitized build number. For example, RDI_A_B_7 with build 19045
 						// becomes RDI_A_B_19045. The old tag is removed from payload.Tags even
 						// when no build number is present.
-						string updatedTag = existingTag.Replace(existingTag.Split('_').Last(), string.Empty) +
+						string updatedTag = existingTag.Substring(0, existingTag.LastIndexOf('_') + 1) +
 											buildNumber;
 						tags.Add(updatedTag);
 					}
@@ -452,7 +452,7 @@ namespace TelviVia.Agent.Core.Services.Tag {
 						}
 
 						//Remove softwareVersion if exists
-						softwareName = Regex.Replace(softwareName, "[v|-]?" + softwareVersion, string.Empty);
+						softwareName = Regex.Replace(softwareName, "[v|-]?" + Regex.Escape(softwareVersion), string.Empty);
 						softwareName = softwareName.Trim();
 
 						//InstalledApp_MOZILLA_MAINTENANCESERVICE_68_0_1

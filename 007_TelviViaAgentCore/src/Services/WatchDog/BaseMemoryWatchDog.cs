@@ -76,7 +76,7 @@ public abstract class BaseMemoryWatchDog : IMemoryWatchDog
                 if (memoryUsage / 1024.0f / 1024.0f >= MemoryWatchDogConfiguration.MemoryToTriggerRestartInMb)
                 {
                     _logger.LogError("Restarting process due to excessive memory consumption");
-                    RestartProcess();
+                    await RestartProcess();
                 }
             }
         }
@@ -95,9 +95,8 @@ public abstract class BaseMemoryWatchDog : IMemoryWatchDog
     }
 
     /// <summary>
-    /// On macOS, ps reports vsz in kilobytes, yet the value is returned unscaled and later read as
-    /// bytes. If ps fails or no line matches, this falls back to the working set of the current
-    /// process.
+    /// On macOS, ps reports the resident size in kilobytes, which is returned in bytes. If ps fails
+    /// or no line matches, this falls back to the working set of the current process.
     /// </summary>
     private long GetMemoryUsage()
     {
@@ -105,7 +104,7 @@ public abstract class BaseMemoryWatchDog : IMemoryWatchDog
         {
             // Get process RAM
             var (code, output, _, _) = _processExecutor.Execute("ps",
-                "-axm -o vsz,comm",
+                "-axm -o rss,comm",
                 true,
                 TimeSpan.FromSeconds(10));
 
@@ -117,12 +116,12 @@ public abstract class BaseMemoryWatchDog : IMemoryWatchDog
                     .Split(Environment.NewLine)
                     .FirstOrDefault(x => x.Contains(ProcessName));
 
-                // The regex removes everything from the first space onward, so a leading space
-                // would leave an empty string and make the parse fail.
+                // The leading spaces of the right-aligned column are trimmed, then the regex
+                // removes everything from the first space onward.
                 if (process != null
-                    && long.TryParse(Regex.Replace(process, " .*", string.Empty), out var ram))
+                    && long.TryParse(Regex.Replace(process.Trim(), " .*", string.Empty), out var ram))
                 {
-                    return ram;
+                    return ram * 1024;
                 }
             }
         }

@@ -10,11 +10,6 @@ using TelviVia.Agent.Core.Services.PlatformManager;
 
 namespace TelviVia.Agent.Core.Services.WatchDog;
 
-public interface IMemoryWatchDog
-{
-    Task Start(CancellationToken cancellationToken);
-}
-
 /// <summary>
 /// Watches the agent service itself; its ProcessName is used only by the macOS ps lookup in the
 /// base class.
