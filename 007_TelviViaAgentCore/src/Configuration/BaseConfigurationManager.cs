@@ -346,6 +346,11 @@ namespace TelviVia.Agent.Core.Configuration
                 // The list passed in is consumed one segment per level of recursion, so callers
                 // must not reuse it afterwards.
                 sectionPathArray.RemoveAt(0);
+                // A section missing from the file is added, as a missing property is above.
+                if (jsonObject[name] == null)
+                {
+                    jsonObject[name] = new JObject();
+                }
                 setValueOnJsonObject(jsonObject[name], sectionPathArray, value);
             }
         }

@@ -472,9 +472,7 @@ namespace TelviVia.Agent.Core.Configuration
                     return true;
                 }
                 
-                Set(newConfig);
-
-                return true;
+                return Set(newConfig);
             }
             catch (Exception exc)
             {
@@ -486,9 +484,9 @@ namespace TelviVia.Agent.Core.Configuration
 
         /// <summary>
         /// Serializes the whole object and overwrites the settings file, then reloads. Errors are
-        /// logged and swallowed, so callers cannot tell whether the write succeeded.
+        /// logged and swallowed; the result tells whether the write succeeded.
         /// </summary>
-        protected void Set<TEntity>(TEntity value)
+        protected bool Set<TEntity>(TEntity value)
         {
             try
             {
@@ -496,6 +494,7 @@ namespace TelviVia.Agent.Core.Configuration
 
                 File.WriteAllText(ResultantAppSettingsFilePath, output);
                 ReloadConfiguration();
+                return true;
             }
             catch (ConfigurationErrorsException exception)
             {
@@ -505,6 +504,8 @@ namespace TelviVia.Agent.Core.Configuration
             {
                 _logger.LogException(exc);
             }
+
+            return false;
         }
 
         /// <summary>

@@ -122,9 +122,7 @@ namespace TelviVia.Agent.Core.Configuration
                 if (JsonConvert.SerializeObject(oldValues).Equals(JsonConvert.SerializeObject(newValues)))
 					return false;
 
-				Set(newValues);
-
-				return true;
+				return Set(newValues);
 			}
 			catch (Exception ex)
 			{

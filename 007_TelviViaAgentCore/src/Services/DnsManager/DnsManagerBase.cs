@@ -100,10 +100,12 @@ namespace TelviVia.Agent.Core.Services.DnsManager
                         
                 _dnsCheckerTaskCancellationTokenSource = new CancellationTokenSource();
                 _logger.LogInformation("Local dns check task initialized");
+                // The loop keeps its own token, not the field that a later start replaces.
+                var cancellationToken = _dnsCheckerTaskCancellationTokenSource.Token;
                 // The async lambda makes StartNew return a Task<Task>; the stored task completes
                 // once the loop first awaits, not when it ends.
-                _dnsCheckerTask = new TaskFactory().StartNew(async() => await DoDnsCheck(delayBetweenAttempts), 
-                    _dnsCheckerTaskCancellationTokenSource.Token, 
+                _dnsCheckerTask = new TaskFactory().StartNew(async() => await DoDnsCheck(delayBetweenAttempts, cancellationToken), 
+                    cancellationToken, 
                     TaskCreationOptions.LongRunning, 
                     TaskScheduler.Default);
             }
@@ -149,7 +151,7 @@ namespace TelviVia.Agent.Core.Services.DnsManager
             _logger.LogInformation("Dns backup file successfully deleted");
         }
         
-        private async Task DoDnsCheck(int delayBetweenAttempts)
+        private async Task DoDnsCheck(int delayBetweenAttempts, CancellationToken cancellationToken)
         {
             try
             {
@@ -160,11 +162,11 @@ namespace TelviVia.Agent.Core.Services.DnsManager
                     _logger.LogDebug($"Waiting {delayBetweenAttempts}ms to retry dns check.");
                     // Cancellation while waiting throws and ends the loop; the finally block still
                     // clears the running flag.
-                    await Task.Delay(delayBetweenAttempts, _dnsCheckerTaskCancellationTokenSource.Token);
+                    await Task.Delay(delayBetweenAttempts, cancellationToken);
 
                     // A null target list also ends the loop, so clearing DnsValuesToBeSet stops
                     // enforcement.
-                    if (_dnsCheckerTaskCancellationTokenSource.IsCancellationRequested || DnsValuesToBeSet == null)
+                    if (cancellationToken.IsCancellationRequested || DnsValuesToBeSet == null)
                     {
                         break;
                     }
@@ -182,7 +184,7 @@ namespace TelviVia.Agent.Core.Services.DnsManager
 
                         // Checked again because the target may have been cleared or cancelled
                         // during the lookup.
-                        if (_dnsCheckerTaskCancellationTokenSource.IsCancellationRequested || DnsValuesToBeSet == null)
+                        if (cancellationToken.IsCancellationRequested || DnsValuesToBeSet == null)
                         {
                             break;
                         }

@@ -123,10 +123,10 @@ public class SuspensionNetworkRenewalService : NetworkRenewalService, INetworkRe
                     // Let's dely
                     await TaskDelayer.Delay(TimeSpan.FromMilliseconds(timeToWaitUntilNextCheck), cancellationToken);
 
-                    // This adds the full interval plus the check time, so in the example above the
-                    // budget grows by 6200 ms, not 5000 ms. A cancelled delay throws and is caught
+                    // The check time and the wait make up one full interval, so in the example
+                    // above the budget grows by 5000 ms. A cancelled delay throws and is caught
                     // below, which ends the task with false.
-                    accumulatedDelayInMilliseconds += timeDifferenceInMilliseconds + NetworkRenewalConfiguration.SuspensionNetworkRenewalConfiguration.IntervalBetweenServerStatusCheckInMilliseconds;
+                    accumulatedDelayInMilliseconds += NetworkRenewalConfiguration.SuspensionNetworkRenewalConfiguration.IntervalBetweenServerStatusCheckInMilliseconds;
                 }
                 else
                 {
