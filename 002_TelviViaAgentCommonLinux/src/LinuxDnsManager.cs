@@ -20,6 +20,7 @@ namespace TelviVia.Agent.Common.Linux
         private const string nmcliDnsRegexPattern = @"IP4.DNS\[\d+\]:\s+(.*)";
         private const string nmcliVersionRegexPattern = @"(\d+)\.(\d+)";
         private static readonly Regex nmcliSafeArgumentRegex = new Regex(@"^[\w.:/@%\-]+$");
+        private const int nmcliRestartMaxChecks = 20;
 
         public LinuxDnsManager(ILogger<DnsManagerBase> logger, IProcessExecutor processExecutor, IFileWrap fileWrap, IPlatformManager platformManager) : 
             base(logger, fileWrap, platformManager)
@@ -137,6 +138,7 @@ namespace TelviVia.Agent.Common.Linux
                     RestartNetworkManager();
 
                     (int, string, string, Exception) nmcliShowResult;
+                    var nmcliShowChecks = 0;
                     do
                     {
                         var tspan = TimeSpan.FromMilliseconds(500);
@@ -147,7 +149,7 @@ namespace TelviVia.Agent.Common.Linux
                         nmcliShowResult = _processExecutor.Execute("nmcli", param, true, _processExecutorTimeout);
                         _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliShowResult.Item1}) sout=({nmcliShowResult.Item2}) serr=({nmcliShowResult.Item3})");
 
-                    } while (nmcliShowResult.Item1 == 8);
+                    } while (nmcliShowResult.Item1 == 8 && ++nmcliShowChecks < nmcliRestartMaxChecks);
                 }
             }
             catch (Exception e)

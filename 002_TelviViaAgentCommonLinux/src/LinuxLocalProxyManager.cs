@@ -188,7 +188,7 @@ namespace TelviVia.Agent.Common.Linux
                 tmp = user + " -c \"gsettings set org.gnome.system.proxy mode \'" + linuxLocalProxySetup.Mode + "\'\""; 
                 _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
 
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy use-same-proxy {linuxLocalProxySetup.UseSameProxy}\"";
+                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy use-same-proxy {linuxLocalProxySetup.UseSameProxy.ToString().ToLower()}\"";
                 _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
 
 
@@ -249,7 +249,7 @@ namespace TelviVia.Agent.Common.Linux
 
             public string GetIgnoreHostsToLinux()
             {
-                var ignoreHostsList = IgnoreHosts.Split(';').Select(i => "\'" + i + "\'").ToList();
+                var ignoreHostsList = (IgnoreHosts?.Split(';') ?? Array.Empty<string>()).Select(i => "\'" + i + "\'").ToList();
 
                 return "\\\"[" + string.Join(", ", ignoreHostsList) + "]\\\"";
             }
@@ -283,7 +283,7 @@ namespace TelviVia.Agent.Common.Linux
                     linuxLocalProxySetup.UseSameProxy.Equals(UseSameProxy) &&
                     linuxLocalProxySetup.HttpProxy.Equals(HttpProxy) &&
                     linuxLocalProxySetup.HttpsProxy.Equals(HttpsProxy) &&
-                    linuxLocalProxySetup.IgnoreHosts!.Equals(IgnoreHosts))
+                    (linuxLocalProxySetup.IgnoreHosts ?? string.Empty).Equals(IgnoreHosts ?? string.Empty))
                 {
                     return true;
                 }
@@ -313,7 +313,7 @@ namespace TelviVia.Agent.Common.Linux
 
             public bool Equals(LinuxLocalProxyData value)
             {
-                if (value.Host!.Equals(Host) && value.Port!.Equals(Port))
+                if ((value.Host ?? string.Empty).Equals(Host ?? string.Empty) && value.Port!.Equals(Port))
                 {
                     return true;
                 }

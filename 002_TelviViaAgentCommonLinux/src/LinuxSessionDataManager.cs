@@ -64,7 +64,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
     {
         _logger = logger;
         _processExecutor = processExecutor;
-        _linuxDBusConnection = new Connection(Address.System);
+        _linuxDBusConnection = new Connection(new ClientConnectionOptions(Address.System) { AutoConnect = true });
     }
 
     #region Overrider SessionDataManagerBase methods
@@ -125,9 +125,9 @@ public class LinuxSessionDataManager : SessionDataManagerBase
         try
         {
             var activeSessions = await GetLoggedOnSessions();
-            if (activeSessions.Count > 0)
+            if (activeSessions.Count > 0 && LoggedUserName == string.Empty)
             {
-                // When several sessions qualify, the first one listed becomes the logged user.
+                // When no unlocked session set the logged user, the first one listed becomes it.
                 var activeSession = activeSessions.First();
                 SetLoggedUserNameAndDomain(string.Empty, activeSession.UserName);
             }
@@ -146,8 +146,9 @@ public class LinuxSessionDataManager : SessionDataManagerBase
     {
         IList<LinuxSession> activeSessions = new List<LinuxSession>();
 
-        // Connects the shared system-bus connection and replaces the manager proxy on every call.
-        // Both the initial read and each checker run call this method.
+        // Connects the shared system-bus connection (a no-op once connected; after a disconnect it
+        // connects again) and replaces the manager proxy on every call. Both the initial read and
+        // each checker run call this method.
         await _linuxDBusConnection.ConnectAsync();
         _linuxLoginManager = _linuxDBusConnection.CreateProxy<IManager>(LinuxLoginServiceIdentifier, _linuxLoginObjectPath);
 
@@ -209,11 +210,12 @@ public class LinuxSessionDataManager : SessionDataManagerBase
             _linuxSessionValuesChangeDisposables.Clear();
             _linuxSessionList.Clear();
 
-            // Each run adds this handler again, so after a reconnect it can be subscribed more
-            // than once.
-            _linuxDBusConnection.StateChanged += LinuxDBusConnectionOnStateChanged;
-
             IList<LinuxSession> activeSessions = await GetLoggedOnSessions();
+
+            // Subscribed once connected, because a handler being added is told the current state at
+            // once. Each run replaces the earlier subscription, so the handler is never doubled.
+            _linuxDBusConnection.StateChanged -= LinuxDBusConnectionOnStateChanged;
+            _linuxDBusConnection.StateChanged += LinuxDBusConnectionOnStateChanged;
 
             foreach (LinuxSession activeSession in activeSessions)
             {
@@ -281,9 +283,9 @@ public class LinuxSessionDataManager : SessionDataManagerBase
             SetLoggedUserNameAndDomain(string.Empty, string.Empty);
             _linuxSessionList.Remove(activeSession);
             KeyValuePair<string, IDisposable> sessionWatcher = _linuxSessionValuesChangeDisposables.FirstOrDefault(x => x.Key == obj.sessionId);
-            // The watcher is assumed to exist for a listed session. If it is missing, the default
-            // pair has a null Value.
-            sessionWatcher.Value.Dispose();
+            // The watcher may not be stored yet for a listed session. Then the default pair has a
+            // null Value.
+            sessionWatcher.Value?.Dispose();
             _linuxSessionValuesChangeDisposables.Remove(sessionWatcher);
             _logger.LogTrace($"SessionChangeCallback: EventType=({sessionChangeEvent.EventType}) UserName=({sessionChangeEvent.UserName}) ActiveUserChanges=({sessionChangeEvent.ActiveUserChanges})");
             SessionChangeCallback?.Invoke(sessionChangeEvent);
@@ -320,6 +322,9 @@ public class LinuxSessionDataManager : SessionDataManagerBase
         if (oldSession != null)
         {
             _linuxSessionList.Remove(oldSession);
+            KeyValuePair<string, IDisposable> oldSessionWatcher = _linuxSessionValuesChangeDisposables.FirstOrDefault(x => x.Key == oldSession.SessionId);
+            oldSessionWatcher.Value?.Dispose();
+            _linuxSessionValuesChangeDisposables.Remove(oldSessionWatcher);
         }
         _linuxSessionList.Add(new LinuxSession(obj.sessionId, userName, obj.objectPath));
 
@@ -351,8 +356,8 @@ public class LinuxSessionDataManager : SessionDataManagerBase
 
     private async Task WatchLinuxSessionPropertiesAsyncTask(PropertyChanges propertyChanges, string userName)
     {
-        // The lookup goes by user name, not session id, so watchers still attached to an older
-        // session of the same user query the session that replaced it.
+        // The lookup goes by user name, not session id, so the watchers of all listed sessions of
+        // one user query the first of them.
         var sessionData = _linuxSessionList.FirstOrDefault(x => x.UserName == userName);
         if (sessionData == null)
         {
@@ -441,7 +446,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
                         SetLoggedUserNameAndDomain(string.Empty, string.Empty);
                         _linuxSessionList.Remove(sessionData);
                         KeyValuePair<string, IDisposable> sessionWatcher = _linuxSessionValuesChangeDisposables.FirstOrDefault(x => x.Key == sessionData.SessionId);
-                        sessionWatcher.Value.Dispose();
+                        sessionWatcher.Value?.Dispose();
                         _linuxSessionValuesChangeDisposables.Remove(sessionWatcher);
                         _logger.LogTrace($"SessionChangeCallback: EventType=({sessionChangeEvent.EventType}) UserName=({sessionChangeEvent.UserName}) ActiveUserChanges=({sessionChangeEvent.ActiveUserChanges})");
                         SessionChangeCallback?.Invoke(sessionChangeEvent);
