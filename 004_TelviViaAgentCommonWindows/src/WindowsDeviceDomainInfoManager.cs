@@ -80,13 +80,12 @@ public class WindowsDeviceDomainInfoManager : IDeviceDomainInfoManager
             }
 
             // The leading non-word characters stop this from matching inside a longer name; the
-            // capture runs to the end of the line, so it may keep trailing spaces or a carriage
-            // return.
+            // capture runs to the end of the line and is trimmed of spaces and the carriage return.
             var tenantNameRegex = new Regex("[^0-9a-zA-Z_]+TenantName : (.*)");
             var match = tenantNameRegex.Match(commandResult);
             if (match.Success)
             {
-                deviceState.TenantName = match.Groups[1].Value;
+                deviceState.TenantName = match.Groups[1].Value.Trim();
             }
 
             // Same pattern as the tenant name; the first match in the output wins.
@@ -94,7 +93,7 @@ public class WindowsDeviceDomainInfoManager : IDeviceDomainInfoManager
             match = domainNameRegex.Match(commandResult);
             if (match.Success)
             {
-                deviceState.DomainName = match.Groups[1].Value;
+                deviceState.DomainName = match.Groups[1].Value.Trim();
             }
         }
         else

@@ -81,6 +81,9 @@ public partial class WindowsSessionDataManager : SessionDataManagerBase
                 SessionChangeCallback?.Invoke(sessionLogonEvent);
                 break;
             case SessionChangeReason.SessionLogoff:
+                // Another session logging off while the tracked user keeps a session changes nothing.
+                if (GetSessions().Any(session => session.SessionId != sessionChangeDescription.SessionId && session.Username == LoggedUserName))
+                    break;
                 var sessionLogoffEvent = new SessionChangeEvent
                 {
                     EventType = SessionChangeEventType.Logoff,

@@ -620,7 +620,7 @@ namespace TelviVia.Agent.Common.Windows
                     UpdateID = update.UpdateIdentity.UpdateID,
                     Title = update.Title,
                     Description = update.Description,
-                    Date = ((DateTime)update.Date).ToString("yyyy/MM/dd"),
+                    Date = ((DateTime)update.Date).ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture),
                     ClientApplicationID = update.ClientApplicationID
                 });
             }

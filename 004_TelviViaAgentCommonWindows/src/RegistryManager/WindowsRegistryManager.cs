@@ -230,6 +230,7 @@ namespace TelviVia.Agent.Common.Windows.RegistryManager
                 targetKey = Registry.Users.CreateSubKey($@"{sid}\{regkey}");
             }
             targetKey.SetValue(valueName, value);
+            targetKey.Dispose();
 
             _logger.LogInformation($"Registry KeyName:{keyName} ValueName:{valueName} Value:{value} ValueType:{valueType} UserName:{userName}");
         }
@@ -240,7 +241,7 @@ namespace TelviVia.Agent.Common.Windows.RegistryManager
         public object GetRegistryValue(string keyName, string valueName, string userName)
         {
             var sid = new NTAccount(userName).Translate(typeof(SecurityIdentifier)).ToString();
-            var targetKey = Registry.Users.OpenSubKey($@"{sid}\{@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"}", true);
+            using var targetKey = Registry.Users.OpenSubKey($@"{sid}\{@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"}", true);
             if (targetKey == null)
             {
                 return null;
@@ -261,7 +262,7 @@ namespace TelviVia.Agent.Common.Windows.RegistryManager
         /// </summary>
         private void AddUrlToBrowserUrlAllowListRegistries(string browserKey, object value)
         {
-            var browserUrlAllowListRegistry = Registry.LocalMachine.OpenSubKey(browserKey);
+            using var browserUrlAllowListRegistry = Registry.LocalMachine.OpenSubKey(browserKey);
             var browserKeyWithRoot = Registry.LocalMachine.Name + @"\" + browserKey;
 
             bool isValueNotWrittenYet = true;
@@ -376,7 +377,7 @@ namespace TelviVia.Agent.Common.Windows.RegistryManager
             {
                 return;
             }
-            var subKey = rootKey.OpenSubKey(keyName, true);
+            using var subKey = rootKey.OpenSubKey(keyName, true);
             subKey.DeleteValue(valueName);
         }
 
