@@ -279,13 +279,13 @@ public class OSXDnsManager : DnsManagerBase
                 return false;
             }
 
+            // The flag is set before the delay, so a second call made during the delay is turned
+            // away by the check above.
+            _restoringDnsConfig = true;
             // The pause gives the network stack time to settle after the tunnel goes down, so the
             // restore is not overwritten.
             await Task.Delay(FromMilliseconds(BeforeRestoreDnsSleepInMilliseconds));
 
-            // The flag is set only after the delay. A second call made during the delay still
-            // passes the check above.
-            _restoringDnsConfig = true;
             var wgDnsServers = GetWireGuardDnsServers();
             var dnsBackup = GetDnsBackup();
             if (dnsBackup == null)
