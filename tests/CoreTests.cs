@@ -281,7 +281,7 @@ public class CoreTests
     {
         AgentHost.UseProgramServices(services =>
         {
-            services.AddSingleton<IPlatformManager, WindowsPlatformManager>();
+            services.AddSingleton<IPlatformManager>(new Platform(OSPlatform.Windows));
             services.AddSingleton<ISystemUpdatesManager, WindowsSystemUpdatesManager>();
             services.AddSingleton<IDeviceDomainInfoManager, WindowsDeviceDomainInfoManager>();
             services.AddSingleton<INetworkRenewalService<NetworkRenewalType>, NetworkRenewalService>();
@@ -319,7 +319,11 @@ public class CoreTests
         public int Restarts;
 
         public MacOsWatchDog(CancellationTokenSource stop)
-            : base(NullLogger<BaseMemoryWatchDog>.Instance, new MacOs(), new TaskDelayer(), new ProcessWrapper(), new MacOs())
+            : base(NullLogger<BaseMemoryWatchDog>.Instance,
+                new LinuxTests.Executor((_, _) => (0, string.Join(Environment.NewLine, "    RSS COMM",
+                    "1048576 /Applications/Safari.app/Contents/MacOS/Safari",
+                    " 786432 /Applications/TelviVia.Agent.UI.app/Contents/MacOS/TelviVia.Agent.UI"), string.Empty)),
+                new TaskDelayer(), new ProcessWrapper(), new Platform(OSPlatform.OSX))
         {
             _stop = stop;
             MemoryWatchDogConfiguration = new MemoryWatchDogConfiguration { MemoryToTriggerRestartInMb = 700 };
@@ -334,32 +338,18 @@ public class CoreTests
         }
     }
 
-    private sealed class MacOs : IPlatformManager, IProcessExecutor
+    /// <summary>
+    /// A platform manager answering the given platform.
+    /// </summary>
+    private sealed class Platform(OSPlatform platform) : IPlatformManager
     {
-        public string GetPlatformName() => OSPlatform.OSX.ToString();
-        public bool IsWindows() => false;
-        public bool IsMacOs() => true;
-        public bool IsLinux() => false;
-        public string GetOsQueryInteractiveRelativeExecutablePath() => "osqueryd";
-        public string GetExecutableFilePath() => Environment.ProcessPath;
-        public bool IsOsPlatform(OSPlatform oSPlatform) => oSPlatform == OSPlatform.OSX;
-
-        public (int Code, string Output, string? Error, Exception ExecException) Execute(string command, string arguments,
-            bool waitForExit = true, TimeSpan? timeout = null, bool logStartStopMessage = true,
-            bool useShellExecute = false, bool createNoWindow = true, string verb = null) =>
-            (0, string.Join(Environment.NewLine, "    RSS COMM", "1048576 /Applications/Safari.app/Contents/MacOS/Safari",
-                " 786432 /Applications/TelviVia.Agent.UI.app/Contents/MacOS/TelviVia.Agent.UI"), string.Empty, null);
-    }
-
-    private sealed class WindowsPlatformManager : IPlatformManager
-    {
-        public string GetPlatformName() => OSPlatform.Windows.ToString();
-        public bool IsWindows() => true;
-        public bool IsMacOs() => false;
-        public bool IsLinux() => false;
+        public string GetPlatformName() => platform.ToString();
+        public bool IsWindows() => platform == OSPlatform.Windows;
+        public bool IsMacOs() => platform == OSPlatform.OSX;
+        public bool IsLinux() => platform == OSPlatform.Linux;
         // The osquery on this machine.
         public string GetOsQueryInteractiveRelativeExecutablePath() => "osqueryd";
         public string GetExecutableFilePath() => Environment.ProcessPath;
-        public bool IsOsPlatform(OSPlatform oSPlatform) => oSPlatform == OSPlatform.Windows;
+        public bool IsOsPlatform(OSPlatform oSPlatform) => oSPlatform == platform;
     }
 }

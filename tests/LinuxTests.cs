@@ -166,7 +166,10 @@ public class LinuxTests
         public bool Set(ILocalProxySetup setup) => SetLocalProxySetup(setup);
     }
 
-    private class Executor(Func<string, string, (int, string, string)> answer) : IProcessExecutor
+    /// <summary>
+    /// A process executor whose answers the test gives; it keeps the commands it was given.
+    /// </summary>
+    internal class Executor(Func<string, string, (int, string, string)> answer) : IProcessExecutor
     {
         public readonly List<string> Calls = new();
 
