@@ -278,8 +278,7 @@ public class ServiceGrpcServer : ValriVikAgentRemoteService.ValriVikAgentRemoteS
             _logger.LogError("Grpc IsServiceGrpcServerActive Callback not configured");
             throw new Exception("Grpc IsServiceGrpcServerActive Callback not configured");
         }
-        var temp = await _serviceGrpcServer.IsServiceGrpcServerActiveCallback(request);
-        var response = temp;
+        var response = await _serviceGrpcServer.IsServiceGrpcServerActiveCallback(request);
         response.ResponseUserName = _sessionDataManager.GetLoggedUserName();
 
         return response;

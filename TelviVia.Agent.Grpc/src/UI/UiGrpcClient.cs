@@ -40,13 +40,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
             // The lambda sends the captured request rather than its own first parameter; both are
             // the same object here, so renaming or reusing the lambda must keep that true.
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (vpnConfigurationChangedRequest, time) => 
                     await _client!.VpnConfigurationChangedAsync(request, deadline: time), 
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -65,13 +63,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (policyChangedRequest, time) => 
                     await _client!.PolicyChangedAsync(request, deadline: time), 
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -88,13 +84,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (lastPayloadTimeChangedRequest, time) => 
                     await _client!.LastPayloadTimeChangedAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -111,13 +105,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (serverConfigurationChangedRequest, time) => 
                     await _client!.ServerConfigurationChangedAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -134,13 +126,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (serverStatusChangedRequest, time) => 
                     await _client!.ServerStatusChangedAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -157,13 +147,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (uiConfigurationChangedRequest, time) => 
                     await _client!.UiConfigurationChangedAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -180,13 +168,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (executeUserAlertRequest, time) => 
                     await _client!.ExecuteUserAlertAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -203,13 +189,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (vpnAutoConnectRequest, time) => 
                     await _client!.VpnAutoConnectAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -226,13 +210,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (authenticationStatusChangedRequest, time) => 
                     await _client!.AuthenticationStatusChangedAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -255,13 +237,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
             // The flag is passed through so ProcessRpc does not swallow what this method is told
             // to rethrow.
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (isUiGrpcServerActiveRequest, time) => 
                     await _client!.IsUiGrpcServerActiveAsync(request, deadline: time),
                 catchExceptions
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -282,13 +262,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (uiLoggerChangedRequest, time) => 
                     await _client!.UiLoggerChangedAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -305,13 +283,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (vpnAuthenticationPerformedRequest, time) => 
                     await _client!.VpnAuthenticationPerformedAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
@@ -328,13 +304,11 @@ public class UiGrpcClient : GrpcClient, IUiGrpcClient
         try
         {
             request.RequestUserName = _sessionDataManager.GetLoggedUserName();
-            var reply = await ProcessRpc(request, timeout, 
+            return await ProcessRpc(request, timeout, 
                 async (vpnServerChosenRequest, time) => 
                     await _client!.VpnServerChosenAsync(request, deadline: time),
                 true
             );
-
-            return reply;
         }
         catch (Exception e)
         {
