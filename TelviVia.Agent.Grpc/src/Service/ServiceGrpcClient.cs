@@ -102,7 +102,7 @@ namespace TelviVia.Agent.Grpc.Service
             request.RequestUserName = _sessionDataManager.GetProcessOwnerName();
 
             // Here the flag comes from the caller instead of being fixed to true.
-            return await ProcessRpc<IsServiceGrpcServerActiveRequest, IsServiceGrpcServerActiveResponse>(request, timeout, async (telrevoRequest, time) =>
+            return await ProcessRpc<IsServiceGrpcServerActiveRequest, IsServiceGrpcServerActiveResponse>(request, timeout, async (isServiceGrpcServerActiveRequest, time) =>
             {
                 return await _client.IsServiceGrpcServerActiveAsync(request, deadline: time);
             }, catchExceptions);
@@ -150,7 +150,7 @@ namespace TelviVia.Agent.Grpc.Service
 
             request.RequestUserName = _sessionDataManager.GetProcessOwnerName();
 
-            return await ProcessRpc<SendOAuthDataRequest, SendOAuthDataResponse>(request, timeout, async (fileRequest, time) =>
+            return await ProcessRpc<SendOAuthDataRequest, SendOAuthDataResponse>(request, timeout, async (sendOAuthDataRequest, time) =>
             {
                 return await _client.SendOAuthDataAsync(request, deadline: time);
             }, true);
@@ -164,7 +164,7 @@ namespace TelviVia.Agent.Grpc.Service
 
             // The stop goes to the service like every other request, so it is subject to the same
             // timeout and to the exception handling ProcessRpc applies.
-            return await ProcessRpc<StopVpnConnectionRequest, StopVpnConnectionResponse>(request, timeout, async (fileRequest, time) =>
+            return await ProcessRpc<StopVpnConnectionRequest, StopVpnConnectionResponse>(request, timeout, async (stopVpnConnectionRequest, time) =>
             {
                 return await _client.StopVpnConnectionAsync(request, deadline: time);
             }, true);
@@ -202,7 +202,7 @@ namespace TelviVia.Agent.Grpc.Service
 
             request.RequestUserName = _sessionDataManager.GetProcessOwnerName();
 
-            return await ProcessRpc<AuthenticateUserRequest, AuthenticateUserResponse>(request, timeout, async (vpnRequest, time) =>
+            return await ProcessRpc<AuthenticateUserRequest, AuthenticateUserResponse>(request, timeout, async (authenticateUserRequest, time) =>
             {
                 return await _client.AuthenticateUserAsync(request, deadline: time);
             }, true);
@@ -214,7 +214,7 @@ namespace TelviVia.Agent.Grpc.Service
 
             request.RequestUserName = _sessionDataManager.GetProcessOwnerName();
 
-            return await ProcessRpc<TermsOfUseRequest, TermsOfUseResponse>(request, timeout, async (vpnRequest, time) =>
+            return await ProcessRpc<TermsOfUseRequest, TermsOfUseResponse>(request, timeout, async (termsOfUseRequest, time) =>
             {
                 return await _client.TermsOfUseAsync(request, deadline: time);
             }, true);
@@ -226,7 +226,7 @@ namespace TelviVia.Agent.Grpc.Service
 
             request.RequestUserName = _sessionDataManager.GetProcessOwnerName();
 
-            return await ProcessRpc<GetAuthenticationStatusRequest, GetAuthenticationStatusResponse>(request, timeout, async (vpnRequest, time) =>
+            return await ProcessRpc<GetAuthenticationStatusRequest, GetAuthenticationStatusResponse>(request, timeout, async (getAuthenticationStatusRequest, time) =>
             {
                 return await _client.GetAuthenticationStatusAsync(request, deadline: time);
             }, true);
@@ -238,7 +238,7 @@ namespace TelviVia.Agent.Grpc.Service
 
             request.RequestUserName = _sessionDataManager.GetProcessOwnerName();
 
-            return await ProcessRpc<GetPayloadInfoRequest, GetPayloadInfoResponse>(request, timeout, async (vpnRequest, time) =>
+            return await ProcessRpc<GetPayloadInfoRequest, GetPayloadInfoResponse>(request, timeout, async (getPayloadInfoRequest, time) =>
             {
                 return await _client.GetPayloadInfoAsync(request, deadline: time);
             }, true);
@@ -276,7 +276,7 @@ namespace TelviVia.Agent.Grpc.Service
 
             request.RequestUserName = _sessionDataManager.GetProcessOwnerName();
 
-            return await ProcessRpc<SendFullPayloadRequest, SendFullPayloadResponse>(request, timeout, async (fileRequest, time) =>
+            return await ProcessRpc<SendFullPayloadRequest, SendFullPayloadResponse>(request, timeout, async (sendFullPayloadRequest, time) =>
             {
                 return await _client.SendFullPayloadAsync(request, deadline: time);
             }, true);
@@ -288,7 +288,7 @@ namespace TelviVia.Agent.Grpc.Service
 
             request.RequestUserName = _sessionDataManager.GetProcessOwnerName();
 
-            return await ProcessRpc<SendAgentInstalledRequest, SendAgentInstalledResponse>(request, timeout, async (fileRequest, time) =>
+            return await ProcessRpc<SendAgentInstalledRequest, SendAgentInstalledResponse>(request, timeout, async (sendAgentInstalledRequest, time) =>
             {
                 return await _client.SendAgentInstalledAsync(request, deadline: time);
             }, true);
