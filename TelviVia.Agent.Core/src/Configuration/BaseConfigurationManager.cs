@@ -304,8 +304,7 @@ namespace TelviVia.Agent.Core.Configuration
                 dynamic appSettingsJsonObject = JsonConvert.DeserializeObject(File.ReadAllText(ResultantAppSettingsFilePath));
                 // A configuration key is split on ':' into the JSON property path. For example,
                 // "Logging:Level" becomes ["Logging", "Level"].
-                var ss = key.Split(":");
-                List<string> sectionPathArray = ss.ToList();
+                List<string> sectionPathArray = key.Split(":").ToList();
 
                 setValueOnJsonObject(appSettingsJsonObject, sectionPathArray, value);
 
