@@ -45,11 +45,9 @@ public abstract class ProcessExecutorEventManager : EventManagerBase
 
     protected override Task<bool> InformationChanged()
     {
-        (var result, var output, var _, var _) = _processExecutor.Execute(Command, Parameters, true, TimeSpan.FromSeconds(20), true, false, true);
+        (var result, var newOutput, var _, var _) = _processExecutor.Execute(Command, Parameters, true, TimeSpan.FromSeconds(20), true, false, true);
         if (result == 0)
         {
-            var newOutput = output;
-
             // The first successful output only becomes the baseline and reports no change.
             if (_processOutput == null)
             {
