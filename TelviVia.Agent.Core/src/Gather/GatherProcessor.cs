@@ -469,12 +469,11 @@ namespace TelviVia.Agent.Core.Gather
                     // Send placeholder data
                     var placeholderData = new Dictionary<string, string>();
                     placeholderData.Add(OsQueryErrorMessageTitle, OsQueryErrorMessageBody);
-                    var gatherQueryResult = new OsQueryResult()
+                    gatherResult.osQueryResult = new OsQueryResult()
                     {
                         GatherEventId = gatherEventId,
                         Results = new List<Dictionary<string, string>> { placeholderData }
                     };
-                    gatherResult.osQueryResult = gatherQueryResult;
                 }
             }
             return gatherResult;
