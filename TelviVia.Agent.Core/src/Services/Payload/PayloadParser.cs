@@ -235,11 +235,11 @@ public class PayloadParser : IPayloadParser
         serviceNotifications.Add(schedulerConfigurationReceived);
 
         // OAuth wins when an OAuth config is present; the SAML flag is only consulted otherwise.
-        var apQClient = "Normal";
+        var wireGuardVpnFlow = "Normal";
         if (payloadUploadSuccessResult.AgentOauthConfig != null)
-            apQClient = "OAuth";
+            wireGuardVpnFlow = "OAuth";
         else if (payloadUploadSuccessResult.AgentTaskbarConfig.PluginWireguardWithSaml == "1")
-            apQClient = "Saml";
+            wireGuardVpnFlow = "Saml";
 
         var uiConfigurationReceived = new UiConfigurationReceived
         {
@@ -257,7 +257,7 @@ public class PayloadParser : IPayloadParser
             Language = payloadUploadSuccessResult.AgentTaskbarConfig.Language,
             EnableVpnNotifications = payloadUploadSuccessResult.AgentTaskbarConfig.EnableVpnNotifications,
             TtlVpnNotificationsInMinutes = payloadUploadSuccessResult.AgentTaskbarConfig.TtlVpnNotifications,
-            WireGuardVpnFlow = apQClient,
+            WireGuardVpnFlow = wireGuardVpnFlow,
             AgentOauthConfig = payloadUploadSuccessResult.AgentOauthConfig,
             TimeoutToCheckConnectionWithGrpcServerInSeconds =
                 payloadUploadSuccessResult.AgentTaskbarConfig.TtlGrpcConnectionInSeconds,
