@@ -92,14 +92,14 @@ public class PayloadParser : IPayloadParser
         var policyUserMessageStored = _kvStore.Get("PolicyUserMessage", false);
         // A missing stored value counts as a change, so the first reply always raises
         // PolicyChanged.
-        var policyHasChagend = policyStored == null || !policyStored.ToString().Equals(receivedPolicyName);
+        var policyHasChanged = policyStored == null || !policyStored.ToString().Equals(receivedPolicyName);
         var policyUserMessageHasChanged = policyUserMessageStored == null ||
                                           !policyUserMessageStored.ToString().Equals(receivedPolicyUserMessage);
 
 
         // The stores are updated before notifications are built, so a later reply with the same
         // values is not seen as a change again.
-        if (policyHasChagend)
+        if (policyHasChanged)
         {
             _kvStore.AddOrUpdate("Policy", receivedPolicyName, (_, _) => receivedPolicyName);
         }
@@ -110,7 +110,7 @@ public class PayloadParser : IPayloadParser
         }
 
 
-        if (policyHasChagend)
+        if (policyHasChanged)
         {
             var policyChangedCommand = new PolicyChanged { Policy = receivedPolicyName };
             serviceNotifications.Add(policyChangedCommand);
