@@ -242,8 +242,8 @@ public class IngestionProcessor : IIngestionProcessor
             // Construir cabecera del informe/payload a enviar
             _logger.LogInformation("Building payload header");
             var payloadHeader = await BuildPayloadHeader(ingestionTriggerType);
-            fullPayload.TelreVo = payloadHeader.Item2;
-            fullPayload.AccountInfo = payloadHeader.Item1;
+            fullPayload.TelreVo = payloadHeader.header;
+            fullPayload.AccountInfo = payloadHeader.account;
             // The flag is true only when the list of script modifications is non-null and
             // non-empty.
             fullPayload.TelreVo.ScriptsModifications =
