@@ -52,7 +52,7 @@ namespace TelviVia.Agent.Core.Monitors.WindowsSecurityCenter
         /// <summary>
         /// Runs on each security center change and forwards an empty event args object.
         /// </summary>
-        private void fu()
+        private void SecurityCenterChangedCallback()
         {
             _logger.LogTrace("WscRegisterForChanges called");
             Callback?.Invoke(new WindowsSecurityCenterNotificationEventArgs());
