@@ -92,14 +92,14 @@ public class PayloadParser : IPayloadParser
         var policyUserMessageStored = _kvStore.Get("PolicyUserMessage", false);
         // A missing stored value counts as a change, so the first reply always raises
         // PolicyChanged.
-        var policyHasChagend = policyStored == null || !policyStored.ToString().Equals(receivedPolicyName);
+        var policyHasChanged = policyStored == null || !policyStored.ToString().Equals(receivedPolicyName);
         var policyUserMessageHasChanged = policyUserMessageStored == null ||
                                           !policyUserMessageStored.ToString().Equals(receivedPolicyUserMessage);
 
 
         // The stores are updated before notifications are built, so a later reply with the same
         // values is not seen as a change again.
-        if (policyHasChagend)
+        if (policyHasChanged)
         {
             _kvStore.AddOrUpdate("Policy", receivedPolicyName, (_, _) => receivedPolicyName);
         }
@@ -110,7 +110,7 @@ public class PayloadParser : IPayloadParser
         }
 
 
-        if (policyHasChagend)
+        if (policyHasChanged)
         {
             var policyChangedCommand = new PolicyChanged { Policy = receivedPolicyName };
             serviceNotifications.Add(policyChangedCommand);
@@ -235,11 +235,11 @@ public class PayloadParser : IPayloadParser
         serviceNotifications.Add(schedulerConfigurationReceived);
 
         // OAuth wins when an OAuth config is present; the SAML flag is only consulted otherwise.
-        var apQClient = "Normal";
+        var wireGuardVpnFlow = "Normal";
         if (payloadUploadSuccessResult.AgentOauthConfig != null)
-            apQClient = "OAuth";
+            wireGuardVpnFlow = "OAuth";
         else if (payloadUploadSuccessResult.AgentTaskbarConfig.PluginWireguardWithSaml == "1")
-            apQClient = "Saml";
+            wireGuardVpnFlow = "Saml";
 
         var uiConfigurationReceived = new UiConfigurationReceived
         {
@@ -257,7 +257,7 @@ public class PayloadParser : IPayloadParser
             Language = payloadUploadSuccessResult.AgentTaskbarConfig.Language,
             EnableVpnNotifications = payloadUploadSuccessResult.AgentTaskbarConfig.EnableVpnNotifications,
             TtlVpnNotificationsInMinutes = payloadUploadSuccessResult.AgentTaskbarConfig.TtlVpnNotifications,
-            WireGuardVpnFlow = apQClient,
+            WireGuardVpnFlow = wireGuardVpnFlow,
             AgentOauthConfig = payloadUploadSuccessResult.AgentOauthConfig,
             TimeoutToCheckConnectionWithGrpcServerInSeconds =
                 payloadUploadSuccessResult.AgentTaskbarConfig.TtlGrpcConnectionInSeconds,
