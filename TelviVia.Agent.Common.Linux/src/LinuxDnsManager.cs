@@ -86,7 +86,7 @@ namespace TelviVia.Agent.Common.Linux
             }
         }
 
-        private void SetAllowepIps(List<string> allowedIps, string interfaceName, string address)
+        private void SetAllowedIps(List<string> allowedIps, string interfaceName, string address)
         {
             if (allowedIps != null && allowedIps.Count > 0 && !string.IsNullOrEmpty(address) && IsSafeNmcliArgument(address))
             {
@@ -163,7 +163,7 @@ namespace TelviVia.Agent.Common.Linux
             {
                 SetDns(serversList, interfaceName);
 
-                SetAllowepIps(allowedIps, interfaceName, address);
+                SetAllowedIps(allowedIps, interfaceName, address);
 
                 return true;
 
