@@ -44,7 +44,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
     };
 
     private LinuxDistribution _currentLinuxDistribution = LinuxDistribution.DEFAULT;
-    private int _currentLinuxMayorVersion;
+    private int _currentLinuxMajorVersion;
     private int _currentLinuxMinorVersion;
     private bool _currentLinuxWithoutLockUnlockEvent;
 
@@ -98,17 +98,17 @@ public class LinuxSessionDataManager : SessionDataManagerBase
             var matches = Regex.Matches(result.Output, LinuxVersionRegex, RegexOptions.IgnoreCase);
             if (matches.Count == 1 && matches[0].Groups.Count == 3)
             {
-                Int32.TryParse(matches[0].Groups[1].Value, out _currentLinuxMayorVersion);
+                Int32.TryParse(matches[0].Groups[1].Value, out _currentLinuxMajorVersion);
                 Int32.TryParse(matches[0].Groups[2].Value, out _currentLinuxMinorVersion);
-                _logger.LogInformation($"Session check on ({_currentLinuxMayorVersion}.{_currentLinuxMinorVersion}) version.");
+                _logger.LogInformation($"Session check on ({_currentLinuxMajorVersion}.{_currentLinuxMinorVersion}) version.");
             }
         }
 
         // Ubuntu releases below 22 get this flag, so an Active change stands in for an unlock. A
         // major version of 0 means the version was never parsed (no single match, or a failed
         // TryParse), and such hosts keep the flag off.
-        if (_currentLinuxDistribution == LinuxDistribution.UBUNTU && _currentLinuxMayorVersion < 22 &&
-            _currentLinuxMayorVersion > 0)
+        if (_currentLinuxDistribution == LinuxDistribution.UBUNTU && _currentLinuxMajorVersion < 22 &&
+            _currentLinuxMajorVersion > 0)
         {
             _currentLinuxWithoutLockUnlockEvent = true;
         }
