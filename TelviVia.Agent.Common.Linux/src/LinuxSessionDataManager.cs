@@ -413,11 +413,11 @@ public class LinuxSessionDataManager : SessionDataManagerBase
             {
                 if (item.Value is bool)
                 {
-                    var active_ = (bool)item.Value;
+                    var activeValue = (bool)item.Value;
                     // This path applies only on hosts flagged at startup as lacking lock events. A
                     // session becoming active is reported as an unlock only when it belongs to a
                     // different user than the one already recorded.
-                    if (_currentLinuxWithoutLockUnlockEvent && active_ && LoggedUserName != userName)
+                    if (_currentLinuxWithoutLockUnlockEvent && activeValue && LoggedUserName != userName)
                     {
                         var sessionChangeEvent = new SessionChangeEvent
                         {
@@ -434,7 +434,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
                     // On Linux Mint, a session that goes inactive while not idle is treated as a
                     // logoff. Its entry and its property watcher are removed here, before any
                     // SessionRemoved signal arrives.
-                    if (_currentLinuxDistribution == LinuxDistribution.LINUX_MINT && !active_ && !idleHint)
+                    if (_currentLinuxDistribution == LinuxDistribution.LINUX_MINT && !activeValue && !idleHint)
                     {
                         var sessionChangeEvent = new SessionChangeEvent
                         {
