@@ -258,19 +258,19 @@ public class LinuxSessionDataManager : SessionDataManagerBase
         }
     }
 
-    private void WatchLinuxSessionRemoveAsync((string sessionId, ObjectPath objectPath) obj)
+    private void WatchLinuxSessionRemoveAsync((string sessionId, ObjectPath objectPath) session)
     {
-        _ = WatchLinuxSessionRemoveAsyncTask(obj);
+        _ = WatchLinuxSessionRemoveAsyncTask(session);
     }
 
-    private async Task WatchLinuxSessionRemoveAsyncTask((string sessionId, ObjectPath objectPath) obj)
+    private async Task WatchLinuxSessionRemoveAsyncTask((string sessionId, ObjectPath objectPath) session)
     {
-        _logger.LogTrace("Removed linux remove session event: sessionId=(" + obj.sessionId + ")");
+        _logger.LogTrace("Removed linux remove session event: sessionId=(" + session.sessionId + ")");
 
-        var activeSession = _linuxSessionList.FirstOrDefault(x => x.SessionId == obj.sessionId);
+        var activeSession = _linuxSessionList.FirstOrDefault(x => x.SessionId == session.sessionId);
         if (activeSession != null)
         {
-            _logger.LogDebug($"Removed linux event watcher: userName=({activeSession.UserName}) sessionId=({obj.sessionId})");
+            _logger.LogDebug($"Removed linux event watcher: userName=({activeSession.UserName}) sessionId=({session.sessionId})");
             var sessionChangeEvent = new SessionChangeEvent
             {
                 EventType = SessionChangeEventType.Logoff,
@@ -282,7 +282,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
             // recorded.
             SetLoggedUserNameAndDomain(string.Empty, string.Empty);
             _linuxSessionList.Remove(activeSession);
-            KeyValuePair<string, IDisposable> sessionWatcher = _linuxSessionValuesChangeDisposables.FirstOrDefault(x => x.Key == obj.sessionId);
+            KeyValuePair<string, IDisposable> sessionWatcher = _linuxSessionValuesChangeDisposables.FirstOrDefault(x => x.Key == session.sessionId);
             // The watcher may not be stored yet for a listed session. Then the default pair has a
             // null Value.
             sessionWatcher.Value?.Dispose();
@@ -292,14 +292,14 @@ public class LinuxSessionDataManager : SessionDataManagerBase
         }
     }
 
-    private void WatchLinuxSessionNewAsync((string sessionId, ObjectPath objectPath) obj)
+    private void WatchLinuxSessionNewAsync((string sessionId, ObjectPath objectPath) session)
     {
-        _ = WatchLinuxSessionNewAsyncTask(obj);
+        _ = WatchLinuxSessionNewAsyncTask(session);
     }
 
-    private async Task WatchLinuxSessionNewAsyncTask((string sessionId, ObjectPath objectPath) obj)
+    private async Task WatchLinuxSessionNewAsyncTask((string sessionId, ObjectPath objectPath) session)
     {
-        ISession sessionProxy = _linuxDBusConnection.CreateProxy<ISession>(LinuxLoginServiceIdentifier, obj.objectPath);
+        ISession sessionProxy = _linuxDBusConnection.CreateProxy<ISession>(LinuxLoginServiceIdentifier, session.objectPath);
         var lockedHint = await sessionProxy.GetLockedHintAsync();
         var idleHint = await sessionProxy.GetIdleHintAsync();
         var userName = await sessionProxy.GetNameAsync();
@@ -313,7 +313,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
             lockOrIdleHint = idleHint;
         }
         _logger.LogTrace(
-            $"Linux new session event: user=({userName}) remote=({remote}) remoteUser=({remoteUser}) sessionId=({obj.sessionId}) lockedHint=({lockedHint}) idleHint=({idleHint}) active=({active}) state=({state})");
+            $"Linux new session event: user=({userName}) remote=({remote}) remoteUser=({remoteUser}) sessionId=({session.sessionId}) lockedHint=({lockedHint}) idleHint=({idleHint}) active=({active}) state=({state})");
 
         if (remote || !string.IsNullOrEmpty(remoteUser)) return;
         if (_linuxDisplayManagerUsers.Contains(userName)) return;
@@ -326,7 +326,7 @@ public class LinuxSessionDataManager : SessionDataManagerBase
             oldSessionWatcher.Value?.Dispose();
             _linuxSessionValuesChangeDisposables.Remove(oldSessionWatcher);
         }
-        _linuxSessionList.Add(new LinuxSession(obj.sessionId, userName, obj.objectPath));
+        _linuxSessionList.Add(new LinuxSession(session.sessionId, userName, session.objectPath));
 
         // A session that starts locked or idle is tracked and watched, but it raises no logon
         // event.
@@ -345,8 +345,8 @@ public class LinuxSessionDataManager : SessionDataManagerBase
         }
 
         IDisposable watcher = await sessionProxy.WatchPropertiesAsync((changes) => WatchLinuxSessionPropertiesAsync(changes, userName));
-        _logger.LogDebug($"Added linux event watcher: user=({userName}) sessionId=({obj.sessionId}) lockedHint=({lockedHint}) idleHint=({idleHint}) active=({active}) state=({state})");
-        _linuxSessionValuesChangeDisposables.Add(new KeyValuePair<string, IDisposable>(obj.sessionId, watcher));
+        _logger.LogDebug($"Added linux event watcher: user=({userName}) sessionId=({session.sessionId}) lockedHint=({lockedHint}) idleHint=({idleHint}) active=({active}) state=({state})");
+        _linuxSessionValuesChangeDisposables.Add(new KeyValuePair<string, IDisposable>(session.sessionId, watcher));
     }
 
     private void WatchLinuxSessionPropertiesAsync(PropertyChanges propertyChanges, string userName)
