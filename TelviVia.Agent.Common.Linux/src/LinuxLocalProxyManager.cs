@@ -179,31 +179,31 @@ namespace TelviVia.Agent.Common.Linux
                     return false;
                 }
 
-                var tmp = "";
+                var suArguments = "";
 
                 var ignoreHosts = linuxLocalProxySetup.GetIgnoreHostsToLinux();
-                tmp = user + " -c \"gsettings set org.gnome.system.proxy ignore-hosts " + ignoreHosts;
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = user + " -c \"gsettings set org.gnome.system.proxy ignore-hosts " + ignoreHosts;
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
-                tmp = user + " -c \"gsettings set org.gnome.system.proxy mode \'" + linuxLocalProxySetup.Mode + "\'\""; 
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = user + " -c \"gsettings set org.gnome.system.proxy mode \'" + linuxLocalProxySetup.Mode + "\'\""; 
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy use-same-proxy {linuxLocalProxySetup.UseSameProxy.ToString().ToLower()}\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
-
-
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy.http host \'{linuxLocalProxySetup.HttpProxy.Host}\'\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
-
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy.http port {linuxLocalProxySetup.HttpProxy.Port}\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy use-same-proxy {linuxLocalProxySetup.UseSameProxy.ToString().ToLower()}\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
 
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy.https host \'{linuxLocalProxySetup.HttpsProxy.Host}\'\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy.http host \'{linuxLocalProxySetup.HttpProxy.Host}\'\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy.https port {linuxLocalProxySetup.HttpsProxy.Port}\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy.http port {linuxLocalProxySetup.HttpProxy.Port}\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
+
+
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy.https host \'{linuxLocalProxySetup.HttpsProxy.Host}\'\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
+
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy.https port {linuxLocalProxySetup.HttpsProxy.Port}\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
                 return true;
             }
