@@ -141,8 +141,7 @@ namespace TelviVia.Agent.Common.Linux
                     var nmcliShowChecks = 0;
                     do
                     {
-                        var tspan = TimeSpan.FromMilliseconds(500);
-                        await Task.Delay(tspan);
+                        await Task.Delay(TimeSpan.FromMilliseconds(500));
 
                         var param = $"device show {interfaceName}";
 
