@@ -33,7 +33,7 @@ namespace TelviVia.Agent.Common.Linux
             _logger = logger;
             _processExecutor = processExecutor;
             LocalProxyBackupFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            if (LocalProxyBackupFilePath != null) LocalProxyBackupFilePath = Path.Combine(LocalProxyBackupFilePath, "LocalProxy.backup");
+            if (LocalProxyBackupFilePath != null) LocalProxyBackupFilePath = Path.Combine(LocalProxyBackupFilePath, LocalProxyBackupFileName);
         }
 
         private static bool IsShellSafe(string value)
