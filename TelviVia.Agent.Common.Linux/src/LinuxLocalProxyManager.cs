@@ -313,7 +313,7 @@ namespace TelviVia.Agent.Common.Linux
 
             public bool Equals(LinuxLocalProxyData value)
             {
-                if ((value.Host ?? string.Empty).Equals(Host ?? string.Empty) && value.Port!.Equals(Port))
+                if ((value.Host ?? string.Empty).Equals(Host ?? string.Empty) && value.Port.Equals(Port))
                 {
                     return true;
                 }
