@@ -41,11 +41,11 @@ namespace TelviVia.Agent.Common.Linux
             //
             var nmcliVersionResult = _processExecutor.Execute("nmcli", "-v", true, _processExecutorTimeout);
 
-            _logger.LogTrace($"command=(nmcli) parameters=(-v) scod=({nmcliVersionResult.Item1}) sout=({nmcliVersionResult.Item2}) serr=({nmcliVersionResult.Item3})");
+            _logger.LogTrace($"command=(nmcli) parameters=(-v) scod=({nmcliVersionResult.Code}) sout=({nmcliVersionResult.Output}) serr=({nmcliVersionResult.Error})");
 
-            if (nmcliVersionResult.Item1 == 0)
+            if (nmcliVersionResult.Code == 0)
             {
-                var versionMatches = Regex.Matches(nmcliVersionResult.Item2, nmcliVersionRegexPattern);
+                var versionMatches = Regex.Matches(nmcliVersionResult.Output, nmcliVersionRegexPattern);
 
                 if (versionMatches.Count == 1 && versionMatches[0].Groups.Count == 3)
                 {
@@ -82,7 +82,7 @@ namespace TelviVia.Agent.Common.Linux
 
                 var nmcliDnsResult = _processExecutor.Execute("nmcli", param, true, _processExecutorTimeout);
 
-                _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliDnsResult.Item1}) sout=({nmcliDnsResult.Item2}) serr=({nmcliDnsResult.Item3})");
+                _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliDnsResult.Code}) sout=({nmcliDnsResult.Output}) serr=({nmcliDnsResult.Error})");
             }
         }
 
@@ -102,7 +102,7 @@ namespace TelviVia.Agent.Common.Linux
 
                     var nmcliAllowedIpResult = _processExecutor.Execute("nmcli", param, true, _processExecutorTimeout);
 
-                    _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliAllowedIpResult.Item1}) sout=({nmcliAllowedIpResult.Item2}) serr=({nmcliAllowedIpResult.Item3})");
+                    _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliAllowedIpResult.Code}) sout=({nmcliAllowedIpResult.Output}) serr=({nmcliAllowedIpResult.Error})");
                 }
             }
         }
@@ -110,8 +110,8 @@ namespace TelviVia.Agent.Common.Linux
         private void RestartNetworkManager()
         {
             var nmcliRestartResult = _processExecutor.Execute("systemctl", "restart NetworkManager", true, _processExecutorTimeout);
-            _logger.LogTrace($"command=(systemctl) parameters=(restart NetworkManager) scod=({nmcliRestartResult.Item1}) sout=({nmcliRestartResult.Item2}) serr=({nmcliRestartResult.Item3})");
-            if (nmcliRestartResult.Item1 == 0)
+            _logger.LogTrace($"command=(systemctl) parameters=(restart NetworkManager) scod=({nmcliRestartResult.Code}) sout=({nmcliRestartResult.Output}) serr=({nmcliRestartResult.Error})");
+            if (nmcliRestartResult.Code == 0)
             {
                 _logger.LogInformation("Successfully restarted NetworkManager service");
             }
@@ -137,7 +137,7 @@ namespace TelviVia.Agent.Common.Linux
                 {
                     RestartNetworkManager();
 
-                    (int, string, string, Exception) nmcliShowResult;
+                    (int Code, string Output, string? Error, Exception ExecException) nmcliShowResult;
                     var nmcliShowChecks = 0;
                     do
                     {
@@ -146,9 +146,9 @@ namespace TelviVia.Agent.Common.Linux
                         var param = $"device show {interfaceName}";
 
                         nmcliShowResult = _processExecutor.Execute("nmcli", param, true, _processExecutorTimeout);
-                        _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliShowResult.Item1}) sout=({nmcliShowResult.Item2}) serr=({nmcliShowResult.Item3})");
+                        _logger.LogTrace($"command=(nmcli) parameters=({param}) scod=({nmcliShowResult.Code}) sout=({nmcliShowResult.Output}) serr=({nmcliShowResult.Error})");
 
-                    } while (nmcliShowResult.Item1 == 8 && ++nmcliShowChecks < nmcliRestartMaxChecks);
+                    } while (nmcliShowResult.Code == 8 && ++nmcliShowChecks < nmcliRestartMaxChecks);
                 }
             }
             catch (Exception e)
@@ -179,14 +179,14 @@ namespace TelviVia.Agent.Common.Linux
         {
             var nmcliDnsResult = _processExecutor.Execute("nmcli", nmcliDevShowParameters, true, _processExecutorTimeout);
 
-            _logger.LogTrace($"command=(nmcli) parameters=({nmcliDevShowParameters}) scod=({nmcliDnsResult.Item1}) sout=({nmcliDnsResult.Item2}) serr=({nmcliDnsResult.Item3})");
+            _logger.LogTrace($"command=(nmcli) parameters=({nmcliDevShowParameters}) scod=({nmcliDnsResult.Code}) sout=({nmcliDnsResult.Output}) serr=({nmcliDnsResult.Error})");
 
-            if (nmcliDnsResult.Item3 != string.Empty)
+            if (nmcliDnsResult.Error != string.Empty)
             {
                 return null;
             }
 
-            var dnsMatches = Regex.Matches(nmcliDnsResult.Item2, nmcliDnsRegexPattern, RegexOptions.IgnoreCase);
+            var dnsMatches = Regex.Matches(nmcliDnsResult.Output, nmcliDnsRegexPattern, RegexOptions.IgnoreCase);
 
             if (dnsMatches.Count > 0)
             {

@@ -72,51 +72,51 @@ namespace TelviVia.Agent.Common.Linux
 
                 var response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy ignore-hosts\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.SetIgnoreHostsFromLinux(response.Item2);
+                    localProxySet.SetIgnoreHostsFromLinux(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy mode\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.SetMode(response.Item2);
+                    localProxySet.SetMode(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy use-same-proxy\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.SetUseSameProxy(response.Item2);
+                    localProxySet.SetUseSameProxy(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy.http host\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.HttpProxy.SetHost(response.Item2);
+                    localProxySet.HttpProxy.SetHost(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy.http port\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.HttpProxy.SetPort(response.Item2);
+                    localProxySet.HttpProxy.SetPort(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy.https host\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.HttpsProxy.SetHost(response.Item2);
+                    localProxySet.HttpsProxy.SetHost(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy.https port\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.HttpsProxy.SetPort(response.Item2);
+                    localProxySet.HttpsProxy.SetPort(response.Output);
                 }
 
                 return localProxySet;
@@ -133,9 +133,9 @@ namespace TelviVia.Agent.Common.Linux
             try
             {
                 var execRes = _processExecutor.Execute("who", string.Empty, true, _processExecutorTimeout);
-                if (execRes.Item3 == string.Empty)
+                if (execRes.Error == string.Empty)
                 {
-                    var loggedUser = execRes.Item2.Split(Environment.NewLine).FirstOrDefault()?.Split(' ').FirstOrDefault();
+                    var loggedUser = execRes.Output.Split(Environment.NewLine).FirstOrDefault()?.Split(' ').FirstOrDefault();
                     _logger.LogDebug("Working with user " + loggedUser);
                     return loggedUser;
                 }
