@@ -347,13 +347,11 @@ namespace TelviVia.Agent.Common.Windows
                 }
 
                 // 4. Config for timeouts
-                var scriptTimeout = config.ScriptExecutorTimeoutInSeconds;
                 var serviceTimeout = config.WindowsUpdateServersRequestTimeoutInSeconds;
 
                 // 5. Get Service URLs from registry
                 var windowsServiceUrls = new List<string>();
                 bool hasValidServiceUrls = false;
-                int serviceRequestTimeout = config.WindowsUpdateServersRequestTimeoutInSeconds;
 
                 try
                 {
@@ -361,7 +359,7 @@ namespace TelviVia.Agent.Common.Windows
                     windowsServiceUrls = GetWindowsUpdateServiceUrls();
 
                     _logger.LogDebug("Validating Windows Update service URLs.");
-                    hasValidServiceUrls = ValidateWindowsUpdateServiceUrls(windowsServiceUrls, serviceRequestTimeout);
+                    hasValidServiceUrls = ValidateWindowsUpdateServiceUrls(windowsServiceUrls, serviceTimeout);
 
                     _logger.LogDebug("Service URLs valid: {IsValid}", hasValidServiceUrls);
 
