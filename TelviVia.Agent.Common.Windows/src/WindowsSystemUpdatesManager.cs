@@ -223,8 +223,7 @@ namespace TelviVia.Agent.Common.Windows
 
                             if (!string.IsNullOrEmpty(error.UpdateServers))
                             {
-                                var servers = error.UpdateServers;
-                                _logger.LogError("It is not possible to access the Windows update servers. The servers configured on the computer are: {Servers}", servers);
+                                _logger.LogError("It is not possible to access the Windows update servers. The servers configured on the computer are: {Servers}", error.UpdateServers);
                             }
                         }
                         else
