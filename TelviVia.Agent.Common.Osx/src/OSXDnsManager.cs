@@ -112,14 +112,14 @@ public class OSXDnsManager : DnsManagerBase
             var matches = Regex.Matches(result.Output, ipRegex, RegexOptions.IgnoreCase);
             if (matches.Count > 0)
             {
-                var result2 = new string[matches.Count];
+                var currentDnsServers = new string[matches.Count];
                 for (var i = 0; i < matches.Count; i++)
                 {
-                    result2[i] = matches[i].Groups["dns"].Value;
+                    currentDnsServers[i] = matches[i].Groups["dns"].Value;
                 }
                 // scutil lists the same server under several resolvers, so duplicates are dropped.
                 // The first-seen order is kept.
-                return result2.Distinct().ToArray();
+                return currentDnsServers.Distinct().ToArray();
             }
         }
         catch (Exception e)
