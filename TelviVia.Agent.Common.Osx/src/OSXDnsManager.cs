@@ -33,8 +33,8 @@ public class OSXDnsManager : DnsManagerBase
     /// The kv store keeps every tunnel DNS server ever applied, joined with ";". This lets a later
     /// run spot tunnel servers left in the system settings.
     /// </summary>
-    private const string UsedWireGuardDnsServesKey = "UsedWireGuardDnsServers";
-    private const string UsedWireGuardDnsServesSplitKey = ";";
+    private const string UsedWireGuardDnsServersKey = "UsedWireGuardDnsServers";
+    private const string UsedWireGuardDnsServersSplitKey = ";";
     private const string LastConfiguredDnsBackupFileName = "LastConfiguredDns.backup";
     protected string LastConfiguredDnsBackupFilePath;
     private readonly IKvStore _kvStore;
@@ -138,21 +138,21 @@ public class OSXDnsManager : DnsManagerBase
         var allListed = new List<string>();
         try
         {
-            var sourceDnsListString = _kvStore.Get(UsedWireGuardDnsServesKey);
+            var sourceDnsListString = _kvStore.Get(UsedWireGuardDnsServersKey);
             if (sourceDnsListString != null)
             {
                 // Splitting a stored empty string yields one empty entry.
-                allListed.AddRange(((string)sourceDnsListString).Split(UsedWireGuardDnsServesSplitKey).ToList());
+                allListed.AddRange(((string)sourceDnsListString).Split(UsedWireGuardDnsServersSplitKey).ToList());
             }
 
             if (wireGuardServersList != null)
             {
                 allListed.AddRange(wireGuardServersList);
                 allListed = allListed.Distinct().ToList();
-                var dnsListString = string.Join(UsedWireGuardDnsServesSplitKey, allListed);
+                var dnsListString = string.Join(UsedWireGuardDnsServersSplitKey, allListed);
                 // The update factory ignores the old value, because the union is already built in
                 // dnsListString.
-                _kvStore.AddOrUpdate(UsedWireGuardDnsServesKey, dnsListString, (o, o1) => dnsListString);
+                _kvStore.AddOrUpdate(UsedWireGuardDnsServersKey, dnsListString, (o, o1) => dnsListString);
             }
         }
         catch (Exception e)
