@@ -152,7 +152,7 @@ public class OSXDnsManager : DnsManagerBase
                 var dnsListString = string.Join(UsedWireGuardDnsServersSplitKey, allListed);
                 // The update factory ignores the old value, because the union is already built in
                 // dnsListString.
-                _kvStore.AddOrUpdate(UsedWireGuardDnsServersKey, dnsListString, (o, o1) => dnsListString);
+                _kvStore.AddOrUpdate(UsedWireGuardDnsServersKey, dnsListString, (key, oldValue) => dnsListString);
             }
         }
         catch (Exception e)
