@@ -60,7 +60,7 @@ public class OSXDnsManager : DnsManagerBase
         if (DnsBackupFilePath != null)
         {
             LastConfiguredDnsBackupFilePath = Path.Combine(DnsBackupFilePath, LastConfiguredDnsBackupFileName);
-            DnsBackupFilePath = Path.Combine(DnsBackupFilePath, "Dns.backup");
+            DnsBackupFilePath = Path.Combine(DnsBackupFilePath, DnsBackupFileName);
         }
         _logger.LogInformation("Dns backup path: " + DnsBackupFilePath);
         _logger.LogInformation("Last configured dns backup path: " + LastConfiguredDnsBackupFilePath);
