@@ -33,7 +33,7 @@ namespace TelviVia.Agent.Common.Linux
             _logger = logger;
             _processExecutor = processExecutor;
             LocalProxyBackupFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            if (LocalProxyBackupFilePath != null) LocalProxyBackupFilePath = Path.Combine(LocalProxyBackupFilePath, "LocalProxy.backup");
+            if (LocalProxyBackupFilePath != null) LocalProxyBackupFilePath = Path.Combine(LocalProxyBackupFilePath, LocalProxyBackupFileName);
         }
 
         private static bool IsShellSafe(string value)
@@ -72,51 +72,51 @@ namespace TelviVia.Agent.Common.Linux
 
                 var response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy ignore-hosts\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.SetIgnoreHostsFromLinux(response.Item2);
+                    localProxySet.SetIgnoreHostsFromLinux(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy mode\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.SetMode(response.Item2);
+                    localProxySet.SetMode(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy use-same-proxy\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.SetUseSameProxy(response.Item2);
+                    localProxySet.SetUseSameProxy(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy.http host\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.HttpProxy.SetHost(response.Item2);
+                    localProxySet.HttpProxy.SetHost(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy.http port\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.HttpProxy.SetPort(response.Item2);
+                    localProxySet.HttpProxy.SetPort(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy.https host\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.HttpsProxy.SetHost(response.Item2);
+                    localProxySet.HttpsProxy.SetHost(response.Output);
                 }
 
                 response = _processExecutor.Execute("su", $"{user} -c \"gsettings get org.gnome.system.proxy.https port\"",
                     true, _processExecutorTimeout);
-                if (response.Item3 == string.Empty)
+                if (response.Error == string.Empty)
                 {
-                    localProxySet.HttpsProxy.SetPort(response.Item2);
+                    localProxySet.HttpsProxy.SetPort(response.Output);
                 }
 
                 return localProxySet;
@@ -133,9 +133,9 @@ namespace TelviVia.Agent.Common.Linux
             try
             {
                 var execRes = _processExecutor.Execute("who", string.Empty, true, _processExecutorTimeout);
-                if (execRes.Item3 == string.Empty)
+                if (execRes.Error == string.Empty)
                 {
-                    var loggedUser = execRes.Item2.Split(Environment.NewLine).FirstOrDefault()?.Split(' ').FirstOrDefault();
+                    var loggedUser = execRes.Output.Split(Environment.NewLine).FirstOrDefault()?.Split(' ').FirstOrDefault();
                     _logger.LogDebug("Working with user " + loggedUser);
                     return loggedUser;
                 }
@@ -179,31 +179,31 @@ namespace TelviVia.Agent.Common.Linux
                     return false;
                 }
 
-                var tmp = "";
+                var suArguments = "";
 
                 var ignoreHosts = linuxLocalProxySetup.GetIgnoreHostsToLinux();
-                tmp = user + " -c \"gsettings set org.gnome.system.proxy ignore-hosts " + ignoreHosts;
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = user + " -c \"gsettings set org.gnome.system.proxy ignore-hosts " + ignoreHosts;
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
-                tmp = user + " -c \"gsettings set org.gnome.system.proxy mode \'" + linuxLocalProxySetup.Mode + "\'\""; 
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = user + " -c \"gsettings set org.gnome.system.proxy mode \'" + linuxLocalProxySetup.Mode + "\'\""; 
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy use-same-proxy {linuxLocalProxySetup.UseSameProxy.ToString().ToLower()}\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
-
-
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy.http host \'{linuxLocalProxySetup.HttpProxy.Host}\'\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
-
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy.http port {linuxLocalProxySetup.HttpProxy.Port}\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy use-same-proxy {linuxLocalProxySetup.UseSameProxy.ToString().ToLower()}\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
 
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy.https host \'{linuxLocalProxySetup.HttpsProxy.Host}\'\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy.http host \'{linuxLocalProxySetup.HttpProxy.Host}\'\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
-                tmp = $"{user} -c \"gsettings set org.gnome.system.proxy.https port {linuxLocalProxySetup.HttpsProxy.Port}\"";
-                _processExecutor.Execute("su", tmp, true, _processExecutorTimeout);
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy.http port {linuxLocalProxySetup.HttpProxy.Port}\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
+
+
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy.https host \'{linuxLocalProxySetup.HttpsProxy.Host}\'\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
+
+                suArguments = $"{user} -c \"gsettings set org.gnome.system.proxy.https port {linuxLocalProxySetup.HttpsProxy.Port}\"";
+                _processExecutor.Execute("su", suArguments, true, _processExecutorTimeout);
 
                 return true;
             }
@@ -313,7 +313,7 @@ namespace TelviVia.Agent.Common.Linux
 
             public bool Equals(LinuxLocalProxyData value)
             {
-                if ((value.Host ?? string.Empty).Equals(Host ?? string.Empty) && value.Port!.Equals(Port))
+                if ((value.Host ?? string.Empty).Equals(Host ?? string.Empty) && value.Port.Equals(Port))
                 {
                     return true;
                 }

@@ -223,8 +223,7 @@ namespace TelviVia.Agent.Common.Windows
 
                             if (!string.IsNullOrEmpty(error.UpdateServers))
                             {
-                                var servers = error.UpdateServers;
-                                _logger.LogError("It is not possible to access the Windows update servers. The servers configured on the computer are: {Servers}", servers);
+                                _logger.LogError("It is not possible to access the Windows update servers. The servers configured on the computer are: {Servers}", error.UpdateServers);
                             }
                         }
                         else
@@ -347,13 +346,11 @@ namespace TelviVia.Agent.Common.Windows
                 }
 
                 // 4. Config for timeouts
-                var scriptTimeout = config.ScriptExecutorTimeoutInSeconds;
                 var serviceTimeout = config.WindowsUpdateServersRequestTimeoutInSeconds;
 
                 // 5. Get Service URLs from registry
                 var windowsServiceUrls = new List<string>();
                 bool hasValidServiceUrls = false;
-                int serviceRequestTimeout = config.WindowsUpdateServersRequestTimeoutInSeconds;
 
                 try
                 {
@@ -361,7 +358,7 @@ namespace TelviVia.Agent.Common.Windows
                     windowsServiceUrls = GetWindowsUpdateServiceUrls();
 
                     _logger.LogDebug("Validating Windows Update service URLs.");
-                    hasValidServiceUrls = ValidateWindowsUpdateServiceUrls(windowsServiceUrls, serviceRequestTimeout);
+                    hasValidServiceUrls = ValidateWindowsUpdateServiceUrls(windowsServiceUrls, serviceTimeout);
 
                     _logger.LogDebug("Service URLs valid: {IsValid}", hasValidServiceUrls);
 
