@@ -321,10 +321,10 @@ public class NetworkCharacterizationService : INetworkCharacterizationService
                     if (driverDescRegistryValue is not null && characteristicsKeyRegistryValue is not null)
                     {
                         // Probably virtual
-                        bool isVirtual = (Convert.ToUInt32(characteristicsKeyRegistryValue) & 1) != 0;
+                        bool isVirtual = (Convert.ToUInt32(characteristicsKeyRegistryValue) & (uint)DeviceCharacteristics.NcfVirtual) != 0;
 
                         // Probably physical
-                        bool isPhysical = (Convert.ToUInt32(characteristicsKeyRegistryValue) & 4) != 0;
+                        bool isPhysical = (Convert.ToUInt32(characteristicsKeyRegistryValue) & (uint)DeviceCharacteristics.NcfPhysical) != 0;
 
                         NetworkTypeEnum type = NetworkTypeEnum.Unknown;
                         // When both bits are set, virtual wins. When neither is set, the type
