@@ -117,8 +117,7 @@ namespace TelviVia.Agent.Core.Services.DnsManager
 
         public void CreateDnsBackupIfNecessary(List<string> wireGuardServersList = null)
         {
-            var os = _platformManager.IsMacOs();
-            if (!os)
+            if (!_platformManager.IsMacOs())
             {
                 _logger.LogInformation("Dns manager not supported on this platform");
                 return;
@@ -129,8 +128,7 @@ namespace TelviVia.Agent.Core.Services.DnsManager
 
         public async Task<bool> RestoreDnsFromBackup()
         {
-            var os = _platformManager.IsMacOs();
-            if (os)
+            if (_platformManager.IsMacOs())
             {
                 return await RestoreDns();
             }

@@ -563,9 +563,7 @@ namespace TelviVia.Agent.Core.Services.LocalProxy
                 return null;
             }
 
-            ILocalProxySetup localProxySetup = this.GetLocalProxySetup(server);
-
-            return localProxySetup;
+            return this.GetLocalProxySetup(server);
         }
 
         /// <summary>

@@ -157,12 +157,11 @@ public class SessionDataManagerBase : ISessionDataManager
     private string GetCurrentProcessOwnerMacOsAndLinux()
     {
         // Asks ps for the user column of this process only, with the header suppressed by "user=".
-        var result = _processExecutor.Execute("ps",
+        var (exitCode, stdOut, _, _) = _processExecutor.Execute("ps",
             $"-o user= -p {Process.GetCurrentProcess().Id}",
             true,
             TimeSpan.FromSeconds(120), true, false, true, null);
 
-        var (exitCode, stdOut, _, _) = result;
         // A failed ps call leaves the owner empty rather than throwing.
         if (exitCode != 0) return "";
         // Removes the trailing newline from the ps output so the name compares cleanly.
