@@ -30,9 +30,9 @@ namespace TelviVia.Agent.Core.Services.NetworkScanner
         {
             // Builds " addr(addr) |" per network, then drops the final bar, leaving a trailing
             // space.
-            string sa = NetworksToScan.Aggregate(string.Empty, (current, scannerNetwork) => current + $" {scannerNetwork.BroadcastAddress}({scannerNetwork.AddressOnNetwork}) |");
-            sa = sa.TrimEnd('|');
-            return sa;
+            string description = NetworksToScan.Aggregate(string.Empty, (current, scannerNetwork) => current + $" {scannerNetwork.BroadcastAddress}({scannerNetwork.AddressOnNetwork}) |");
+            description = description.TrimEnd('|');
+            return description;
         }
 
         /// <summary>
