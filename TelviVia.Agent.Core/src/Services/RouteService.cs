@@ -42,13 +42,13 @@ public class RouteService : IRouteService
 
             if (queryResult.Results != null)
             {
-                foreach (var rItem in queryResult.Results)
+                foreach (var row in queryResult.Results)
                 {
                     // A missing column leaves the matching field null instead of skipping the row,
                     // so every result row always yields one Route.
-                    rItem.TryGetValue(DestinationColumnName, out var destination);
-                    rItem.TryGetValue(GatewayColumnName, out var gateway);
-                    rItem.TryGetValue(InterfaceColumnName, out var iFace);
+                    row.TryGetValue(DestinationColumnName, out var destination);
+                    row.TryGetValue(GatewayColumnName, out var gateway);
+                    row.TryGetValue(InterfaceColumnName, out var iFace);
 
                     var route = new Route
                     {
