@@ -355,16 +355,16 @@ namespace TelviVia.Agent.Core.Services.Tag {
 
 						//Check multiple underscores
 						if (tag.Count(f => f == '_') > 1) {
-							string temp = null;
+							string partialTag = null;
 
 							foreach (string singleTag in tag.Split('_')) {
-								if (!string.IsNullOrEmpty(temp)) {
-									temp = temp + "_" + singleTag;
+								if (!string.IsNullOrEmpty(partialTag)) {
+									partialTag = partialTag + "_" + singleTag;
 
-									if (!tags.Contains(temp))
-										tags.Add(temp);
+									if (!tags.Contains(partialTag))
+										tags.Add(partialTag);
 								} else
-									temp = singleTag;
+									partialTag = singleTag;
 							}
 						}
 					}
