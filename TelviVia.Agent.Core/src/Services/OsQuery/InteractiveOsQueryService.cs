@@ -151,12 +151,11 @@ namespace TelviVia.Agent.Core.Services.OsQuery
         /// </summary>
         public static TEntity BuildGatherEvent<TEntity>(Guid gatherEventId) where TEntity : GatherEvent, new()
         {
-            TEntity gatherEvent = new()
+            return new TEntity
             {
                 GatherEventId = gatherEventId,
                 GatherStartDateTime = DateTime.UtcNow
             };
-            return gatherEvent;
         }
     }
 }
