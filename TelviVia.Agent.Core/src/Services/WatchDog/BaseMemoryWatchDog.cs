@@ -112,14 +112,14 @@ public abstract class BaseMemoryWatchDog : IMemoryWatchDog
             {
                 // Takes the first line containing ProcessName, so another process whose name
                 // contains it can match first.
-                var process = output
+                var processLine = output
                     .Split(Environment.NewLine)
                     .FirstOrDefault(x => x.Contains(ProcessName));
 
                 // The leading spaces of the right-aligned column are trimmed, then the regex
                 // removes everything from the first space onward.
-                if (process != null
-                    && long.TryParse(Regex.Replace(process.Trim(), " .*", string.Empty), out var ram))
+                if (processLine != null
+                    && long.TryParse(Regex.Replace(processLine.Trim(), " .*", string.Empty), out var ram))
                 {
                     return ram * 1024;
                 }
