@@ -98,11 +98,11 @@ namespace TelviVia.Agent.Core.Services
 
                 // Convert the byte array to hexadecimal string
                 var sb = new StringBuilder();
-                foreach (var t in hashBytes)
+                foreach (var hashByte in hashBytes)
                 {
                     // Uppercase hex with two digits per byte, so 16 hash bytes give 32 characters;
                     // the caller lowercases the result.
-                    sb.Append(t.ToString("X2"));
+                    sb.Append(hashByte.ToString("X2"));
                 }
                 return sb.ToString();
             }
