@@ -465,7 +465,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                                     // overwriteDnsServer ends up false.
                                     if (wireGuardParameter.Key == "wireGuardOverwriteDnsServer" || wireGuardParameter.Key == "overwriteDnsServer")
                                     {
-                                        if (!bool.TryParse(((object)wireGuardParameter.Value).ToString(), out overwriteDnsServer))
+                                        if (!bool.TryParse(wireGuardParameter.Value.ToString(), out overwriteDnsServer))
                                         {
                                             _logger.LogError($"The WireGuard parameter {wireGuardParameter.Key} cannot be parsed. {wireGuardParameter.Key}:{wireGuardParameter.Value}");
                                         }
@@ -478,7 +478,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                                     // keys are logged and dropped.
                                     if (_wireGuardManagementServiceConfiguration.ParameterReplacement.Any(x => x.ServerName == wireGuardParameter.Key))
                                     {
-                                        var value = ((object)wireGuardParameter.Value).ToString();
+                                        var value = wireGuardParameter.Value.ToString();
                                         if (string.IsNullOrEmpty(value))
                                         {
                                             _logger.LogWarning("An empty parameter has been received from the server. Parameter Key: " + wireGuardParameter.Key);
@@ -837,7 +837,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
             {
                 if (_wireGuardManagementServiceConfiguration.ParameterReplacement.Any(x => x.SamlName == wireGuardParameter.Key))
                 {
-                    var value = ((object)wireGuardParameter.Value).ToString();
+                    var value = wireGuardParameter.Value.ToString();
                     if (string.IsNullOrEmpty(value))
                     {
                         _logger.LogWarning("An empty parameter has been received from the server. Parameter Key: " + wireGuardParameter.Key);
