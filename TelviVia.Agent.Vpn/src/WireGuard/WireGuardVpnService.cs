@@ -564,8 +564,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                 // Disconnected states seen during the handshake.
                 TryingToConnect = true;
 
-                ConnectVpnResponse connectResult = await _wireGuardManagementService.Start(wireGuardVpnConnectionData);
-                response = connectResult;
+                response = await _wireGuardManagementService.Start(wireGuardVpnConnectionData);
 
                 int vpnStatusCheckingRetriesCounter = 0;
                 if (response.ResponseCommon.Succeeded)
