@@ -572,7 +572,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                     // This requires an "{\$IP}" parameter. Without one, FirstOrDefault returns
                     // null and the dereference throws, which is caught as a failed connect and
                     // stops the tunnel. The vpngw IP below is optional and may be null.
-                    Ip = Core.Extensions.SecureStringExtensions.AsSimpleString(parameters.Where(param => param.Name.Equals("{\\$IP}")).FirstOrDefault().Value);
+                    Ip = parameters.Where(param => param.Name.Equals("{\\$IP}")).FirstOrDefault().Value.AsSimpleString();
                     SwitchIp = parameters
                         .Where((param, index) => param.Name.Equals("{\\$vpngwIp}"))
                         .FirstOrDefault()
