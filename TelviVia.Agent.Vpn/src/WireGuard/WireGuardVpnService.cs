@@ -254,14 +254,14 @@ namespace TelviVia.Agent.Vpn.WireGuard
                     string requestUrl = connectionProfile.VpnFlowEnum == VpnFlowEnum.Saml
                                     ? ConnectWireGuardEndpoint
                                     : ConnectWireGuardOAuthEndpoint;
-                    var user = connectionProfile.VpnFlowEnum == VpnFlowEnum.Saml ? "password" : "token";
+                    var secretField = connectionProfile.VpnFlowEnum == VpnFlowEnum.Saml ? "password" : "token";
                     WireGuardVpnConnectionProfile profile = (WireGuardVpnConnectionProfile)connectionProfile;
                     string otp = profile.Otp.AsSimpleString();
                     password = profile.Password.AsSimpleString();
 
                     var formUrlEncodedContents = new List<KeyValuePair>
                     {
-                        new KeyValuePair(user, password),
+                        new KeyValuePair(secretField, password),
                         new KeyValuePair("otp", otp),
                         new KeyValuePair("mac", Mac)
                     };
