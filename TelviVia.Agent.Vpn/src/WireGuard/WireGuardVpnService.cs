@@ -1054,10 +1054,10 @@ namespace TelviVia.Agent.Vpn.WireGuard
                         {
                             var wireGuardAllowedIPs = allowedIPs.ToString();
                             _logger.LogInformation($"Received vpn allowed IPs: {wireGuardAllowedIPs}");
-                            var any = wireGuardAllowedIPs
+                            var vpngwIpInAllowedIPs = wireGuardAllowedIPs
                                 .Split(";")
                                 .Any(x => IpAddressHelper.IsIpInRange(wireGuardVpngwIp, x));
-                            if (any)
+                            if (vpngwIpInAllowedIPs)
                             {
                                 _wireGuardManagementService.Endpoint = wireGuardVpngwIp;
                             }
