@@ -228,8 +228,8 @@ public partial class WireGuardManagementService : IVpnManagementService<WireGuar
                     var newDnsSetup = string.Empty;
                     // Linux appends the local DNS servers after the supplied value. For example,
                     // supplied "A" with local B and C becomes "A,B,C", and with none just "A".
-                    newDnsSetup = _dnsManager.GetUsingDnsServers().Aggregate(newDnsSetup, (current, dnsAddress) => current + $"{dnsAddress}{','}").Trim(',');
-                    wireGuardParameter.Value.From($"{wireGuardParameter.Value.AsSimpleString()}{','}{newDnsSetup}".Trim(','));
+                    newDnsSetup = _dnsManager.GetUsingDnsServers().Aggregate(newDnsSetup, (current, dnsAddress) => current + $"{dnsAddress},").Trim(',');
+                    wireGuardParameter.Value.From($"{wireGuardParameter.Value.AsSimpleString()},{newDnsSetup}".Trim(','));
                 }
             }
 
