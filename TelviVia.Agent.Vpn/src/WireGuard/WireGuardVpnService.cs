@@ -764,8 +764,6 @@ namespace TelviVia.Agent.Vpn.WireGuard
                     _logger.LogException(e);
                     response.ResponseCommon.Succeeded = false;
                 }
-
-                return;
             });
 
             // Without asyncWait the server notification is fire-and-forget. With it, WaitAsync
