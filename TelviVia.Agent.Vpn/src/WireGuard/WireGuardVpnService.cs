@@ -894,7 +894,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
             {
                 // The farm id map is stored before the configuration is compared, so a later
                 // GetFarmId sees the new mapping.
-                _kvStore.AddOrUpdate("WireGuardFarmId", request.FarmId, (o, o1) => request.FarmId);
+                _kvStore.AddOrUpdate("WireGuardFarmId", request.FarmId, (key, oldValue) => request.FarmId);
             }
 
             List<string> changedVpnConfigFileNames = GetVpnConfigurationChanges(config);
@@ -1002,7 +1002,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                             // disconnect call can send them again.
                             if (jsonResponse.Result.Equals(SuccessWireGuardApiResult))
                             {
-                                _kvStore.AddOrUpdate("VpnIP", null, (o, o1) => null);
+                                _kvStore.AddOrUpdate("VpnIP", null, (key, oldValue) => null);
                                 Username = null;
                                 Mac = Ip = null;
                                 _logger.LogInformation("Successfully sent WireGuard disconnection");
