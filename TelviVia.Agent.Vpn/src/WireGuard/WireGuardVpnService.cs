@@ -254,14 +254,14 @@ namespace TelviVia.Agent.Vpn.WireGuard
                     string requestUrl = connectionProfile.VpnFlowEnum == VpnFlowEnum.Saml
                                     ? ConnectWireGuardEndpoint
                                     : ConnectWireGuardOAuthEndpoint;
-                    var user = connectionProfile.VpnFlowEnum == VpnFlowEnum.Saml ? "password" : "token";
+                    var secretField = connectionProfile.VpnFlowEnum == VpnFlowEnum.Saml ? "password" : "token";
                     WireGuardVpnConnectionProfile profile = (WireGuardVpnConnectionProfile)connectionProfile;
                     string otp = profile.Otp.AsSimpleString();
                     password = profile.Password.AsSimpleString();
 
                     var formUrlEncodedContents = new List<KeyValuePair>
                     {
-                        new KeyValuePair(user, password),
+                        new KeyValuePair(secretField, password),
                         new KeyValuePair("otp", otp),
                         new KeyValuePair("mac", Mac)
                     };
@@ -465,7 +465,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                                     // overwriteDnsServer ends up false.
                                     if (wireGuardParameter.Key == "wireGuardOverwriteDnsServer" || wireGuardParameter.Key == "overwriteDnsServer")
                                     {
-                                        if (!bool.TryParse(((object)wireGuardParameter.Value).ToString(), out overwriteDnsServer))
+                                        if (!bool.TryParse(wireGuardParameter.Value.ToString(), out overwriteDnsServer))
                                         {
                                             _logger.LogError($"The WireGuard parameter {wireGuardParameter.Key} cannot be parsed. {wireGuardParameter.Key}:{wireGuardParameter.Value}");
                                         }
@@ -478,7 +478,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                                     // keys are logged and dropped.
                                     if (_wireGuardManagementServiceConfiguration.ParameterReplacement.Any(x => x.ServerName == wireGuardParameter.Key))
                                     {
-                                        var value = ((object)wireGuardParameter.Value).ToString();
+                                        var value = wireGuardParameter.Value.ToString();
                                         if (string.IsNullOrEmpty(value))
                                         {
                                             _logger.LogWarning("An empty parameter has been received from the server. Parameter Key: " + wireGuardParameter.Key);
@@ -564,8 +564,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                 // Disconnected states seen during the handshake.
                 TryingToConnect = true;
 
-                ConnectVpnResponse connectResult = await _wireGuardManagementService.Start(wireGuardVpnConnectionData);
-                response = connectResult;
+                response = await _wireGuardManagementService.Start(wireGuardVpnConnectionData);
 
                 int vpnStatusCheckingRetriesCounter = 0;
                 if (response.ResponseCommon.Succeeded)
@@ -573,7 +572,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                     // This requires an "{\$IP}" parameter. Without one, FirstOrDefault returns
                     // null and the dereference throws, which is caught as a failed connect and
                     // stops the tunnel. The vpngw IP below is optional and may be null.
-                    Ip = Core.Extensions.SecureStringExtensions.AsSimpleString(parameters.Where(param => param.Name.Equals("{\\$IP}")).FirstOrDefault().Value);
+                    Ip = parameters.Where(param => param.Name.Equals("{\\$IP}")).FirstOrDefault().Value.AsSimpleString();
                     SwitchIp = parameters
                         .Where((param, index) => param.Name.Equals("{\\$vpngwIp}"))
                         .FirstOrDefault()
@@ -765,8 +764,6 @@ namespace TelviVia.Agent.Vpn.WireGuard
                     _logger.LogException(e);
                     response.ResponseCommon.Succeeded = false;
                 }
-
-                return;
             });
 
             // Without asyncWait the server notification is fire-and-forget. With it, WaitAsync
@@ -837,7 +834,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
             {
                 if (_wireGuardManagementServiceConfiguration.ParameterReplacement.Any(x => x.SamlName == wireGuardParameter.Key))
                 {
-                    var value = ((object)wireGuardParameter.Value).ToString();
+                    var value = wireGuardParameter.Value.ToString();
                     if (string.IsNullOrEmpty(value))
                     {
                         _logger.LogWarning("An empty parameter has been received from the server. Parameter Key: " + wireGuardParameter.Key);
@@ -897,7 +894,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
             {
                 // The farm id map is stored before the configuration is compared, so a later
                 // GetFarmId sees the new mapping.
-                _kvStore.AddOrUpdate("WireGuardFarmId", request.FarmId, (o, o1) => request.FarmId);
+                _kvStore.AddOrUpdate("WireGuardFarmId", request.FarmId, (key, oldValue) => request.FarmId);
             }
 
             List<string> changedVpnConfigFileNames = GetVpnConfigurationChanges(config);
@@ -1005,7 +1002,7 @@ namespace TelviVia.Agent.Vpn.WireGuard
                             // disconnect call can send them again.
                             if (jsonResponse.Result.Equals(SuccessWireGuardApiResult))
                             {
-                                _kvStore.AddOrUpdate("VpnIP", null, (o, o1) => null);
+                                _kvStore.AddOrUpdate("VpnIP", null, (key, oldValue) => null);
                                 Username = null;
                                 Mac = Ip = null;
                                 _logger.LogInformation("Successfully sent WireGuard disconnection");
@@ -1055,10 +1052,10 @@ namespace TelviVia.Agent.Vpn.WireGuard
                         {
                             var wireGuardAllowedIPs = allowedIPs.ToString();
                             _logger.LogInformation($"Received vpn allowed IPs: {wireGuardAllowedIPs}");
-                            var any = wireGuardAllowedIPs
+                            var vpngwIpInAllowedIPs = wireGuardAllowedIPs
                                 .Split(";")
                                 .Any(x => IpAddressHelper.IsIpInRange(wireGuardVpngwIp, x));
-                            if (any)
+                            if (vpngwIpInAllowedIPs)
                             {
                                 _wireGuardManagementService.Endpoint = wireGuardVpngwIp;
                             }
