@@ -49,7 +49,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using Static = System.Environment;
 using SystemWrapper.IO;
 
 namespace TelviVia.Agent.Soluble.UI;
