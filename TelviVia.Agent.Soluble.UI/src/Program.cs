@@ -184,7 +184,7 @@ internal class Program
         
         var currentLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         
-        string soluciondName;
+        string solubleFileName;
 
         // Outside production on macOS the process path is used instead, so a build run directly
         // from disk still has a file name to parse.
@@ -200,20 +200,20 @@ internal class Program
             processExecutor.Execute("chmod", $"+x \"{getFileNameScriptPathOsx}\"");
             // Item2 is taken as the script's output; the plist string tags are stripped in case
             // the sed step leaves any, so the parser sees a bare path.
-            soluciondName = processExecutor.Execute("sh", $"\"{getFileNameScriptPathOsx}\"").Item2.Replace("<string>", "").Replace("</string>","");
+            solubleFileName = processExecutor.Execute("sh", $"\"{getFileNameScriptPathOsx}\"").Item2.Replace("<string>", "").Replace("</string>","");
             File.Delete(getFileNameScriptPathOsx);
         }
         else
         {
-            soluciondName = Process.GetCurrentProcess().MainModule.FileName;
+            solubleFileName = Process.GetCurrentProcess().MainModule.FileName;
         }
         
-        logger.LogInformation("File name is " + soluciondName);
+        logger.LogInformation("File name is " + solubleFileName);
         var fileNameParser = new FilenameParser();
         var solubleFile = Di.Get<IFilename>();
         // The parser fills the scoped IFilename from the file name; TelrevoTag and ServerIp below
         // are read from that same instance.
-        fileNameParser.Parse(solubleFile, soluciondName);
+        fileNameParser.Parse(solubleFile, solubleFileName);
         if (args.Contains("--telrevotag", StringComparer.OrdinalIgnoreCase))
         {
             string? tagValue = null;
