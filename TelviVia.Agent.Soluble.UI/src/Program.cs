@@ -420,7 +420,7 @@ internal class Program
         // The UI configuration is read from the shared configuration manager once and kept as a
         // singleton.
         DependencyInjector.ServiceCollection.AddSingleton(c =>
-            ((IBaseConfigurationManager)Di.Get<IServiceConfigurationManager>()).Get<UiConfiguration>() as IUiConfiguration);
+            Di.Get<IServiceConfigurationManager>().Get<UiConfiguration>() as IUiConfiguration);
 
         DependencyInjector.ServiceCollection.AddScoped<IInteractiveOsQueryService, InteractiveOsQueryService>();
         DependencyInjector.ServiceCollection.AddTransient<IProcessExecutor, ProcessExecutor>();
