@@ -371,11 +371,9 @@ internal class Program
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        AppBuilder builder = AppBuilder
+        return AppBuilder
             .Configure<App>()
             .UsePlatformDetect();
-
-        return builder;
     }
 
     /// <summary>
