@@ -167,16 +167,16 @@ internal class Program
         var isEncodingAvailable = Encoding.GetEncodings().Any(e => e.CodePage == 850);
         if (!isEncodingAvailable)
         {
-            logger.LogInformation($"Encoding {850} not available. Registering...");
+            logger.LogInformation("Encoding 850 not available. Registering...");
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             isEncodingAvailable = Encoding.GetEncodings().Any(e => e.CodePage == 850);
             if (isEncodingAvailable)
             {
-                logger.LogInformation($"Successfully registered Encoding {850}");
+                logger.LogInformation("Successfully registered Encoding 850");
             }
             else
             {
-                logger.LogError($"Failed while registering Encoding {850}");
+                logger.LogError("Failed while registering Encoding 850");
             }
         }
         
