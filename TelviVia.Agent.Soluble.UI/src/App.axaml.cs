@@ -371,7 +371,7 @@ public class App : Application
     }
 
     var appImagePath = Process.GetCurrentProcess().MainModule.FileName;
-    var singleQuote = "\"";
+    var doubleQuote = "\"";
 
     // The desktop entry forwards the URI as %u and uses a fixed bundle extraction directory.
     var fileContent =
@@ -379,7 +379,7 @@ public class App : Application
 [Desktop Entry]
 Type=Application
 Name=TelreVo Agent Soluble
-Exec=sh -c {singleQuote}DOTNET_BUNDLE_EXTRACT_BASE_DIR=/tmp/dotnet_bundle_extract_uri {appImagePath} %u{singleQuote}
+Exec=sh -c {doubleQuote}DOTNET_BUNDLE_EXTRACT_BASE_DIR=/tmp/dotnet_bundle_extract_uri {appImagePath} %u{doubleQuote}
 StartupNotify=false
 MimeType=x-scheme-handler/onnacsoluble;
 ";
