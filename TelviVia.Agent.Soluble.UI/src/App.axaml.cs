@@ -70,7 +70,7 @@ public class App : Application
     _requestPrivilegesViewModel = Di.Get<RequestPrivilegesViewModel>();
     Di.Get<IGlobalizationService>();
     _fileParameters = Di.Get<IFilename>();
-    var hasAcceptedEula = true;
+    var mustAcceptEula = true;
 
     if (Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
     {
@@ -84,7 +84,7 @@ public class App : Application
         // flag and the policy screen is skipped.
         if (AcceptEulaParameterName.Equals(parameter))
         {
-          hasAcceptedEula = false;
+          mustAcceptEula = false;
         }
         else if (CdnParameterName.Equals(parameter))
         {
@@ -116,7 +116,7 @@ public class App : Application
     {
       OpenRequestPrivilegesWindow();
     }
-    else if (hasAcceptedEula)
+    else if (mustAcceptEula)
     {
       // Runs off the UI thread because it awaits network calls; the window itself is created
       // through the dispatcher.
