@@ -271,12 +271,12 @@ public class App : Application
     });
   }
 
-  private void SolubleWindow_Closed(object sender, EventArgs e)
+  private void SolubleWindow_Closing(object sender, EventArgs e)
   {
     if (sender is SolubleWindow solubleWindow)
     {
       // Handler was attached to Closing, not Closed, so it is detached from that same event.
-      solubleWindow.Closing -= SolubleWindow_Closed;
+      solubleWindow.Closing -= SolubleWindow_Closing;
     }
 
     // The VPN window opens only when the payload was sent and WireGuard is configured; otherwise
@@ -357,7 +357,7 @@ public class App : Application
     var solubleWindow = (Current.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow ?? newSolubleWindow;
 
     _solubleViewModel.SolubleWindow = newSolubleWindow;
-    newSolubleWindow.Closing += SolubleWindow_Closed;
+    newSolubleWindow.Closing += SolubleWindow_Closing;
     ShowMainWindow(solubleWindow);
     _currentMainWindow?.Close();
     _currentMainWindow = solubleWindow;
