@@ -137,17 +137,17 @@ public class SolubleViewModel : ReactiveObject
 
             var queryResultDictionary = new Dictionary<string, OsQueryResult>();
 
-            foreach (var x in queries)
+            foreach (var query in queries)
             {
                 try
                 {
-                    var queryResult = await _osQueryService.GatherOsQueryAsync(gatheringEvent, x.SqlQuery);
+                    var queryResult = await _osQueryService.GatherOsQueryAsync(gatheringEvent, query.SqlQuery);
                     // Add throws on a duplicate Entity; the catch below logs it and that query's
                     // result is dropped, along with its progress step.
-                    queryResultDictionary.Add(x.Entity, queryResult);
+                    queryResultDictionary.Add(query.Entity, queryResult);
                     ProgressBarValue += percentageOfProgress;
 
-                    if (_platformManager.IsWindows() && x.Entity.Equals("NETWORKS"))
+                    if (_platformManager.IsWindows() && query.Entity.Equals("NETWORKS"))
                     {
                         foreach (var interfaceInfo in queryResult.Results)
                         {
@@ -167,7 +167,7 @@ public class SolubleViewModel : ReactiveObject
                         }
                     }
 
-                    if (_platformManager.IsLinux() && x.Entity.Equals("HARDWARE"))
+                    if (_platformManager.IsLinux() && query.Entity.Equals("HARDWARE"))
                     {
                         // A readable file, not the query's own value, decides whether the hardware
                         // IDs are kept. Without read access, the values reported for these fields
