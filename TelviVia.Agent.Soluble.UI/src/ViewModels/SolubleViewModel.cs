@@ -177,27 +177,27 @@ public class SolubleViewModel : ReactiveObject
                         bool isSerialNumberFileReadable =
                             IsFileReadable("/sys/devices/virtual/dmi/id/product_serial");
 
-                        foreach (var interfaceInfo in queryResult.Results)
+                        foreach (var hardwareInfo in queryResult.Results)
                         {
                             if (!isUniqueIdFileReadable &&
-                                interfaceInfo.TryGetValue("UNIQUE_ID", out var uniqueIdValue))
+                                hardwareInfo.TryGetValue("UNIQUE_ID", out var uniqueIdValue))
                             {
-                                interfaceInfo["UNIQUE_ID"] = string.Empty;
+                                hardwareInfo["UNIQUE_ID"] = string.Empty;
                             }
 
                             // OS_VM is blanked together with SERIAL_NUMBER, and only when the
                             // serial file cannot be read.
                             if (!isSerialNumberFileReadable)
                             {
-                                if (interfaceInfo.TryGetValue("SERIAL_NUMBER",
+                                if (hardwareInfo.TryGetValue("SERIAL_NUMBER",
                                         out var serialNumberValue))
                                 {
-                                    interfaceInfo["SERIAL_NUMBER"] = string.Empty;
+                                    hardwareInfo["SERIAL_NUMBER"] = string.Empty;
                                 }
-                                if (interfaceInfo.TryGetValue("OS_VM",
-                                        out var operatingSystemValue))
+                                if (hardwareInfo.TryGetValue("OS_VM",
+                                        out var virtualMachineValue))
                                 {
-                                    interfaceInfo["OS_VM"] = string.Empty;
+                                    hardwareInfo["OS_VM"] = string.Empty;
                                 }
 
                             }
