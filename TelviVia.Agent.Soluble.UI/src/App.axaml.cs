@@ -70,7 +70,7 @@ public class App : Application
     _requestPrivilegesViewModel = Di.Get<RequestPrivilegesViewModel>();
     Di.Get<IGlobalizationService>();
     _fileParameters = Di.Get<IFilename>();
-    var hasAcceptedEula = true;
+    var mustAcceptEula = true;
 
     if (Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
     {
@@ -84,7 +84,7 @@ public class App : Application
         // flag and the policy screen is skipped.
         if (AcceptEulaParameterName.Equals(parameter))
         {
-          hasAcceptedEula = false;
+          mustAcceptEula = false;
         }
         else if (CdnParameterName.Equals(parameter))
         {
@@ -116,7 +116,7 @@ public class App : Application
     {
       OpenRequestPrivilegesWindow();
     }
-    else if (hasAcceptedEula)
+    else if (mustAcceptEula)
     {
       // Runs off the UI thread because it awaits network calls; the window itself is created
       // through the dispatcher.
@@ -271,12 +271,12 @@ public class App : Application
     });
   }
 
-  private void SolubleWindow_Closed(object sender, EventArgs e)
+  private void SolubleWindow_Closing(object sender, EventArgs e)
   {
     if (sender is SolubleWindow solubleWindow)
     {
       // Handler was attached to Closing, not Closed, so it is detached from that same event.
-      solubleWindow.Closing -= SolubleWindow_Closed;
+      solubleWindow.Closing -= SolubleWindow_Closing;
     }
 
     // The VPN window opens only when the payload was sent and WireGuard is configured; otherwise
@@ -357,7 +357,7 @@ public class App : Application
     var solubleWindow = (Current.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow ?? newSolubleWindow;
 
     _solubleViewModel.SolubleWindow = newSolubleWindow;
-    newSolubleWindow.Closing += SolubleWindow_Closed;
+    newSolubleWindow.Closing += SolubleWindow_Closing;
     ShowMainWindow(solubleWindow);
     _currentMainWindow?.Close();
     _currentMainWindow = solubleWindow;
@@ -371,7 +371,7 @@ public class App : Application
     }
 
     var appImagePath = Process.GetCurrentProcess().MainModule.FileName;
-    var singleQuote = "\"";
+    var doubleQuote = "\"";
 
     // The desktop entry forwards the URI as %u and uses a fixed bundle extraction directory.
     var fileContent =
@@ -379,7 +379,7 @@ public class App : Application
 [Desktop Entry]
 Type=Application
 Name=TelreVo Agent Soluble
-Exec=sh -c {singleQuote}DOTNET_BUNDLE_EXTRACT_BASE_DIR=/tmp/dotnet_bundle_extract_uri {appImagePath} %u{singleQuote}
+Exec=sh -c {doubleQuote}DOTNET_BUNDLE_EXTRACT_BASE_DIR=/tmp/dotnet_bundle_extract_uri {appImagePath} %u{doubleQuote}
 StartupNotify=false
 MimeType=x-scheme-handler/onnacsoluble;
 ";

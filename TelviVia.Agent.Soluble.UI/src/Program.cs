@@ -49,7 +49,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using Static = System.Environment;
 using SystemWrapper.IO;
 
 namespace TelviVia.Agent.Soluble.UI;
@@ -168,16 +167,16 @@ internal class Program
         var isEncodingAvailable = Encoding.GetEncodings().Any(e => e.CodePage == 850);
         if (!isEncodingAvailable)
         {
-            logger.LogInformation($"Encoding {850} not available. Registering...");
+            logger.LogInformation("Encoding 850 not available. Registering...");
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             isEncodingAvailable = Encoding.GetEncodings().Any(e => e.CodePage == 850);
             if (isEncodingAvailable)
             {
-                logger.LogInformation($"Successfully registered Encoding {850}");
+                logger.LogInformation("Successfully registered Encoding 850");
             }
             else
             {
-                logger.LogError($"Failed while registering Encoding {850}");
+                logger.LogError("Failed while registering Encoding 850");
             }
         }
         
@@ -185,7 +184,7 @@ internal class Program
         
         var currentLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         
-        string soluciondName;
+        string solubleFileName;
 
         // Outside production on macOS the process path is used instead, so a build run directly
         // from disk still has a file name to parse.
@@ -201,20 +200,20 @@ internal class Program
             processExecutor.Execute("chmod", $"+x \"{getFileNameScriptPathOsx}\"");
             // Item2 is taken as the script's output; the plist string tags are stripped in case
             // the sed step leaves any, so the parser sees a bare path.
-            soluciondName = processExecutor.Execute("sh", $"\"{getFileNameScriptPathOsx}\"").Item2.Replace("<string>", "").Replace("</string>","");
+            solubleFileName = processExecutor.Execute("sh", $"\"{getFileNameScriptPathOsx}\"").Item2.Replace("<string>", "").Replace("</string>","");
             File.Delete(getFileNameScriptPathOsx);
         }
         else
         {
-            soluciondName = Process.GetCurrentProcess().MainModule.FileName;
+            solubleFileName = Process.GetCurrentProcess().MainModule.FileName;
         }
         
-        logger.LogInformation("File name is " + soluciondName);
+        logger.LogInformation("File name is " + solubleFileName);
         var fileNameParser = new FilenameParser();
         var solubleFile = Di.Get<IFilename>();
         // The parser fills the scoped IFilename from the file name; TelrevoTag and ServerIp below
         // are read from that same instance.
-        fileNameParser.Parse(solubleFile, soluciondName);
+        fileNameParser.Parse(solubleFile, solubleFileName);
         if (args.Contains("--telrevotag", StringComparer.OrdinalIgnoreCase))
         {
             string? tagValue = null;
@@ -372,11 +371,9 @@ internal class Program
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        AppBuilder builder = AppBuilder
+        return AppBuilder
             .Configure<App>()
             .UsePlatformDetect();
-
-        return builder;
     }
 
     /// <summary>
@@ -421,7 +418,7 @@ internal class Program
         // The UI configuration is read from the shared configuration manager once and kept as a
         // singleton.
         DependencyInjector.ServiceCollection.AddSingleton(c =>
-            ((IBaseConfigurationManager)Di.Get<IServiceConfigurationManager>()).Get<UiConfiguration>() as IUiConfiguration);
+            Di.Get<IServiceConfigurationManager>().Get<UiConfiguration>() as IUiConfiguration);
 
         DependencyInjector.ServiceCollection.AddScoped<IInteractiveOsQueryService, InteractiveOsQueryService>();
         DependencyInjector.ServiceCollection.AddTransient<IProcessExecutor, ProcessExecutor>();

@@ -137,17 +137,17 @@ public class SolubleViewModel : ReactiveObject
 
             var queryResultDictionary = new Dictionary<string, OsQueryResult>();
 
-            foreach (var x in queries)
+            foreach (var query in queries)
             {
                 try
                 {
-                    var queryResult = await _osQueryService.GatherOsQueryAsync(gatheringEvent, x.SqlQuery);
+                    var queryResult = await _osQueryService.GatherOsQueryAsync(gatheringEvent, query.SqlQuery);
                     // Add throws on a duplicate Entity; the catch below logs it and that query's
                     // result is dropped, along with its progress step.
-                    queryResultDictionary.Add(x.Entity, queryResult);
+                    queryResultDictionary.Add(query.Entity, queryResult);
                     ProgressBarValue += percentageOfProgress;
 
-                    if (_platformManager.IsWindows() && x.Entity.Equals("NETWORKS"))
+                    if (_platformManager.IsWindows() && query.Entity.Equals("NETWORKS"))
                     {
                         foreach (var interfaceInfo in queryResult.Results)
                         {
@@ -167,7 +167,7 @@ public class SolubleViewModel : ReactiveObject
                         }
                     }
 
-                    if (_platformManager.IsLinux() && x.Entity.Equals("HARDWARE"))
+                    if (_platformManager.IsLinux() && query.Entity.Equals("HARDWARE"))
                     {
                         // A readable file, not the query's own value, decides whether the hardware
                         // IDs are kept. Without read access, the values reported for these fields
@@ -177,27 +177,27 @@ public class SolubleViewModel : ReactiveObject
                         bool isSerialNumberFileReadable =
                             IsFileReadable("/sys/devices/virtual/dmi/id/product_serial");
 
-                        foreach (var interfaceInfo in queryResult.Results)
+                        foreach (var hardwareInfo in queryResult.Results)
                         {
                             if (!isUniqueIdFileReadable &&
-                                interfaceInfo.TryGetValue("UNIQUE_ID", out var uniqueIdValue))
+                                hardwareInfo.TryGetValue("UNIQUE_ID", out var uniqueIdValue))
                             {
-                                interfaceInfo["UNIQUE_ID"] = string.Empty;
+                                hardwareInfo["UNIQUE_ID"] = string.Empty;
                             }
 
                             // OS_VM is blanked together with SERIAL_NUMBER, and only when the
                             // serial file cannot be read.
                             if (!isSerialNumberFileReadable)
                             {
-                                if (interfaceInfo.TryGetValue("SERIAL_NUMBER",
+                                if (hardwareInfo.TryGetValue("SERIAL_NUMBER",
                                         out var serialNumberValue))
                                 {
-                                    interfaceInfo["SERIAL_NUMBER"] = string.Empty;
+                                    hardwareInfo["SERIAL_NUMBER"] = string.Empty;
                                 }
-                                if (interfaceInfo.TryGetValue("OS_VM",
-                                        out var operatingSystemValue))
+                                if (hardwareInfo.TryGetValue("OS_VM",
+                                        out var virtualMachineValue))
                                 {
-                                    interfaceInfo["OS_VM"] = string.Empty;
+                                    hardwareInfo["OS_VM"] = string.Empty;
                                 }
 
                             }
