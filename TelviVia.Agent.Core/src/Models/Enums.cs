@@ -41,7 +41,7 @@ namespace TelviVia.Agent.Core.Models
         Powershell = 17,
         GpoGeneration = 18,
         /// <summary>
-        /// GetUserAndDomain sits at 100, apart from the processor triggers numbered 0 to 12.
+        /// GetUserAndDomain sits at 100, apart from the processor triggers numbered 0 to 18.
         /// </summary>
         GetUserAndDomain = 100
     }
